@@ -1,0 +1,9 @@
+namespace X2Sdk.Models
+{
+	public enum MeasurementType
+	{
+		Template,
+		Progressed,
+		Completed
+	}
+}

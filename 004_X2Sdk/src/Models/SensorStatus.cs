@@ -1,0 +1,10 @@
+namespace X2Sdk.Models
+{
+	public enum SensorStatus
+	{
+		Ready,
+		NotReady,
+		Disconnected,
+		Failed
+	}
+}

@@ -1,0 +1,8 @@
+namespace X2Sdk.Models
+{
+	public enum SensorType
+	{
+		Intermittent,
+		Continuous,
+	}
+}

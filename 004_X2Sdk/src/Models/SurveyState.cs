@@ -1,0 +1,8 @@
+namespace X2Sdk.Models
+{
+	public enum SurveyState
+	{
+		Idle,
+		Measuring
+	}
+}

@@ -1,0 +1,10 @@
+namespace X2Sdk.Models
+{
+	public enum SurveyTrigMode
+	{
+		Auto,
+		Manual,
+		ZeroAdjust,
+		ZeroReset
+	}
+}

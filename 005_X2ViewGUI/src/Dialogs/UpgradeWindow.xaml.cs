@@ -1,0 +1,52 @@
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.Windows;
+using System.Linq;
+
+namespace X2View.GUI.Dialogs
+{
+    /// <summary>
+    /// Interaction logic for UpdateNotificationWindow.xaml
+    /// </summary>
+    public partial class UpgradeWindow
+    {
+        public UpgradeWindow(Window owner)
+        {
+            // Owner is set before InitializeComponent, unlike the other dialogs.
+            Owner = owner;
+            InitializeComponent();
+            DataContextChanged += OnDataContextChanged;
+        }
+
+        /// <summary>
+        /// The old context's collection is never unsubscribed, so a replaced context can still
+        /// close this window.
+        /// </summary>
+        private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs dependencyPropertyChangedEventArgs)
+        {
+            var collection = dependencyPropertyChangedEventArgs.NewValue as ViewModels.ConnectionsViewModel;
+            if (collection != null)
+                collection.AvailableUpdates.CollectionChanged += AvailableUpdatesOnCollectionChanged;
+        }
+
+        private void AvailableUpdatesOnCollectionChanged(object sender, NotifyCollectionChangedEventArgs notifyCollectionChangedEventArgs)
+        {
+            if (!Dispatcher.CheckAccess())
+            {
+                // Updates can be removed on a worker thread; the check and Close must run on the
+                // UI thread.
+                Dispatcher.BeginInvoke(new System.Action(() => AvailableUpdatesOnCollectionChanged(sender, notifyCollectionChangedEventArgs)));
+                return;
+            }
+
+            // Closes once no updates remain, e.g. after the last one is handled elsewhere.
+            if (!((ObservableCollection<ViewModels.UpdateMetaData>) sender).Any())
+                Close();
+        }
+
+        private void ButtonClick(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+}
