@@ -7,7 +7,7 @@ using X2View.Domain.Session;
 using X2View.Domain.Utilities;
 using X2View.GUI.Dialogs;
 using X2View.GUI.Utilities;
-using X2View.GUI.Views.Common.ResizableHeader;
+using static X2View.GUI.Views.Common.ResizableHeader;
 using X2View.GUI.ViewModels;
 using X2View.Language;
 

@@ -252,6 +252,7 @@ namespace Visiblox.Charts
         public Chart()
         {
             Series = new ObservableCollection<IChartSeries>();
+            Series.CollectionChanged += (sender, e) => FitXAxis();
             BehaviourCanvas = new Canvas();
             SizeChanged += (sender, e) => PlotAreaSizeChanged(e);
         }
@@ -273,6 +274,22 @@ namespace Visiblox.Charts
                 behaviour = value;
                 if (behaviour != null) behaviour.Attach(this, BehaviourCanvas);
             }
+        }
+
+        /// <summary>
+        /// The X axis spans the X values of all series.
+        /// </summary>
+        private void FitXAxis()
+        {
+            double min = double.MaxValue, max = double.MinValue;
+            foreach (var series in Series)
+                foreach (IDataPoint point in series.DataSeries)
+                {
+                    min = Math.Min(min, Convert.ToDouble(point.X));
+                    max = Math.Max(max, Convert.ToDouble(point.X));
+                }
+            xAxis.Minimum = min < max ? min : 0;
+            xAxis.Maximum = min < max ? max : 1;
         }
 
         protected virtual void PlotAreaSizeChanged(SizeChangedEventArgs e)

@@ -62,9 +62,9 @@ namespace X2View.GUI.Dialogs
             var viewModel = DataContext as MeasurementBrowserViewModel;
             if (viewModel == null)
                 return;
-            // Passes an enumerator over the whole current selection, not only the changed cells,
-            // on every selection change.
-            viewModel.SelectedMeasurementsChanged.Execute(dataGrid.SelectedItems.GetEnumerator());
+            // Passes the whole current selection, not only the changed cells, on every selection
+            // change.
+            viewModel.SelectedMeasurementsChanged.Execute(dataGrid.SelectedItems);
         }
 
         private void OnImportCompleted(object sender, EventArgs eventArgs)

@@ -7,7 +7,6 @@ using X2View.GUI.Dialogs;
 using X2View.GUI.Utilities;
 using X2View.Language;
 using X2View.Domain.Utilities;
-using X2View.Domain.Exceptions;
 using System.Windows.Forms;
 using System.Windows.Forms.VisualStyles;
 using Application = System.Windows.Application;
@@ -63,18 +62,14 @@ namespace X2View.GUI.ViewModels
 
         private void InstrumentControllerOnSurveyModeChanged(SurveyModeChangedArgs surveyModeChangedArgs)
         {
-            // Manual trigger always offers Stop. Automode offers Start only while the survey is in
-            // Readyfoto. Autotrg shows Auto, which the command does nothing for. Any other trigger
-            // mode disables the button.
+            // Manual trigger offers Start only while the survey is Idle, and Stop while it
+            // measures, as the base unit accepts them. Auto shows Auto, which the command does
+            // nothing for. Any other trigger mode disables the button.
             if (surveyModeChangedArgs.SurveyMode.TrigMode == SurveyTrigMode.Manual)
             {
-                CurrentActionState = ActionState.Stop;
+                CurrentActionState = (surveyModeChangedArgs.SurveyMode.State == SurveyState.Idle) ? ActionState.Record : ActionState.Stop;
             }
-            else if (surveyModeChangedArgs.SurveyMode.TrigMode == SurveyTrigMode.Automode)
-            {
-                CurrentActionState = (surveyModeChangedArgs.SurveyMode.State == SurveyState.Readyfoto) ? ActionState.Record : ActionState.Stop;
-            }
-            else if (surveyModeChangedArgs.SurveyMode.TrigMode == SurveyTrigMode.Autotrg)
+            else if (surveyModeChangedArgs.SurveyMode.TrigMode == SurveyTrigMode.Auto)
             {
                 CurrentActionState = ActionState.Auto;
             }
@@ -106,10 +101,10 @@ namespace X2View.GUI.ViewModels
                 CurrentActionState = ActionState.Action;
 
             // Each probe overwrites the state, so the last probe in the list decides the result;
-            // an X2 probe early in the list can be overridden by a later one.
+            // an X2 (Continuous) probe early in the list can be overridden by a later one.
             foreach (var probeStatus in instrumentController.ProbeStatus)
             {
-                if (probeStatus.Type == ProbeStatus.ProbeType.X2)
+                if (probeStatus.Type == ProbeStatus.ProbeType.Continuous)
                 {
                     CurrentActionState = ActionState.Action;
                 }
@@ -130,11 +125,11 @@ namespace X2View.GUI.ViewModels
                         continue;
                     }
 
-                    // Autotrg shows Auto whatever the survey state; otherwise Readyfoto offers
+                    // Auto shows Auto whatever the survey state; otherwise Idle offers
                     // Start and any other state offers Stop.
-                    CurrentActionState = surveyMode.TrigMode == SurveyTrigMode.Autotrg
+                    CurrentActionState = surveyMode.TrigMode == SurveyTrigMode.Auto
                                              ? ActionState.Auto
-                                             : (surveyMode.State == SurveyState.Readyfoto)
+                                             : (surveyMode.State == SurveyState.Idle)
                                                    ? ActionState.Record
                                                    : ActionState.Stop;
                 }
@@ -262,11 +257,11 @@ namespace X2View.GUI.ViewModels
         {
             get
             {
-                // An X2 probe enables the control on its own; otherwise it depends on a survey
+                // An X2 (Continuous) probe enables the control on its own; otherwise it depends on a survey
                 // connection.
                 foreach (ProbeStatus probe_status in instrumentController.ProbeStatus)
                 {
-                    if (probe_status.Type == ProbeStatus.ProbeType.X2)
+                    if (probe_status.Type == ProbeStatus.ProbeType.Continuous)
                         return true;
                 }
                 return instrumentController.IsConnectedToSurvey;
@@ -286,7 +281,7 @@ namespace X2View.GUI.ViewModels
 
                 foreach (ProbeStatus probe_status in instrumentController.ProbeStatus)
                 {
-                    if (probe_status.Type == ProbeStatus.ProbeType.X2)
+                    if (probe_status.Type == ProbeStatus.ProbeType.Continuous)
                         return true;
                 }
 
@@ -321,9 +316,9 @@ namespace X2View.GUI.ViewModels
             {
                 foreach (ProbeStatus probeStatus in instrumentController.ProbeStatus)
                 {
-                    // Any single probe that is recording or busy makes the whole sensor not ready;
-                    // an empty probe list counts as ready.
-                    if (probeStatus.State == ProbeStatus.ProbeState.Recording || probeStatus.State == ProbeStatus.ProbeState.Busy)
+                    // Any single probe that is not ready (recording or busy) makes the whole sensor
+                    // not ready; an empty probe list counts as ready.
+                    if (probeStatus.State == ProbeStatus.ProbeState.NotReady)
                         return false;
                 }
                 return true;

@@ -99,7 +99,7 @@ namespace X2View.GUI.ViewModels {
             var importedAmountOfMeasurements = CountImportedMeasurementOf(session);
 
             // Uses >= rather than ==, so a session with no measurement ids counts as imported (0
-            // >= 0). With 3 ids and 3 imported Sensor1 records, the session is imported.
+            // >= 0). With 3 ids and 3 imported Completed records, the session is imported.
             var sessionIsImported = importedAmountOfMeasurements >= totalAmountOfMeasurements;
             return sessionIsImported;
         }
@@ -108,9 +108,9 @@ namespace X2View.GUI.ViewModels {
             int importedAmount = 0;
             ObservableCollection<IMeasurement> importedMeasurements = SessionController.Session.Measurements;
             foreach (var measurement in importedMeasurements) {
-                // Only Sensor1 records are counted; other types carrying the same session id do
+                // Only Completed records are counted; other types carrying the same session id do
                 // not add to the total.
-                if (measurement.Type != MeasurementType.Sensor1) continue;
+                if (measurement.Type != MeasurementType.Completed) continue;
 
                 string measurementSessionId = measurement.MeasurementContext.SessionId;
 
@@ -217,9 +217,9 @@ namespace X2View.GUI.ViewModels {
             var alreadyImportedMeasurements = SessionController.Session.Measurements;
             foreach (var selectedSession in sortedSelectedMeasurments) {
                 foreach (var measurementId in selectedSession.MeasurementIds) {
-                    // Only a Sensor1 record with the same id counts as already imported.
+                    // Only a Completed record with the same id counts as already imported.
                     IMeasurement sameAlreadyImportedMeasurment = alreadyImportedMeasurements.FirstOrDefault(
-                        x => x.Id == measurementId.MeasurementId && x.Type == MeasurementType.Sensor1);
+                        x => x.Id == measurementId.MeasurementId && x.Type == MeasurementType.Completed);
 
                     if (sameAlreadyImportedMeasurment == null)
                         measurements.Add(measurementId);

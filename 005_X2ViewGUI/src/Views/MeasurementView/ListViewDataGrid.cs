@@ -336,8 +336,8 @@ namespace X2View.GUI.Views.MeasurementView
         private void OnSelectionChanged(object sender, SelectionChangedEventArgs selectionChangedEventArgs)
         {
             var viewModel = DataContext as MeasurementsViewModel;
-            // Passes an enumerator over the current selection rather than a copy of the list.
-            if (viewModel != null) viewModel.SelectedMeasurementsChanged.Execute(SelectedItems.GetEnumerator());
+            // Passes the current selection itself rather than a copy of the list.
+            if (viewModel != null) viewModel.SelectedMeasurementsChanged.Execute(SelectedItems);
         }
     }
 }

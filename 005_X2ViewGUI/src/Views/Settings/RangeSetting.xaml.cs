@@ -6,7 +6,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using X2View.Domain.InstrumentCommunication;
 using X2View.GUI.ViewModels;
-using X2View.Language.Resources;
 
 namespace X2View.GUI.Views.Settings
 {
@@ -17,16 +16,14 @@ namespace X2View.GUI.Views.Settings
 	{
 		private Domain.InstrumentCommunication.RangeSetting rangeSetting;
 
-		public static RoutedCommand IncreaseCommand { get; private set; }
-		public static RoutedCommand DecreaseCommand { get; private set; }
+		// Created once, before any instance's InitializeComponent binds its buttons to them; each
+		// instance handles them for its own buttons through its CommandBindings.
+		public static RoutedCommand IncreaseCommand { get; private set; } = new RoutedCommand();
+		public static RoutedCommand DecreaseCommand { get; private set; } = new RoutedCommand();
 
 		public RangeSetting()
 		{
 			InitializeComponent();
-			// The commands are static, so every new instance replaces them; a control whose
-			// buttons are bound to an earlier command object keeps the earlier one.
-			IncreaseCommand = new RoutedCommand();
-			DecreaseCommand = new RoutedCommand();
 			Loaded += OnLoaded;
 		}
 

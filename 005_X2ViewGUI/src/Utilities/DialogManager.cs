@@ -1,0 +1,45 @@
+using System.Windows;
+using System.Windows.Forms;
+using X2View.GUI.Dialogs;
+
+namespace X2View.GUI.Utilities
+{
+    /// <summary>
+    /// Shows a CustomMessageBox with the buttons asked for and returns the button pressed.
+    /// </summary>
+    public static class DialogManager
+    {
+        public static CustomDialogResult ShowCustomMessageBox(string message, MessageBoxButtons buttons, Window owner = null)
+        {
+            return ShowCustomMessageBox(message, string.Empty, buttons, owner);
+        }
+
+        /// <summary>
+        /// greyYes shows the grey variant of the Yes button. A box closed with its title-bar
+        /// button answers Cancel.
+        /// </summary>
+        public static CustomDialogResult ShowCustomMessageBox(string message, string caption = "", MessageBoxButtons buttons = MessageBoxButtons.OK, Window owner = null, bool greyYes = false)
+        {
+            var box = new CustomMessageBox { Message = message, Title = caption, Result = CustomDialogResult.Cancel };
+            if (owner != null)
+                box.Owner = owner;
+
+            var yes = buttons == MessageBoxButtons.YesNo || buttons == MessageBoxButtons.YesNoCancel;
+            Show(box.buttonOk, buttons == MessageBoxButtons.OK || buttons == MessageBoxButtons.OKCancel);
+            Show(box.buttonYes, yes && !greyYes);
+            Show(box.buttonGreyYes, yes && greyYes);
+            Show(box.buttonNo, yes);
+            Show(box.buttonAbort, buttons == MessageBoxButtons.AbortRetryIgnore);
+            Show(box.buttonTryAgain, buttons == MessageBoxButtons.AbortRetryIgnore || buttons == MessageBoxButtons.RetryCancel);
+            Show(box.buttonCancel, buttons == MessageBoxButtons.OKCancel || buttons == MessageBoxButtons.YesNoCancel || buttons == MessageBoxButtons.RetryCancel);
+
+            box.ShowDialog();
+            return box.Result;
+        }
+
+        private static void Show(UIElement button, bool visible)
+        {
+            button.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+        }
+    }
+}

@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using X2View.Domain.InstrumentCommunication;
+
+namespace X2View.GUI.ViewModels
+{
+    /// <summary>
+    /// The settings window: the program's languages and settings, and the connected probe's
+    /// settings.
+    /// </summary>
+    public sealed class SettingsViewModel : ViewModelBase
+    {
+        /// <summary>
+        /// Display name, as stored in Settings.Language, to culture name. English only, as the
+        /// language resources hold.
+        /// </summary>
+        public static readonly IDictionary<string, string> Languages = new Dictionary<string, string>
+        {
+            { "English", "en-US" }
+        };
+
+        private readonly IInstrumentController instrumentController;
+
+        public SettingsViewModel(IInstrumentController instrumentController)
+        {
+            this.instrumentController = instrumentController;
+            instrumentController.PropertyChanged += InstrumentControllerOnPropertyChanged;
+        }
+
+        public event Action ProbeConnectedAndReady;
+        public event Action SettingsSaved;
+
+        public bool Dirty { get; set; }
+
+        /// <summary>
+        /// The settings of the first probe that has any; null while there is none.
+        /// </summary>
+        public ProbeSettings ProbeSettings
+        {
+            get
+            {
+                var probe = instrumentController.ProbeStatus.FirstOrDefault(x => x.ProbeSettings != null);
+                return probe == null ? null : probe.ProbeSettings;
+            }
+        }
+
+        /// <summary>
+        /// The probe setting with this key; the setting controls bind "[key].Name".
+        /// </summary>
+        public KeyAndName this[string key]
+        {
+            get { return ProbeSettings == null ? null : ProbeSettings.Items.FirstOrDefault(x => x.Key == key); }
+        }
+
+        /// <summary>
+        /// Sends the probe settings to the base unit and stores the program's settings.
+        /// </summary>
+        public void Save()
+        {
+            if (ProbeSettings != null)
+                instrumentController.SetProbeSettings(ProbeSettings);
+            Properties.Settings.Default.Save();
+            Dirty = false;
+            if (SettingsSaved != null)
+                SettingsSaved();
+        }
+
+        private void InstrumentControllerOnPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName != "ProbeStatus" || ProbeSettings == null)
+                return;
+            OnPropertyChanged("ProbeSettings");
+            if (ProbeConnectedAndReady != null)
+                ProbeConnectedAndReady();
+        }
+
+        /// <summary>
+        /// Deletes a user settings file that cannot be read, so the defaults apply. It opens the
+        /// file by itself, because reading Settings.Default would fail for good on a broken file.
+        /// </summary>
+        public static void DeleteCorruptedUserConfigFile()
+        {
+            try
+            {
+                ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal);
+            }
+            catch (ConfigurationErrorsException exception)
+            {
+                if (!string.IsNullOrEmpty(exception.Filename) && File.Exists(exception.Filename))
+                    File.Delete(exception.Filename);
+            }
+        }
+    }
+}
