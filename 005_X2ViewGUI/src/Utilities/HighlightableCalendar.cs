@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -65,14 +64,14 @@ namespace X2View.GUI.Utilities
                 this.calendar = calendar;
             }
 
-            public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+            public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
             {
                 var dates = calendar.HighlightedDates;
                 var highlighted = value is DateTime && dates != null && dates.Any(x => x.Date == ((DateTime)value).Date);
                 return highlighted ? FontWeights.Bold : FontWeights.Normal;
             }
 
-            public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+            public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
             {
                 throw new NotSupportedException();
             }
