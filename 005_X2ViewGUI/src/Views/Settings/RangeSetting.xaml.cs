@@ -6,7 +6,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using X2View.Domain.InstrumentCommunication;
 using X2View.GUI.ViewModels;
-using X2View.Language.Resources;
 
 namespace X2View.GUI.Views.Settings
 {
