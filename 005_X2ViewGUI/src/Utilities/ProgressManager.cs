@@ -5,8 +5,8 @@ namespace X2View.GUI.Utilities
 {
     /// <summary>
     /// One progress window at a time, showing a message and, when asked for, the percentage done.
-    /// A modal window blocks Show until Close is called, typically from the task's completion
-    /// handler.
+    /// A modal one disables its owner until Close, which the task's completion or error handler
+    /// calls; Show itself returns at once, so the handler can run.
     /// </summary>
     public static class ProgressManager
     {
@@ -15,6 +15,7 @@ namespace X2View.GUI.Utilities
 
         public static void Show(Window owner, string message, bool showPercentage, bool modal)
         {
+            Close();
             progressBar = new ProgressBar { Height = 16, Maximum = 100, IsIndeterminate = !showPercentage };
             var panel = new StackPanel { Margin = new Thickness(12) };
             panel.Children.Add(new TextBlock { Text = message, Margin = new Thickness(0, 0, 0, 8) });
@@ -30,11 +31,12 @@ namespace X2View.GUI.Utilities
                 WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
                 ShowInTaskbar = false
             };
-
-            if (modal)
-                window.ShowDialog();
-            else
-                window.Show();
+            if (modal && owner != null)
+            {
+                owner.IsEnabled = false;
+                window.Closed += (sender, e) => owner.IsEnabled = true;
+            }
+            window.Show();
         }
 
         public static void SetProgress(int percent)
