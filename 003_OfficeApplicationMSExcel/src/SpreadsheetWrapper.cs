@@ -571,7 +571,8 @@ namespace OfficeApplication.MSExcel
                 }
                 finally
                 {
-                    if (range != null)
+                    // Only a COM range is released (the stand-in's are managed objects).
+                    if (range != null && Marshal.IsComObject(range))
                     {
                         // The COM range is released once the write is done, whether it succeeded
                         // or failed.

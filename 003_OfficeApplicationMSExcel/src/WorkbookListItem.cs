@@ -1,0 +1,9 @@
+namespace OfficeApplication.MSExcel
+{
+    public class WorkbookListItem : ListItem
+    {
+        public WorkbookListItem(WorkbookWrapper wrapper) : base(wrapper)
+        {
+        }
+    }
+}
