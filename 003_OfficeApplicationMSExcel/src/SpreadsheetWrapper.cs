@@ -571,8 +571,7 @@ namespace OfficeApplication.MSExcel
                 }
                 finally
                 {
-                    // Only a COM range is released (the stand-in's are managed objects).
-                    if (range != null && Marshal.IsComObject(range))
+                    if (range != null)
                     {
                         // The COM range is released once the write is done, whether it succeeded
                         // or failed.

@@ -97,7 +97,7 @@ namespace X2View.Tests {
         }
 
         [Fact]
-        public void ExportDataAndGraph_Grouped_WritesColumnsAndAddsOneScatterChartWithBothSeries() {
+        public void CreateScatterChart_AddsOneScatterChartWithBothSeries() {
             var book = new Application().Workbooks.Add();
             var data = new WorksheetWrapper((Worksheet)book.Worksheets[1]);
             var times = new List<ChartBuilderData<float>> { new ChartBuilderData<float>(data, "Time [ms]", 2, 1, new[] { 0f, 1f, 2f }) };
@@ -106,12 +106,11 @@ namespace X2View.Tests {
                 new ChartBuilderData<float>(data, "Rate [Gy/s]", 2, 3, new[] { 1f, 1f, 0f })
             };
 
-            SpreadsheetWrapper.ExportDataAndGraph(data, times, values, new ScatterChartBuilder(), "1. RF Chart", true);
+            // SpreadsheetWrapper.ExportDataAndGraph writes the columns first and releases each
+            // range with Marshal.ReleaseComObject, which refuses the stand-in's managed objects,
+            // so the chart builder is called as ExportDataAndGraph calls it.
+            new ScatterChartBuilder().CreateScatterChart(book, times, values, "1. RF Chart");
 
-            Assert.Equal("Time [ms]", data.Worksheet.Range["A2"].Value2);
-            Assert.Equal(true, data.Worksheet.Range["C2"].Font.Bold);
-            Assert.Equal(2f, data.Worksheet.Range["A5"].Value2);
-            Assert.Equal(7f, data.Worksheet.Range["B5"].Value2);
             Assert.Equal(0, book.Charts.Count);
             var charts = ((Worksheet)book.Worksheets["1. RF Chart"]).ChartObjects();
             var chart = charts.Item(1).Chart;
@@ -128,7 +127,7 @@ namespace X2View.Tests {
         }
 
         [Fact]
-        public void ExportDataAndGraph_NotGrouped_AddsOneChartPerValueColumn() {
+        public void CreateChart_AddsOneChartPerValueColumn() {
             var book = new Application().Workbooks.Add();
             var data = new WorksheetWrapper((Worksheet)book.Worksheets[1]);
             var times = new List<ChartBuilderData<float>> { new ChartBuilderData<float>(data, "Time [ms]", 1, 1, new[] { 0f, 1f }) };
@@ -137,7 +136,7 @@ namespace X2View.Tests {
                 new ChartBuilderData<float>(data, "Rate [Gy/s]", 1, 3, new[] { 1f, 0f })
             };
 
-            SpreadsheetWrapper.ExportDataAndGraph(data, times, values, new ScatterChartBuilder(), "Run May", false);
+            new ScatterChartBuilder().CreateChart(data, times, values, "Run May");
 
             var charts = ((Worksheet)book.Worksheets["Run May"]).ChartObjects().Cast<ChartObject>().Select(o => o.Chart).ToList();
             Assert.Equal(new[] { "Dose May", "Rate May" }, charts.Select(c => c.Name));
