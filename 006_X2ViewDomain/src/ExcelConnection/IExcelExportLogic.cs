@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using OfficeApplication.MSExcel;
 using X2View.Domain.Session;
@@ -20,5 +22,7 @@ namespace X2View.Domain.ExcelConnection
         int Export( BackgroundWorker progressReporter );
         void ClearExportHistory();
         void ExportX2DataAndGraph( IMeasurement measurement, IChartBuilder graphType );
+        IMeasurement GetExportHistoryAt( ExcelCell cell );
+        void SetExportData( ObservableCollection<PanelLayout> layouts, IEnumerable<IMeasurement> measurements, ExcelCell cell );
     }
 }

@@ -63,6 +63,11 @@ namespace X2View.Domain.ExcelConnection
         }
 
         /// <summary>
+        /// The cell where the next export starts, shared by all exports
+        /// </summary>
+        public static OfficeApplication.MSExcel.ExcelCell SelectedCell { get; set; }
+
+        /// <summary>
         /// Gets the currently selected <see cref="ApplicationWrapper"/>
         /// </summary>
         public static ApplicationWrapper SelectedApplicationWrapper

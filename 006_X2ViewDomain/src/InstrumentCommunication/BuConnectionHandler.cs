@@ -377,10 +377,10 @@ namespace X2View.Domain.InstrumentCommunication
                 catch (ConnectionException e)
                 {
                     // Errors from a connection that has since been replaced are ignored.
-                    // AlreadyIsOpen is not reported but still clears the connection.
+                    // AlreadyConnected is not reported but still clears the connection.
                     if (e.Connection == Connection || e.Connection == null)
                     {
-                        if (e.Error != ConnectionError.AlreadyIsOpen)
+                        if (e.Error != ConnectionError.AlreadyConnected)
                         {
                             OnConnectionFailed((thisConnectionType == ConnectionType.Bluetooth) ? Failure.BluetoothErrorConnectionFailedUnknownReason : Failure.ConnectionFailUnknownReason, e, thisConnectionType);
                         }
@@ -634,11 +634,11 @@ namespace X2View.Domain.InstrumentCommunication
 
         private void BtDeviceManagerFailed(string message, Exception exception)
         {
-            // A ComException with Undefined error is reported as a scan timeout.
+            // A ComException with ScanTimeOut error is reported as a scan timeout.
             // ConnectionExceptions from a connection that has since been replaced are ignored.
             if (exception is ComException)
             {
-                if (((ComException) exception).Error == ComError.Undefined)
+                if (((ComException) exception).Error == ComError.ScanTimeOut)
                 {
                     OnConnectionFailed(Failure.ScanningProcessTimedout, exception, ConnectionType.Bluetooth);
                 }
@@ -655,15 +655,15 @@ namespace X2View.Domain.InstrumentCommunication
                 {
                     instrumentStatus.InstrumentState = InstrumentStates.Disconnected;
 
-                    if (((ConnectionException) exception).Error == ConnectionError.AlreadyIsOpen)
+                    if (((ConnectionException) exception).Error == ConnectionError.AlreadyConnected)
                     {
                         NotifyIfConnectedToOtherPc(exception);
                     }
-                    else if (((ConnectionException) exception).Error == ConnectionError.ConnectedByOtherPc)
+                    else if (((ConnectionException) exception).Error == ConnectionError.BaseunitConnectedOtherPcBth)
                     {
                         OnConnectionFailed(Failure.BaseunitConnectedOtherPcBth, exception, ConnectionType.Bluetooth);
                     }
-                    else if (((ConnectionException) exception).Error == ConnectionError.OpenFailed)
+                    else if (((ConnectionException) exception).Error == ConnectionError.BaseunitDistantOrAdapterNotAttached)
                     {
                         OnConnectionFailed(Failure.BaseunitDistantOrAdapterNotAttached, exception,
                             ConnectionType.Bluetooth);

@@ -181,6 +181,7 @@ namespace X2View.Domain.InstrumentCommunication
         Scanning, //When scanning for adapters
         Connecting, //When requested to connect to the 441 BU via BTH or USB which is waiting to be served
         Connected,
+        WaitingForApps, //When connected to a BU that has not finished its initialization
         Standby,
         Undefined //All cases when things do not seem to work
     }

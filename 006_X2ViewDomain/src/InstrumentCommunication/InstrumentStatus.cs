@@ -75,7 +75,7 @@ namespace X2View.Domain.InstrumentCommunication
                 // Losing the connection clears the connection kind, and listeners get
                 // ConnectionType before InstrumentState. Other states leave the connection kind as
                 // it was.
-                if (value == InstrumentStates.INSTRUMENT_STATE_NOT_CONNECTED)
+                if (value == InstrumentStates.Disconnected)
                 {
                     this.ConnectionType = ConnectionType.None;
                 }

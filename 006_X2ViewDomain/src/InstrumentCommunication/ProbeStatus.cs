@@ -197,7 +197,7 @@ namespace X2View.Domain.InstrumentCommunication
             // A status outside these four cases leaves State at its previous value.
             switch (sensor.Status)
             {
-                case SensorStatus.NotConnected:
+                case SensorStatus.Disconnected:
                     this.State = ProbeState.Disconnected;
                     break;
                 case SensorStatus.Failed:

@@ -1,9 +1,5 @@
 namespace X2View.Domain.InstrumentCommunication
 {
-    public enum SurveyTrigMode { Auto, Manual, ZeroAdjust, ZeroReset }
-
-    public enum SurveyState { Idle, Measuring }
-
     /// <summary>
     /// Immutable pair of trigger mode and state; a change is reported as a new instance.
     /// </summary>

@@ -4,12 +4,12 @@ namespace X2View.Domain.InstrumentCommunication
 {
     public static class SurveyModeMappers
     {
-        public static SurveyModeChangedArgs MapSurveyModeChangedArgs(X2Sdk.Devices.SurveySensor.SurveyModeChangedArgs sdkSurveyModeChangedArgs)
+        public static SurveyModeChangedArgs MapSurveyModeChangedArgs(this X2Sdk.Devices.SurveySensor.SurveyModeChangedArgs sdkSurveyModeChangedArgs)
         {
             return new SurveyModeChangedArgs(MapSurveyMode(sdkSurveyModeChangedArgs.SurveyMode), sdkSurveyModeChangedArgs.IsFromBu);
         }
 
-        public static SurveyMode MapSurveyMode(X2Sdk.Models.SurveyMode sdkSurveyMode)
+        public static SurveyMode MapSurveyMode(this X2Sdk.Models.SurveyMode sdkSurveyMode)
         {
             return new SurveyMode(MapTrigMode(sdkSurveyMode.TrigMode), MapSurveyState(sdkSurveyMode.State));
         }

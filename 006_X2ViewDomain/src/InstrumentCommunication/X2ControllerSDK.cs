@@ -14,7 +14,6 @@ using X2Sdk.Translators;
 using X2View.Domain.Session;
 using X2View.Domain.Utilities;
 using X2View.Language;
-using Constants = X2View.Domain.Utilities.Constants;
 using Measurement = X2Sdk.Models.Measurement;
 using MeasurementSession = X2Sdk.Models.MeasurementSession;
 using Sensor = X2Sdk.Devices.Sensor;

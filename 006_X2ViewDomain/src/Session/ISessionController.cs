@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.Design;
 using System.Collections.ObjectModel;
-using X2SDK.Data;
 
 namespace X2View.Domain.Session
 {
@@ -71,6 +70,7 @@ namespace X2View.Domain.Session
     {
         Template,
         Progressed,
-        Completed
+        Completed,
+        Scan
     }
 }

@@ -13,7 +13,7 @@ namespace X2View.Domain.Session
     /// Maps an SDK measurement into an X2Measurement, sending each item to both the scaled and the
     /// unscaled list, one entry each, even when a value is missing.
     /// </summary>
-    public static X2Measurement ParseMeasurementFromBaseUnit(Measurement measurement)
+    public static X2Measurement ParseMeasurementFromBaseUnit(this Measurement measurement)
     {
       string comment;
       // With no error, a default pair with null key and value is used, unlike items, which use
@@ -90,10 +90,10 @@ namespace X2View.Domain.Session
         case X2Sdk.Models.MeasurementType.Template:
           type = MeasurementType.Template;
           break;
-        case X2Sdk.Models.MeasurementType.InProgress:
+        case X2Sdk.Models.MeasurementType.Progressed:
           type = MeasurementType.Progressed;
           break;
-        case X2Sdk.Models.MeasurementType.Finished:
+        case X2Sdk.Models.MeasurementType.Completed:
           type = MeasurementType.Completed;
           break;
       }
@@ -127,7 +127,7 @@ namespace X2View.Domain.Session
                                comment);
     }
 
-    public static PanelLayout ParsePanelLayoutFromBaseUnit(X2Sdk.Models.PanelLayout panelLayout)
+    public static PanelLayout ParsePanelLayoutFromBaseUnit(this X2Sdk.Models.PanelLayout panelLayout)
     {
       return new PanelLayout
                  {

@@ -47,6 +47,11 @@ namespace X2View.Domain.Session
             Metadata = metadata;
         }
 
+        public MeasurementValue(string label, string key, string unit, decimal? value)
+            : this(label, key, unit, value, null, new KeyValuePair<string, string>(), null)
+        {
+        }
+
         public override bool Equals(object obj)
         {
             var measurementValue = obj as MeasurementValue;

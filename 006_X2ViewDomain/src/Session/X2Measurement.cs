@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Text;
 using X2View.Domain.Utilities;
-using X2SDK.ClassicData;
 
 namespace X2View.Domain.Session
 {
