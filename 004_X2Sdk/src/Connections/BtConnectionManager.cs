@@ -9,7 +9,6 @@ using HidLib.Bth;
 using NLog;
 using X2Sdk.Exceptions;
 using X2Sdk.Interfaces;
-using X2Sdk.Utilities;
 
 using ConnectionError = X2Sdk.Exceptions.ConnectionError;
 using EventArgsConnectFailure = HidLib.Bth.EventArgsConnectFailure;

@@ -8,7 +8,6 @@ using X2Sdk.Constants;
 using X2Sdk.Exceptions;
 using X2Sdk.Models;
 using X2Sdk.Connections;
-using X2Sdk.Culture;
 using X2Sdk.Interfaces;
 using X2Sdk.Translators;
 

@@ -2,9 +2,9 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
+using X2Sdk.Constants;
 using X2Sdk.Models;
 using X2Sdk.Connections;
-using X2Sdk.Culture;
 using X2Sdk.Interfaces;
 using X2Sdk.Translators;
 

@@ -1,9 +1,9 @@
 using System;
 using System.IO;
 using System.Runtime.Remoting.Messaging;
+using X2Sdk.Constants;
 using X2Sdk.Models;
 using X2Sdk.Connections;
-using X2Sdk.Culture;
 using X2Sdk.Interfaces;
 using X2Sdk.Translators;
 

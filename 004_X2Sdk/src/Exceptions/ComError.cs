@@ -1,5 +1,3 @@
-using X2Sdk.Communication.General;
-
 namespace X2Sdk.Exceptions
 {
 	public enum ComError

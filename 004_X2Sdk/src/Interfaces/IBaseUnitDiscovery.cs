@@ -1,9 +1,6 @@
 using System;
 using System.IO.Ports;
 using System.Windows.Threading;
-using X2Sdk.Communication.Bt;
-using X2Sdk.Communication.R232;
-using X2Sdk.Communication.Usb;
 
 namespace X2Sdk.Interfaces
 {
