@@ -97,7 +97,7 @@ namespace X2Sdk.Connections
             log.Info("Connected to {0}.", this.Address);
             if (this.Opened != null)
             {
-                this.dispatcher.BeginInvoke(this.Opened, this);
+                this.dispatcher.BeginInvoke(DispatcherPriority.Normal, this.Opened, this);
             }
         }
 
@@ -116,7 +116,7 @@ namespace X2Sdk.Connections
             this.TearDown();
             if (this.Closed != null)
             {
-                this.dispatcher.BeginInvoke(this.Closed, this);
+                this.dispatcher.BeginInvoke(DispatcherPriority.Normal, this.Closed, this);
             }
         }
 
@@ -162,7 +162,7 @@ namespace X2Sdk.Connections
             log.Debug("Received file {0}.", e.FileName);
             if (this.FileReceived != null)
             {
-                this.dispatcher.BeginInvoke(this.FileReceived, e.FileName, e.FileData);
+                this.dispatcher.BeginInvoke(DispatcherPriority.Normal, this.FileReceived, e.FileName, e.FileData);
             }
         }
 
@@ -171,7 +171,7 @@ namespace X2Sdk.Connections
             log.Warn("Link error on {0}: {1}", this.Address, e.Exception.Message);
             if (this.BackgroundException != null)
             {
-                this.dispatcher.BeginInvoke(this.BackgroundException, e.Exception);
+                this.dispatcher.BeginInvoke(DispatcherPriority.Normal, this.BackgroundException, e.Exception);
             }
         }
     }

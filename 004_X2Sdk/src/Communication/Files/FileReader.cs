@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Windows.Threading;
 using X2Sdk.Communication.Commands;
 
 namespace X2Sdk.Communication.Files
@@ -50,7 +51,7 @@ namespace X2Sdk.Communication.Files
 					}
 					else if (progressCallback != null)
 					{
-						buCommands.EventDispatcher.BeginInvoke(progressCallback, new ProgressEventArgs(e.BytesTranceived, e.TotalBytes, userState));
+						buCommands.EventDispatcher.BeginInvoke(DispatcherPriority.Normal, progressCallback, new ProgressEventArgs(e.BytesTranceived, e.TotalBytes, userState));
 					}
 				};
 

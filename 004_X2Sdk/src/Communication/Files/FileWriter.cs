@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Windows.Threading;
 using HidLib;
 using NLog;
 using X2Sdk.Communication.Commands;
@@ -103,7 +104,7 @@ namespace X2Sdk.Communication.Files
 				return;
 
 			var progressEventArgs = new ProgressEventArgs(numBytesWritten, totalBytes, userState);
-			buCommands.EventDispatcher.BeginInvoke(progressCallback, progressEventArgs);
+			buCommands.EventDispatcher.BeginInvoke(DispatcherPriority.Normal, progressCallback, progressEventArgs);
 		}
 
 	}
