@@ -61,7 +61,7 @@ namespace X2Sdk.Connections
         {
             if (this.IsOpen)
             {
-                throw new ConnectionException(this, "The connection to " + this.Address + " is already open.", ConnectionError.AlreadyIsOpen);
+                throw new ConnectionException(this, "The connection to " + this.Address + " is already open.", ConnectionError.AlreadyConnected);
             }
 
             log.Info("Attempting to connect to {0}.", this.Address);
@@ -90,7 +90,7 @@ namespace X2Sdk.Connections
                 var message = string.Format("Unable to connect to {0}: {1}", this.Address, exception.Message);
                 log.Error(message);
                 this.TearDown();
-                throw new ConnectionException(this, message, ConnectionError.OpenFailed, exception);
+                throw new ConnectionException(this, message, ConnectionError.Unknown, exception);
             }
 
             this.IsOpen = true;
