@@ -72,7 +72,9 @@ namespace X2View.Domain.FileIO
 
 		public static string GetUserStoragePath()
 		{
-			Assembly entryAssembly = Assembly.GetEntryAssembly();
+			// Without an entry assembly (a host that is not the program, such as a test runner's
+			// application domain) the names come from this assembly.
+			Assembly entryAssembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
 
 			//Default to %appdata%
 			var path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);

@@ -274,23 +274,30 @@ namespace X2View.Domain.Utilities
             // Only the first instance that has a non-null value is used; on multi-device systems
             // the others are ignored.
             string result = string.Empty;
-            var mgmtClass = new ManagementClass(wmiClass);
-            foreach (ManagementObject managementObject in mgmtClass.GetInstances())
+            try
             {
-                // Keeps going after a read that threw, so the next instance gets a try.
-                if (result != string.Empty)
-                    continue;
-                try
+                var mgmtClass = new ManagementClass(wmiClass);
+                foreach (ManagementObject managementObject in mgmtClass.GetInstances())
                 {
-                    if (managementObject[wmiProperty] != null)
-                        result = managementObject[wmiProperty].ToString();
-                    // Stops after the first instance that did not throw, even when its value was
-                    // null.
-                    break;
+                    // Keeps going after a read that threw, so the next instance gets a try.
+                    if (result != string.Empty)
+                        continue;
+                    try
+                    {
+                        if (managementObject[wmiProperty] != null)
+                            result = managementObject[wmiProperty].ToString();
+                        // Stops after the first instance that did not throw, even when its value was
+                        // null.
+                        break;
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
-                catch (Exception)
-                {
-                }
+            }
+            catch (Exception)
+            {
+                // The class cannot be queried (WMI unavailable or no such class).
             }
             return result;
         }
@@ -299,22 +306,29 @@ namespace X2View.Domain.Utilities
         private static string GetSystemIdentifier(string wmiClass, string wmiProperty, string wmiMustBeTrue)
         {
             string result = string.Empty;
-            var mgmtClass = new ManagementClass(wmiClass);
-            foreach (ManagementObject managementObject in mgmtClass.GetInstances())
+            try
             {
-                // Skips instances whose flag property is not "True"; a null flag throws here,
-                // outside the try block.
-                if (managementObject[wmiMustBeTrue].ToString() != "True" ||
-                    result != string.Empty)
-                    continue;
-                try
+                var mgmtClass = new ManagementClass(wmiClass);
+                foreach (ManagementObject managementObject in mgmtClass.GetInstances())
                 {
-                    if (managementObject[wmiProperty] != null)
-                        result = managementObject[wmiProperty].ToString();
-                    break;
+                    // Skips instances whose flag property is not "True"; a null flag ends the
+                    // lookup with an empty result.
+                    if (managementObject[wmiMustBeTrue].ToString() != "True" ||
+                        result != string.Empty)
+                        continue;
+                    try
+                    {
+                        if (managementObject[wmiProperty] != null)
+                            result = managementObject[wmiProperty].ToString();
+                        break;
+                    }
+                    catch (Exception)
+                    {}
                 }
-                catch (Exception)
-                {}
+            }
+            catch (Exception)
+            {
+                // The class cannot be queried (WMI unavailable or no such class).
             }
             return result;
         }
