@@ -29,6 +29,10 @@ namespace X2Sdk.Connections
         /// </summary>
         private static readonly BtConnectionManager instance = new BtConnectionManager(Dispatcher.CurrentDispatcher);
 
+        /// <summary>
+        /// Calls are queued with the priority-first BeginInvoke overloads, the ones Mono's WindowsBase
+        /// implements.
+        /// </summary>
         private readonly Dispatcher dispatcher;
 
         private readonly BthDeviceManager btDeviceManager = new BthDeviceManager();
@@ -485,7 +489,7 @@ namespace X2Sdk.Connections
             if (this.BtFailed != null)
             {
                 this.OnConnectionStateChanged(this, null);
-                this.dispatcher.BeginInvoke(this.BtFailed, message, exception);
+                this.dispatcher.BeginInvoke(DispatcherPriority.Normal, this.BtFailed, message, exception);
             }
         }
 
@@ -542,7 +546,7 @@ namespace X2Sdk.Connections
             }
             // This is executed on the bluetooth thread (so obtaining a new event may block indefinitely).
             // Therefore, invoke each subscriber on the main thread.
-            this.dispatcher.BeginInvoke(this.SearchFinished);
+            this.dispatcher.BeginInvoke(DispatcherPriority.Normal, this.SearchFinished);
         }
 
         /// <summary>
@@ -577,7 +581,7 @@ namespace X2Sdk.Connections
         {
             if (ConnectionStateChanged != null)
             {
-                this.dispatcher.BeginInvoke(this.ConnectionStateChanged);
+                this.dispatcher.BeginInvoke(DispatcherPriority.Normal, this.ConnectionStateChanged);
             }
         }
 
@@ -593,7 +597,7 @@ namespace X2Sdk.Connections
             }
             // This is executed on the bluetooth thread (so obtaining a new event may block indefinitely).
             // Therefore, invoke each subscriber on the main thread.
-            this.dispatcher.BeginInvoke(this.ConnectionAvailable, btSdkConnection);
+            this.dispatcher.BeginInvoke(DispatcherPriority.Normal, this.ConnectionAvailable, btSdkConnection);
         }
 
 
@@ -606,7 +610,7 @@ namespace X2Sdk.Connections
             if (this.CapabilityChanged != null)
             {
                 this.OnConnectionStateChanged(this, null);
-                this.dispatcher.BeginInvoke(this.CapabilityChanged, this.btDeviceManager.Capable);
+                this.dispatcher.BeginInvoke(DispatcherPriority.Normal, this.CapabilityChanged, this.btDeviceManager.Capable);
             }
         }
 
@@ -618,7 +622,7 @@ namespace X2Sdk.Connections
             }
             // This is executed on the bluetooth thread (so obtaining a new event may block indefinitely).
             // Therefore, invoke each subscriber on the main thread.
-            this.dispatcher.BeginInvoke(this.BaseunitsChanged);
+            this.dispatcher.BeginInvoke(DispatcherPriority.Normal, this.BaseunitsChanged);
         }
 
         #endregion
