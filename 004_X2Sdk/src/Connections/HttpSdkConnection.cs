@@ -76,6 +76,10 @@ namespace X2Sdk.Connections
         /// </summary>
         private readonly Thread asyncThread;
 
+        /// <summary>
+        /// Calls are queued with the priority-first BeginInvoke overloads, the ones Mono's WindowsBase
+        /// implements.
+        /// </summary>
         private Dispatcher dispatcher;
 
         #endregion
@@ -141,9 +145,10 @@ namespace X2Sdk.Connections
                 // included, becomes a ConnectionException before the polling thread starts.
                 this.ReadFile("/meta/BaseUnit/identity.xml");
 
-                this.asyncThread.Start();
-
+                // IsOpen is set first: the polling thread runs only while it is true.
                 this.IsOpen = true;
+
+                this.asyncThread.Start();
                 log.Info("Connected to {0}.", this.uri);
             }
             catch (Exception exception)
@@ -155,7 +160,7 @@ namespace X2Sdk.Connections
             // Placed after the try block, so Opened is queued only when opening succeeded.
             if (this.Opened != null)
             {
-                this.dispatcher.BeginInvoke(this.Opened, this);
+                this.dispatcher.BeginInvoke(DispatcherPriority.Normal, this.Opened, this);
             }
         }
 
@@ -164,16 +169,16 @@ namespace X2Sdk.Connections
         /// </summary>
         public void Close()
         {
-            // Cleared first so the polling loop stops at its next check. Abort then interrupts a
-            // pending poll and Join waits for the thread to end.
+            // Cleared first so the polling loop stops at its next check. Join waits for a pending
+            // poll to end (at most the request timeout); the thread is not aborted, because an
+            // abort inside a web request crashes the Mono runtime.
             this.IsOpen = false;
 
             log.Info("Closing connection to {0}.", this.uri);
-            this.asyncThread.Abort();
             this.asyncThread.Join();
             if (this.Closed != null)
             {
-                this.dispatcher.BeginInvoke(this.Closed, this);
+                this.dispatcher.BeginInvoke(DispatcherPriority.Normal, this.Closed, this);
             }
         }
 
@@ -189,7 +194,7 @@ namespace X2Sdk.Connections
             {
                 // Write progress is reported only at 0 and at the full length, with nothing in
                 // between.
-                this.dispatcher.BeginInvoke(progressCallback, fileName, 0, fileData.Length);
+                this.dispatcher.BeginInvoke(DispatcherPriority.Normal, progressCallback, fileName, 0, fileData.Length);
             }
 
             try
@@ -209,7 +214,7 @@ namespace X2Sdk.Connections
             log.Debug("Wrote file {0}.", fileName);
             if (progressCallback != null)
             {
-                this.dispatcher.BeginInvoke(progressCallback, fileName, fileData.Length, fileData.Length);
+                this.dispatcher.BeginInvoke(DispatcherPriority.Normal, progressCallback, fileName, fileData.Length, fileData.Length);
             }
         }
 
@@ -226,7 +231,7 @@ namespace X2Sdk.Connections
                 // Reads use a fixed scale of 0 to 100 because the size is not known beforehand.
                 // Only WebException is translated into FileException; other exceptions propagate
                 // unchanged.
-                this.dispatcher.BeginInvoke(progressCallback, fileName, 0, 100);
+                this.dispatcher.BeginInvoke(DispatcherPriority.Normal, progressCallback, fileName, 0, 100);
             }
 
             try
@@ -237,7 +242,7 @@ namespace X2Sdk.Connections
                     log.Debug("Read file {0}.", fileName);
                     if (progressCallback != null)
                     {
-                        this.dispatcher.BeginInvoke(progressCallback, fileName, 100, 100);
+                        this.dispatcher.BeginInvoke(DispatcherPriority.Normal, progressCallback, fileName, 100, 100);
                     }
                     return bytes;
                 }
@@ -263,6 +268,9 @@ namespace X2Sdk.Connections
         {
             while (this.IsOpen)
             {
+                // Monitor is not fair: without a pause outside the lock this loop takes it again at
+                // once, and a read or write can wait for many polls instead of one.
+                Thread.Sleep(1);
                 try
                 {
                     lock (this.lockObject)
@@ -277,14 +285,14 @@ namespace X2Sdk.Connections
                         log.Debug("Received file {0}.", fileName);
                         if (this.FileReceived != null)
                         {
-                            this.dispatcher.BeginInvoke(this.FileReceived, fileName, fileData);
+                            this.dispatcher.BeginInvoke(DispatcherPriority.Normal, this.FileReceived, fileName, fileData);
                         }
                     }
                 }
                 catch (WebException)
                 {
                     log.Warn("Could not read from event file, closing connection to {0}.", this.uri);
-                    this.dispatcher.BeginInvoke((Action) this.Close);
+                    this.dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) this.Close);
                 }
             }
         }
