@@ -61,11 +61,11 @@ namespace X2Sdk.Discovery
                 {
                     throw new InvalidOperationException("A search is already running.");
                 }
-                client = new UdpClient { EnableBroadcast = true };
-                client.Send(probe, probe.Length, new IPEndPoint(address, port));
+                var search = new UdpClient { EnableBroadcast = true };
+                search.Send(probe, probe.Length, new IPEndPoint(address, port));
                 log.Info("Searching for base units at {0}:{1}.", address, port);
 
-                var search = client;
+                client = search;
                 new Thread(() => Collect(search, dispatcher)) { Name = "HttpDiscovery", IsBackground = true }.Start();
             }
         }

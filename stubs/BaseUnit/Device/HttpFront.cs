@@ -48,20 +48,26 @@ namespace X2BaseUnit
             }
 
             var response = context.Response;
+            byte[] body;
             try
             {
-                var body = Answer(context.Request, response);
-                response.ContentLength64 = body.Length;
-                response.OutputStream.Write(body, 0, body.Length);
+                body = Answer(context.Request, response);
             }
             catch (Exception e)
             {
                 Console.Error.WriteLine("{0} {1}: {2}", context.Request.HttpMethod, context.Request.Url, e.Message);
                 response.StatusCode = 500;
+                body = new byte[0];
             }
-            finally
+            try
             {
+                response.ContentLength64 = body.Length;
+                response.OutputStream.Write(body, 0, body.Length);
                 response.Close();
+            }
+            catch (Exception)
+            {
+                // The host went away before the answer.
             }
         }
 
