@@ -206,7 +206,7 @@ namespace X2View.Domain.ExcelConnection {
 			// BeginInvoke is asynchronous: when called off the UI thread, this returns before the
 			// refresh has run.
 			if (!dispatcher.CheckAccess()) {
-				dispatcher.BeginInvoke(new Action(Refresh));
+				dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(Refresh));
 				return;
 			}
 			
@@ -221,7 +221,7 @@ namespace X2View.Domain.ExcelConnection {
 
 		private void OnConnectionChanged (object sender, EventArgs e) {
 			if (!dispatcher.CheckAccess()) {
-				dispatcher.BeginInvoke((Action) (() => OnConnectionChanged(sender, e)));
+				dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) (() => OnConnectionChanged(sender, e)));
 				return;
 			}
 	            
@@ -241,7 +241,7 @@ namespace X2View.Domain.ExcelConnection {
 	
 		private void OnWorkbookOpened(object sender, EventArgsWorkbook e) {
 			if (!dispatcher.CheckAccess()) {
-				dispatcher.BeginInvoke((Action) (() => OnWorkbookOpened(sender, e)));
+				dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) (() => OnWorkbookOpened(sender, e)));
 				return;
 			}
 
@@ -251,7 +251,7 @@ namespace X2View.Domain.ExcelConnection {
 	
 		private void OnWorkbookClosed(object sender, EventArgsWorkbookClose e) {
 			if (!dispatcher.CheckAccess()) {
-				dispatcher.BeginInvoke((Action) (() => OnWorkbookClosed(sender, e)));
+				dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) (() => OnWorkbookClosed(sender, e)));
 				return;
 			}
 
@@ -270,7 +270,7 @@ namespace X2View.Domain.ExcelConnection {
 
 		private void OnWorkbookActivated(object sender, EventArgsWorkbook e) {
 			if (!dispatcher.CheckAccess()) {
-				dispatcher.BeginInvoke((Action) (() => OnWorkbookActivated(sender, e)));
+				dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) (() => OnWorkbookActivated(sender, e)));
 				return;
 			}
 
@@ -279,7 +279,7 @@ namespace X2View.Domain.ExcelConnection {
 
 		private void OnWorkbookRenamed(object sender, EventArgsWorkbookRename e) {
 			if (!dispatcher.CheckAccess()) {
-				dispatcher.BeginInvoke((Action) (() => OnWorkbookRenamed(sender, e)));
+				dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) (() => OnWorkbookRenamed(sender, e)));
 				return;
 			}
 
@@ -292,7 +292,7 @@ namespace X2View.Domain.ExcelConnection {
 
 		private void OnWorksheetInserted(object sender, EventArgsWorksheet e) {
 			if (!dispatcher.CheckAccess()) {
-				dispatcher.BeginInvoke((Action) (() => OnWorksheetInserted(sender, e)));
+				dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) (() => OnWorksheetInserted(sender, e)));
 				return;
 			}
 
@@ -302,7 +302,7 @@ namespace X2View.Domain.ExcelConnection {
 
 		private void OnWorksheetDeleted(object sender, EventArgsWorksheet e) {
 			if (!dispatcher.CheckAccess()) {
-				dispatcher.BeginInvoke((Action) (() => OnWorksheetDeleted(sender, e)));
+				dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) (() => OnWorksheetDeleted(sender, e)));
 				return;
 			}
 
@@ -312,7 +312,7 @@ namespace X2View.Domain.ExcelConnection {
 
 		private void OnWorksheetRenamed(object sender, EventArgsWorksheet e) {
 			if (!dispatcher.CheckAccess()) {
-				dispatcher.BeginInvoke((Action) (() => OnWorksheetRenamed(sender, e)));
+				dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) (() => OnWorksheetRenamed(sender, e)));
 				return;
 			}
 

@@ -452,7 +452,7 @@ namespace X2View.Domain.InstrumentCommunication
             }
 
             InstrumentFailureArgs args = new InstrumentFailureArgs(failure, e, connectionType, WasOrIsConnected);
-            dispatcher.BeginInvoke(ConnectionFailed, this, args);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, ConnectionFailed, this, args);
         }
 
         private void DisableReconnection()
@@ -477,7 +477,7 @@ namespace X2View.Domain.InstrumentCommunication
                 return;
             }
 
-            dispatcher.BeginInvoke(BuConnected, CurrentConnectionType);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, BuConnected, CurrentConnectionType);
         }
 
         /// <summary>
@@ -534,7 +534,7 @@ namespace X2View.Domain.InstrumentCommunication
             }
 
 
-            dispatcher.BeginInvoke(BuDisconnected, this, null);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, BuDisconnected, this, (object)null);
         }
 
         internal void Disconnect()
@@ -708,7 +708,7 @@ namespace X2View.Domain.InstrumentCommunication
                 return;
             }
 
-            dispatcher.BeginInvoke(CapabilityChanged, this, null);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, CapabilityChanged, this, (object)null);
         }
 
         private void BtDeviceManagerBaseunitsChanged()
@@ -806,7 +806,7 @@ namespace X2View.Domain.InstrumentCommunication
         {
             if (ConnectionStateChanged != null)
             {
-                dispatcher.BeginInvoke(ConnectionStateChanged, CurrentConnectionState);
+                dispatcher.BeginInvoke(DispatcherPriority.Normal, ConnectionStateChanged, CurrentConnectionState);
             }
         }
 
@@ -817,7 +817,7 @@ namespace X2View.Domain.InstrumentCommunication
                 return;
             }
 
-            dispatcher.BeginInvoke(BaseunitsChanged, sender, e);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, BaseunitsChanged, sender, e);
         }
 
         internal void SearchBaseUnits()

@@ -116,7 +116,7 @@ namespace X2View.Domain.InstrumentCommunication
                 return;
             // Like the other On* raisers, this posts to the dispatcher with BeginInvoke. Handlers
             // run later on the UI thread, never on the calling thread.
-            dispatcher.BeginInvoke(CapabilityChanged, sender, eventArgs);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, CapabilityChanged, sender, eventArgs);
         }
 
         private void BuConnectionHandlerOnBaseunitsChanged(object sender, EventArgs eventArgs)
@@ -128,7 +128,7 @@ namespace X2View.Domain.InstrumentCommunication
         {
             if (BaseunitsChanged == null)
                 return;
-            dispatcher.BeginInvoke(BaseunitsChanged, sender, eventArgs);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, BaseunitsChanged, sender, eventArgs);
         }
 
         private void BuConnectionHandlerOnConnectionFailed(object sender, InstrumentFailureArgs instrumentFailureArgs)
@@ -175,7 +175,7 @@ namespace X2View.Domain.InstrumentCommunication
         {
             if (InstrumentFailure == null)
                 return;
-            dispatcher.BeginInvoke(InstrumentFailure, sender, instrumentFailureArgs);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, InstrumentFailure, sender, instrumentFailureArgs);
         }
 
         private void BuConnectionHandlerOnConnectionStateChanged(ConnectionState connectionState)
@@ -186,7 +186,7 @@ namespace X2View.Domain.InstrumentCommunication
         private void OnConnectionStateChanged(ConnectionState connectionState)
         {
             if (ConnectionStateChanged == null) return;
-            dispatcher.BeginInvoke(ConnectionStateChanged, connectionState);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, ConnectionStateChanged, connectionState);
         }
 
         private void buConnectionHandler_BuDisconnected(object sender, EventArgs e)
@@ -302,7 +302,7 @@ namespace X2View.Domain.InstrumentCommunication
         {
             if (BaseUnitInitialized == null)
                 return;
-            dispatcher.BeginInvoke(BaseUnitInitialized);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, BaseUnitInitialized);
         }
 
         private void ConnectedBuOnMeasurementReceived(Measurement measurement)
@@ -410,7 +410,7 @@ namespace X2View.Domain.InstrumentCommunication
             if (dispatcher == null)
                 return;
             var doseBarInfo = new DoseBarInfo(surveyScale.Peak, surveyScale.Level, surveyScale.Saturated);
-            dispatcher.BeginInvoke(DoseBarChanged, new DoseBarChangedArgs(doseBarInfo));
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, DoseBarChanged, new DoseBarChangedArgs(doseBarInfo));
         }
 
         private void SurveySensorOnSurveyModeChanged(SurveySensor.SurveyModeChangedArgs surveyModeChangedArgs)
@@ -420,7 +420,7 @@ namespace X2View.Domain.InstrumentCommunication
             latestSurveyMode = args.SurveyMode;
             if (dispatcher == null)
                 return;
-            dispatcher.BeginInvoke(SurveyModeChanged, args);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, SurveyModeChanged, args);
         }
 
         private void GetAndAddIcon(string sensorKey)

@@ -207,7 +207,7 @@ namespace X2View.Domain.Session
             // runs again when the posted call executes.
             if (myDispatcher != null && !myDispatcher.CheckAccess())
             {
-                myDispatcher.BeginInvoke((Action)delegate
+                myDispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)delegate
                     {
                         AddMeasurement(x2Measurement, liveMeasurement);
                     });
@@ -287,7 +287,7 @@ namespace X2View.Domain.Session
         {
             if (myDispatcher != null && !myDispatcher.CheckAccess())
             {
-                myDispatcher.BeginInvoke((Action)delegate
+                myDispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)delegate
                     {
                         StartNewSession(session, filename);
                     });
@@ -352,7 +352,7 @@ namespace X2View.Domain.Session
         {
             if (myDispatcher != null && !myDispatcher.CheckAccess())
             {
-                myDispatcher.BeginInvoke(new Action(() => InsertOneMeasurement(measurement)));
+                myDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => InsertOneMeasurement(measurement)));
                 return;
             }
 
@@ -363,7 +363,7 @@ namespace X2View.Domain.Session
         {
             if (myDispatcher != null && !myDispatcher.CheckAccess())
             {
-                myDispatcher.BeginInvoke(new Action(() => SelectLastMeasurement(session)));
+                myDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => SelectLastMeasurement(session)));
                 return;
             }
             if (Session.Measurements.Any())
@@ -375,7 +375,7 @@ namespace X2View.Domain.Session
         {
             if (myDispatcher != null && !myDispatcher.CheckAccess())
             {
-                myDispatcher.BeginInvoke((Action)delegate
+                myDispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)delegate
                     {
                         AddBaseUnitMeasurements(measurements);
                     });

@@ -36,7 +36,7 @@ namespace X2View.Domain.Utilities
             if (!UIDispatcher.CheckAccess())
             {
                 // Not on UI thread (Dispatcher thread)
-                UIDispatcher.BeginInvoke(new Action(() => OnPropertyChanged(sender, propertyName, propertyChanged)));
+                UIDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnPropertyChanged(sender, propertyName, propertyChanged)));
                 return;
             }
             propertyChanged(sender, new PropertyChangedEventArgs(propertyName));
