@@ -14,7 +14,6 @@ using X2Sdk.Translators;
 using X2View.Domain.Session;
 using X2View.Domain.Utilities;
 using X2View.Language;
-using Constants = X2View.Domain.Utilities.Constants;
 using Measurement = X2Sdk.Models.Measurement;
 using MeasurementSession = X2Sdk.Models.MeasurementSession;
 using Sensor = X2Sdk.Devices.Sensor;
@@ -117,7 +116,7 @@ namespace X2View.Domain.InstrumentCommunication
                 return;
             // Like the other On* raisers, this posts to the dispatcher with BeginInvoke. Handlers
             // run later on the UI thread, never on the calling thread.
-            dispatcher.BeginInvoke(CapabilityChanged, sender, eventArgs);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, CapabilityChanged, sender, eventArgs);
         }
 
         private void BuConnectionHandlerOnBaseunitsChanged(object sender, EventArgs eventArgs)
@@ -129,7 +128,7 @@ namespace X2View.Domain.InstrumentCommunication
         {
             if (BaseunitsChanged == null)
                 return;
-            dispatcher.BeginInvoke(BaseunitsChanged, sender, eventArgs);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, BaseunitsChanged, sender, eventArgs);
         }
 
         private void BuConnectionHandlerOnConnectionFailed(object sender, InstrumentFailureArgs instrumentFailureArgs)
@@ -176,7 +175,7 @@ namespace X2View.Domain.InstrumentCommunication
         {
             if (InstrumentFailure == null)
                 return;
-            dispatcher.BeginInvoke(InstrumentFailure, sender, instrumentFailureArgs);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, InstrumentFailure, sender, instrumentFailureArgs);
         }
 
         private void BuConnectionHandlerOnConnectionStateChanged(ConnectionState connectionState)
@@ -187,7 +186,7 @@ namespace X2View.Domain.InstrumentCommunication
         private void OnConnectionStateChanged(ConnectionState connectionState)
         {
             if (ConnectionStateChanged == null) return;
-            dispatcher.BeginInvoke(ConnectionStateChanged, connectionState);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, ConnectionStateChanged, connectionState);
         }
 
         private void buConnectionHandler_BuDisconnected(object sender, EventArgs e)
@@ -303,7 +302,7 @@ namespace X2View.Domain.InstrumentCommunication
         {
             if (BaseUnitInitialized == null)
                 return;
-            dispatcher.BeginInvoke(BaseUnitInitialized);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, BaseUnitInitialized);
         }
 
         private void ConnectedBuOnMeasurementReceived(Measurement measurement)
@@ -411,7 +410,7 @@ namespace X2View.Domain.InstrumentCommunication
             if (dispatcher == null)
                 return;
             var doseBarInfo = new DoseBarInfo(surveyScale.Peak, surveyScale.Level, surveyScale.Saturated);
-            dispatcher.BeginInvoke(DoseBarChanged, new DoseBarChangedArgs(doseBarInfo));
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, DoseBarChanged, new DoseBarChangedArgs(doseBarInfo));
         }
 
         private void SurveySensorOnSurveyModeChanged(SurveySensor.SurveyModeChangedArgs surveyModeChangedArgs)
@@ -421,7 +420,7 @@ namespace X2View.Domain.InstrumentCommunication
             latestSurveyMode = args.SurveyMode;
             if (dispatcher == null)
                 return;
-            dispatcher.BeginInvoke(SurveyModeChanged, args);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, SurveyModeChanged, args);
         }
 
         private void GetAndAddIcon(string sensorKey)
