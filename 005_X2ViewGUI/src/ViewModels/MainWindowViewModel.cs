@@ -60,7 +60,8 @@ namespace X2View.GUI.ViewModels
         }
 
         /// <summary>
-        /// Asks nothing yet and lets the session go (Ok); Cancel would keep it.
+        /// Whether the open session may be dropped: Cancel keeps it. It is let go (Ok) without a
+        /// question, since no text for a save question exists among the program's strings.
         /// </summary>
         public CustomDialogResult PerformSaveCheck()
         {
