@@ -87,7 +87,7 @@ namespace X2View.GUI.Views.MeasurementView
             valueText.FontSize = valueSize * baseScale * factor;
         }
 
-        private void OnMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        private void ItemMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             if (OnClicked != null)
                 OnClicked(this, EventArgs.Empty);
