@@ -1,0 +1,181 @@
+namespace X2View.Tests {
+    using System;
+    using System.Collections.Concurrent;
+    using System.IO;
+    using System.Linq;
+    using System.Text;
+    using System.Threading;
+    using HidLib;
+    using HidLib.Bth;
+    using X2BaseUnit;
+    using X2Sdk.Communication.Commands;
+    using X2Sdk.Communication.Files;
+    using X2Sdk.Communication.Hid;
+    using X2Sdk.Communication.Utils;
+    using X2Sdk.Connections;
+    using X2Sdk.Devices;
+    using X2Sdk.Exceptions;
+    using X2Sdk.Models;
+    using Xunit;
+
+    /// <summary>The SDK's USB/Bluetooth link (frames over the Bluetooth stand-in) against the stand-in base unit's link front.</summary>
+    [Collection(StandInBaseUnitCollection.Name)]
+    public class LinkTests {
+        private static readonly TimeSpan wait = TimeSpan.FromSeconds(10);
+        private readonly StandInBaseUnitFixture fixture;
+
+        public LinkTests(StandInBaseUnitFixture fixture) {
+            this.fixture = fixture;
+        }
+
+        [Fact]
+        public void Bluetooth_FindsTheUnitByName_ConnectsAndRunsTheBaseUnit() {
+            var manager = BtConnectionManager.Instance;
+            var searched = new ManualResetEvent(false);
+            var available = new BlockingCollection<UsbSdkConnection>();
+            Action onSearchFinished = () => searched.Set();
+            Action<UsbSdkConnection> onAvailable = available.Add;
+            manager.SearchFinished += onSearchFinished;
+            manager.ConnectionAvailable += onAvailable;
+            try {
+                manager.StartScan();
+                Assert.True(searched.WaitOne(wait));
+                Assert.Contains(VirtualBaseUnit.DefaultName, manager.BaseUnitNames);
+
+                Assert.True(manager.TryCreateConnection(VirtualBaseUnit.DefaultName));
+                UsbSdkConnection connection;
+                Assert.True(available.TryTake(out connection, wait));
+                Assert.IsType<BtSdkConnection>(connection);
+
+                var baseUnit = new BaseUnit(connection);
+                var initialized = new ManualResetEvent(false);
+                var sensors = new ConcurrentQueue<string>();
+                var measurements = new BlockingCollection<Measurement>();
+                baseUnit.Initialized += () => initialized.Set();
+                baseUnit.SensorConnected += sensor => sensors.Enqueue(sensor.Key);
+                baseUnit.MeasurementReceived += measurements.Add;
+                connection.Open(fixture.Dispatcher);
+                try {
+                    Assert.True(initialized.WaitOne(wait));
+                    Assert.Equal("100001", baseUnit.Identity.SerialNumber);
+                    var end = DateTime.UtcNow + wait;
+                    while (sensors.Count < 2 && DateTime.UtcNow < end) {
+                        Thread.Sleep(50);
+                    }
+                    Assert.Equal(new[] { "Mas", "Survey" }, sensors.OrderBy(k => k));
+
+                    Assert.True(baseUnit.StoreMeasurement());
+                    Measurement measurement;
+                    Assert.True(measurements.TryTake(out measurement, wait));
+                    Assert.Equal("Mas", measurement.SensorKey);
+                } finally {
+                    baseUnit.Disconnect();
+                }
+                Assert.False(connection.IsOpen);
+            } finally {
+                manager.SearchFinished -= onSearchFinished;
+                manager.ConnectionAvailable -= onAvailable;
+            }
+        }
+
+        [Fact]
+        public void WriteFile_OverSeveralFrames_ReadsBackTheSame() {
+            var data = Enumerable.Range(0, 1000).Select(i => (byte)(i * 7)).ToArray();
+            var written = new ManualResetEvent(false);
+
+            WithConnection(null, connection => {
+                connection.WriteFile("/link/test.bin", data, (name, current, max) => {
+                    if (name == "/link/test.bin" && current == data.Length && max == data.Length) written.Set();
+                });
+                Assert.Equal(data, connection.ReadFile("/link/test.bin"));
+            });
+            Assert.True(written.WaitOne(wait));
+        }
+
+        [Fact]
+        public void FailedTransfers_EndInTheUnitsErrorOrACrcError() {
+            var noise = new NoisyLink();
+            WithConnection(noise, connection => {
+                var missing = Assert.Throws<IOException>(() => connection.ReadFile("/no/such.xml"));
+                Assert.Equal((byte)BuErrorCodes.FileDoesNotExist, ((KirbyResponseErrorException)missing.InnerException).KirbyResponseMessage.ErrorCode);
+
+                // The unit refuses a write whose CRC does not match; that error reaches the caller unwrapped.
+                noise.Corrupt = BuCommandIds.WriteNext;
+                var written = Assert.Throws<KirbyResponseErrorException>(() => connection.WriteFile("/link/noisy.txt", Encoding.UTF8.GetBytes("a file of some length")));
+                Assert.Equal((byte)BuErrorCodes.FileWriteError, written.KirbyResponseMessage.ErrorCode);
+
+                noise.Corrupt = BuCommandIds.FileData;
+                var read = Assert.Throws<IOException>(() => connection.ReadFile("/meta/BaseUnit/identity.xml"));
+                Assert.Equal(FileError.CrcError, ((ReadFileException)read.InnerException).Error);
+            });
+        }
+
+        [Fact]
+        public void Crc32_IsTheCommonCrc_AndAgreesInParts() {
+            var data = Encoding.ASCII.GetBytes("123456789");
+            var calculator = new CrcCalculator.Crc32Calculator();
+            calculator.UpdateCrc(data.Take(4).ToArray());
+            calculator.UpdateCrc(data.Skip(4).ToArray());
+
+            Assert.Equal(0xCBF43926u, CrcCalculator.CalculateCrc32(data));
+            Assert.Equal(0xCBF43926u, calculator.GetCrc());
+        }
+
+        /// <summary>Opens a connection over a Bluetooth link to the link front, optionally through a wrapper.</summary>
+        private void WithConnection(NoisyLink noise, Action<UsbSdkConnection> use) {
+            var radio = new BthDeviceManager();
+            var connected = new ManualResetEvent(false);
+            radio.DeviceConnected += (sender, e) => connected.Set();
+            radio.ConnectAddr("127.0.0.1:" + LinkFront.DefaultPort);
+            Assert.True(connected.WaitOne(wait));
+            ILinkDevice device = radio.Baseunit;
+            if (noise != null) {
+                noise.Device = device;
+                device = noise;
+            }
+            var connection = new UsbSdkConnection(device);
+            connection.Open(fixture.Dispatcher);
+            try {
+                use(connection);
+            } finally {
+                connection.Close();
+            }
+        }
+
+        /// <summary>Changes one payload byte of the next frame with the given command id, either way.</summary>
+        private class NoisyLink : ILinkDevice {
+            public ILinkDevice Device;
+            public BuCommandIds? Corrupt;
+
+            public ushort VendorId { get { return Device.VendorId; } }
+            public ushort ProductId { get { return Device.ProductId; } }
+            public byte[] InputReportBuffer { get; private set; }
+            public short InputReportByteLength { get { return Device.InputReportByteLength; } }
+            public short OutputReportByteLength { get { return Device.OutputReportByteLength; } }
+            public bool Connected { get { return Device.Connected; } }
+            public string Address { get { return Device.Address; } }
+
+            public void Disconnect() {
+                Device.Disconnect();
+            }
+
+            public bool Read(int timeout) {
+                var read = Device.Read(timeout);
+                InputReportBuffer = read ? Spoil((byte[])Device.InputReportBuffer.Clone(), 1) : null;
+                return read;
+            }
+
+            public bool Write(byte[] data) {
+                return Device.Write(Spoil((byte[])data.Clone(), 0));
+            }
+
+            private byte[] Spoil(byte[] report, int frameStart) {
+                if (Corrupt.HasValue && (ushort)Corrupt.Value == (report[frameStart] | report[frameStart + 1] << 8)) {
+                    Corrupt = null;
+                    report[frameStart + KirbyFrameParser.HeaderBytes] ^= 0xFF;
+                }
+                return report;
+            }
+        }
+    }
+}
