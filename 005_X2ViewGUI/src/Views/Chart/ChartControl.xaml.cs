@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using Visiblox.Charts;
 using X2View.GUI.ViewModels;
@@ -9,8 +10,8 @@ namespace X2View.GUI.Views.Chart
 {
     /// <summary>
     /// Draws the selected measurement's waveforms (ChartViewModel). Dragging zooms; with Ctrl held
-    /// it selects a range and shows its statistics, with Shift held it pans; Escape resets the
-    /// zoom.
+    /// it selects a range and shows its statistics, with Shift held it pans; Escape or the context
+    /// menu resets the zoom.
     /// </summary>
     public partial class ChartControl
     {
@@ -42,6 +43,7 @@ namespace X2View.GUI.Views.Chart
             behaviours.Behaviours.Add(zoomBehaviour);
             behaviours.Behaviours.Add(panBehaviour);
             behaviours.Behaviours.Add(selectionBehaviour);
+            behaviours.Behaviours.Add(new ContextMenuBehaviour { Menu = (ContextMenu)FindResource("chartMenu") });
             mainChart.Behaviour = behaviours;
 
             DataContextChanged += OnDataContextChanged;
@@ -79,6 +81,11 @@ namespace X2View.GUI.Views.Chart
             zoomBehaviour.DoResetZoom();
             if (ResetOccurred != null)
                 ResetOccurred();
+        }
+
+        private void ResetZoomClick(object sender, RoutedEventArgs e)
+        {
+            ResetZoom();
         }
 
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
