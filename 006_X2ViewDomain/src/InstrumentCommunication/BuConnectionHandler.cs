@@ -377,10 +377,10 @@ namespace X2View.Domain.InstrumentCommunication
                 catch (ConnectionException e)
                 {
                     // Errors from a connection that has since been replaced are ignored.
-                    // AlreadyIsOpen is not reported but still clears the connection.
+                    // AlreadyConnected is not reported but still clears the connection.
                     if (e.Connection == Connection || e.Connection == null)
                     {
-                        if (e.Error != ConnectionError.AlreadyIsOpen)
+                        if (e.Error != ConnectionError.AlreadyConnected)
                         {
                             OnConnectionFailed((thisConnectionType == ConnectionType.Bluetooth) ? Failure.BluetoothErrorConnectionFailedUnknownReason : Failure.ConnectionFailUnknownReason, e, thisConnectionType);
                         }
@@ -452,7 +452,7 @@ namespace X2View.Domain.InstrumentCommunication
             }
 
             InstrumentFailureArgs args = new InstrumentFailureArgs(failure, e, connectionType, WasOrIsConnected);
-            dispatcher.BeginInvoke(ConnectionFailed, this, args);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, ConnectionFailed, this, args);
         }
 
         private void DisableReconnection()
@@ -477,7 +477,7 @@ namespace X2View.Domain.InstrumentCommunication
                 return;
             }
 
-            dispatcher.BeginInvoke(BuConnected, CurrentConnectionType);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, BuConnected, CurrentConnectionType);
         }
 
         /// <summary>
@@ -534,7 +534,7 @@ namespace X2View.Domain.InstrumentCommunication
             }
 
 
-            dispatcher.BeginInvoke(BuDisconnected, this, null);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, BuDisconnected, this, (object)null);
         }
 
         internal void Disconnect()
@@ -634,11 +634,11 @@ namespace X2View.Domain.InstrumentCommunication
 
         private void BtDeviceManagerFailed(string message, Exception exception)
         {
-            // A ComException with Undefined error is reported as a scan timeout.
+            // A ComException with ScanTimeOut error is reported as a scan timeout.
             // ConnectionExceptions from a connection that has since been replaced are ignored.
             if (exception is ComException)
             {
-                if (((ComException) exception).Error == ComError.Undefined)
+                if (((ComException) exception).Error == ComError.ScanTimeOut)
                 {
                     OnConnectionFailed(Failure.ScanningProcessTimedout, exception, ConnectionType.Bluetooth);
                 }
@@ -655,15 +655,15 @@ namespace X2View.Domain.InstrumentCommunication
                 {
                     instrumentStatus.InstrumentState = InstrumentStates.Disconnected;
 
-                    if (((ConnectionException) exception).Error == ConnectionError.AlreadyIsOpen)
+                    if (((ConnectionException) exception).Error == ConnectionError.AlreadyConnected)
                     {
                         NotifyIfConnectedToOtherPc(exception);
                     }
-                    else if (((ConnectionException) exception).Error == ConnectionError.ConnectedByOtherPc)
+                    else if (((ConnectionException) exception).Error == ConnectionError.BaseunitConnectedOtherPcBth)
                     {
                         OnConnectionFailed(Failure.BaseunitConnectedOtherPcBth, exception, ConnectionType.Bluetooth);
                     }
-                    else if (((ConnectionException) exception).Error == ConnectionError.OpenFailed)
+                    else if (((ConnectionException) exception).Error == ConnectionError.BaseunitDistantOrAdapterNotAttached)
                     {
                         OnConnectionFailed(Failure.BaseunitDistantOrAdapterNotAttached, exception,
                             ConnectionType.Bluetooth);
@@ -708,7 +708,7 @@ namespace X2View.Domain.InstrumentCommunication
                 return;
             }
 
-            dispatcher.BeginInvoke(CapabilityChanged, this, null);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, CapabilityChanged, this, (object)null);
         }
 
         private void BtDeviceManagerBaseunitsChanged()
@@ -806,7 +806,7 @@ namespace X2View.Domain.InstrumentCommunication
         {
             if (ConnectionStateChanged != null)
             {
-                dispatcher.BeginInvoke(ConnectionStateChanged, CurrentConnectionState);
+                dispatcher.BeginInvoke(DispatcherPriority.Normal, ConnectionStateChanged, CurrentConnectionState);
             }
         }
 
@@ -817,7 +817,7 @@ namespace X2View.Domain.InstrumentCommunication
                 return;
             }
 
-            dispatcher.BeginInvoke(BaseunitsChanged, sender, e);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, BaseunitsChanged, sender, e);
         }
 
         internal void SearchBaseUnits()
