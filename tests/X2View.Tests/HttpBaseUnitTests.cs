@@ -6,6 +6,7 @@ namespace X2View.Tests {
     using System.IO;
     using System.Linq;
     using System.Net;
+    using System.Runtime.CompilerServices;
     using System.Threading;
     using System.Windows.Threading;
     using X2BaseUnit;
@@ -20,19 +21,24 @@ namespace X2View.Tests {
 
     /// <summary>
     /// One stand-in base unit for all tests that talk to it: HttpSdkConnection(IPAddress) always
-    /// uses port 8080. Also runs a dispatcher thread for the SDK's events.
+    /// uses port 8080, and the Bluetooth stand-in is pointed at its link port 9001 (App.config).
+    /// Also runs a dispatcher thread for the SDK's events; the Bluetooth connection manager, a
+    /// singleton, takes that dispatcher.
     /// </summary>
     public sealed class StandInBaseUnitFixture : IDisposable {
         private readonly HttpFront http;
+        private readonly LinkFront link;
         private readonly DiscoveryResponder discovery;
 
         public StandInBaseUnitFixture() {
             var unit = new VirtualBaseUnit(SdkTranslatorTests.DataFolder, VirtualBaseUnit.DefaultName);
             http = new HttpFront(unit, 8080);
+            link = new LinkFront(unit, LinkFront.DefaultPort);
             discovery = new DiscoveryResponder(unit.Name, new IPEndPoint(IPAddress.Loopback, 30303));
             var ready = new ManualResetEvent(false);
             new Thread(() => {
                 Dispatcher = Dispatcher.CurrentDispatcher;
+                RuntimeHelpers.RunClassConstructor(typeof(BtConnectionManager).TypeHandle);
                 ready.Set();
                 Dispatcher.Run();
             }) { IsBackground = true }.Start();
@@ -44,6 +50,7 @@ namespace X2View.Tests {
         public void Dispose() {
             Dispatcher.InvokeShutdown();
             http.Dispose();
+            link.Dispose();
             discovery.Dispose();
         }
     }
