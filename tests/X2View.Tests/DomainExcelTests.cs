@@ -6,10 +6,8 @@ namespace X2View.Tests {
     using System.Threading;
     using Microsoft.Office.Interop.Excel;
     using OfficeApplication.MSExcel;
-    using X2View.Domain;
     using X2View.Domain.ExcelConnection;
     using X2View.Domain.Session;
-    using X2View.Domain.Utilities;
     using Xunit;
 
     /// <summary>
@@ -19,7 +17,6 @@ namespace X2View.Tests {
     /// </summary>
     public class DomainExcelTests : IClassFixture<DomainFixture>, IDisposable {
         private readonly DomainFixture fixture;
-        private readonly X2Domain domain;
         private readonly SpreadsheetController controller;
         private readonly X2SessionController sessionController;
         private readonly Application application;
@@ -29,9 +26,8 @@ namespace X2View.Tests {
 
         public DomainExcelTests(DomainFixture fixture) {
             this.fixture = fixture;
-            domain = fixture.Domain;
-            controller = (SpreadsheetController)domain.SpreadsheetController;
-            sessionController = (X2SessionController)domain.SessionController;
+            controller = (SpreadsheetController)fixture.Domain.SpreadsheetController;
+            sessionController = (X2SessionController)fixture.Domain.SessionController;
             sessionController.StartNewSession(string.Empty);
             sessionController.Session.PanelLayouts.Add(new PanelLayout { DetectorKey = "Rf", Name = "All", ColumnsPerRow = 2, Keys = new List<string> { "Kvp", "Dose", "DoseRate" } });
             controller.AutoSend = false;
@@ -53,6 +49,7 @@ namespace X2View.Tests {
 
         public void Dispose() {
             Thread.CurrentThread.CurrentCulture = culture;
+            controller.AutoSend = false;
         }
 
         private static Metadata Meta(string key, string name, string text, params Metadata[] children) {
