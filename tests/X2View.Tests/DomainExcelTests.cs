@@ -111,7 +111,18 @@ namespace X2View.Tests {
         }
 
         [Fact]
-        public void Refresh_FindsNoExcelUnderMono_AndReportsNotConnected() {
+        public void StartCell_FollowsExcelsActiveCellOnTheChosenSheet_AndRefreshFindsNoExcelUnderMono() {
+            book.Worksheets.Add();
+            controller.ChangeCellToSelectedCellOfSelectedSheet();
+            Assert.Equal(new ExcelCell("B2"), controller.SelectedCell);
+
+            // Choosing the sheet shows it in Excel, whose active cell then becomes the start cell.
+            controller.SelectedWorksheet = controller.SelectedWorksheet;
+            Assert.Same(sheet, (object)book.ActiveSheet);
+            sheet.Range["D7"].Select();
+            controller.ChangeCellToSelectedCellOfSelectedSheet();
+            Assert.Equal(new ExcelCell("D7"), controller.SelectedCell);
+
             controller.Refresh();
             fixture.Drain();
 
