@@ -81,10 +81,14 @@ namespace X2Sdk.Connections
             try
             {
                 // After the thread is stopped, a final message with a timeout of -1 second is
-                // written. A FileException from it is ignored so Stop always completes.
+                // written. A failure from it is ignored so Stop always completes: a FileException
+                // over HTTP, an IOException over a USB or Bluetooth link that has gone.
                 this.connection.WriteFile(filePath, this.translator.WriteBytes(TimeSpan.FromSeconds(-1)));
             }
             catch (FileException)
+            {
+            }
+            catch (System.IO.IOException)
             {
             }
         }

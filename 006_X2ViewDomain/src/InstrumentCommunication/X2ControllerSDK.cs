@@ -352,11 +352,12 @@ namespace X2View.Domain.InstrumentCommunication
         {
             // ProbeStatus is an ObservableCollection that the UI reads, so changes to it are made
             // on the dispatcher thread. InitBaseUnit calls this from a background thread, so the
-            // call is re-entered there with Invoke, which blocks until it finishes. Without a
-            // dispatcher it runs on the calling thread.
+            // call is queued there with a priority-first BeginInvoke (Mono's WindowsBase has no
+            // working synchronous Invoke) and the probe appears once the dispatcher runs it.
+            // Without a dispatcher it runs on the calling thread.
             if (dispatcher != null && !dispatcher.CheckAccess())
             {
-                dispatcher.Invoke(
+                dispatcher.BeginInvoke(DispatcherPriority.Normal,
                     new Action(
                         () => ConnectedBuSensorConnected(sensor)));
                 return;
@@ -977,7 +978,15 @@ namespace X2View.Domain.InstrumentCommunication
         {
             // Float division avoids integer truncation. For example, 512 of 2048 reports 25.
             var progress = (int)(100 * ((float)currentProgress / (float)maxProgress));
-            BackgroundWorker.ReportProgress(progress);
+            // The connection reports through the dispatcher, so its last report can come after the
+            // worker has completed, when ReportProgress throws; that report is dropped.
+            try
+            {
+                BackgroundWorker.ReportProgress(progress);
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         public UpdateCheck UpdatePossible()
