@@ -55,7 +55,11 @@ namespace X2View.Tests {
         }
     }
 
-    [CollectionDefinition(Name)]
+    /// <summary>
+    /// Runs alone: the domain tests in it create X2Domain, whose session controller resets the
+    /// static dirty flag that other domain tests read.
+    /// </summary>
+    [CollectionDefinition(Name, DisableParallelization = true)]
     public class StandInBaseUnitCollection : ICollectionFixture<StandInBaseUnitFixture> {
         public const string Name = "Stand-in base unit";
     }
