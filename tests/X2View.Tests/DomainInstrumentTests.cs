@@ -69,8 +69,9 @@ namespace X2View.Tests {
         /// <summary>Ethernet mode: discovery finds the preferred unit and the controller connects.</summary>
         private void ConnectOverEthernet() {
             Start(ConnectionMode.Ethernet);
-            // The handler's first Bluetooth scan runs in every mode; let it end before a name is preferred.
-            WaitUntil(() => !BtConnectionManager.Instance.IsScanningStarted);
+            // The handler's first Bluetooth scan runs in every mode, and a scan that finds the preferred
+            // name connects over Bluetooth; let it be handled before a name is preferred.
+            WaitUntil(() => !BtConnectionManager.Instance.IsScanningStarted && Controller.BaseUnitNames.Count > 0);
             Controller.PreferredBaseUnitName = VirtualBaseUnit.DefaultName;
             WaitUntilConnected();
         }
