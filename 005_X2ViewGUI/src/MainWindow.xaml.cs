@@ -37,6 +37,12 @@ namespace X2View.GUI
                 // Loaded is subscribed before InitializeComponent, so the startup file and crash
                 // recovery run only after the window is shown.
                 Loaded += MainWindowLoaded;
+                // The commands are static, so constructing a second window replaces the instances
+                // that earlier bindings refer to; they are made before InitializeComponent, whose
+                // menu items bind them.
+                ExitCommand = new RoutedCommand();
+                PresentViewCompact = new RoutedCommand();
+                PresentViewFull = new RoutedCommand();
                 InitializeComponent();
 
                 CurrentViewMode = ViewModes.Full;
@@ -67,12 +73,6 @@ namespace X2View.GUI
                     menuDebug.Visibility = Visibility.Visible;
                 }
                 
-                // The commands are static, so constructing a second window replaces the instances
-                // that earlier bindings refer to.
-                ExitCommand = new RoutedCommand();
-                PresentViewCompact = new RoutedCommand();
-                PresentViewFull = new RoutedCommand();
-
                 SelectedAllMeasurements = new RelayCommand(param => SelectAllMeasurements());
                 _selectAllMenuItem.Command = SelectedAllMeasurements;
 

@@ -129,5 +129,29 @@ namespace X2View.GUI.Properties {
                 this["ConnectionMode"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool Sound {
+            get {
+                return ((bool)(this["Sound"]));
+            }
+            set {
+                this["Sound"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("A1")]
+        public string ExcelStartCell {
+            get {
+                return ((string)(this["ExcelStartCell"]));
+            }
+            set {
+                this["ExcelStartCell"] = value;
+            }
+        }
     }
 }

@@ -1,6 +1,12 @@
+using System;
 using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Threading;
 using X2View.Domain.ExcelConnection;
 using X2View.Domain.Session;
+using X2View.GUI.Utilities;
+using X2View.Language;
 
 namespace X2View.GUI.ViewModels
 {
@@ -12,9 +18,36 @@ namespace X2View.GUI.ViewModels
         public ExcelViewModel(ISpreadsheetController spreadsheetController)
         {
             SpreadsheetController = spreadsheetController;
+
+            RefreshCommand = new RelayCommand(param => spreadsheetController.Refresh());
+            UndoExportCommand = new RelayCommand(param => spreadsheetController.DeleteLastExportedRow());
+            RedoExportCommand = new RelayCommand(param => spreadsheetController.ExportLastDeletedRow());
+            ExportChartCommand = new RelayCommand(param => spreadsheetController.ExportX2GraphToSpreadsheet());
+
+            spreadsheetController.LocalErrorOccurred += ShowError;
+            spreadsheetController.UnmergeErrorOccurred += ShowError;
         }
 
         public ISpreadsheetController SpreadsheetController { get; private set; }
+
+        public ICommand RefreshCommand { get; private set; }
+        public ICommand UndoExportCommand { get; private set; }
+        public ICommand RedoExportCommand { get; private set; }
+        public ICommand ExportChartCommand { get; private set; }
+
+        public IEnumerable<ExcelExportFormat> ExportFormats
+        {
+            get { return (ExcelExportFormat[])Enum.GetValues(typeof(ExcelExportFormat)); }
+        }
+
+        /// <summary>
+        /// The layout of the next export.
+        /// </summary>
+        public ExcelExportFormat ExportFormat
+        {
+            get { return Domain.ExcelConnection.SpreadsheetController.ExportFormat; }
+            set { Domain.ExcelConnection.SpreadsheetController.ExportFormat = value; }
+        }
 
         /// <summary>
         /// Writes the measurements at the selected cell; a rejected export (e.g. no custom columns
@@ -24,6 +57,14 @@ namespace X2View.GUI.ViewModels
         {
             if (SpreadsheetController.SetExportData(measurements))
                 SpreadsheetController.InitiateExcelExport(true);
+        }
+
+        /// <summary>
+        /// Export errors can come from the export worker; the message is shown on the UI thread.
+        /// </summary>
+        private static void ShowError(string message)
+        {
+            Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => DialogManager.ShowCustomMessageBox(message, Strings.Error_Title)));
         }
     }
 }

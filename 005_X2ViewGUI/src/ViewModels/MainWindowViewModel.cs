@@ -1,8 +1,13 @@
 using System;
 using System.Windows;
+using System.Windows.Input;
 using System.Windows.Threading;
+using Microsoft.Win32;
+using OfficeApplication.MSExcel;
 using X2View.Domain;
 using X2View.Domain.InstrumentCommunication;
+using X2View.Domain.Session;
+using X2View.Domain.Utilities;
 using X2View.GUI.Dialogs;
 using X2View.GUI.Properties;
 using X2View.GUI.Utilities;
@@ -25,12 +30,49 @@ namespace X2View.GUI.ViewModels
             Domain = new X2Domain(dispatcher, fileVersion, StringToConnectionModeConverter.ToMode(Settings.Default.ConnectionMode));
             Domain.FileIO.ErrorOccurred += (exception, message) => DialogManager.ShowCustomMessageBox(message, Strings.Error_Title);
 
+            SpreadsheetWrapper.ExportStartCell = Settings.Default.ExcelStartCell;
+
             VmExcel = new ExcelViewModel(Domain.SpreadsheetController);
-            VmConnections = new ConnectionsViewModel();
             VmMeasurementView = new MeasurementsViewModel(Domain.SessionController, VmExcel, Domain.InstrumentController);
+            VmConnections = new ConnectionsViewModel(Domain.InstrumentController, VmMeasurementView.DoseBarViewModel);
             VmMeasurementInformation = new VmMeasurementInformation(Domain.SessionController);
             VmChart = new ChartViewModel(Domain.SessionController);
+
+            // The base unit's workers (import, firmware update) drive the progress window that
+            // their callers open.
+            var instrument = (IThreadHandler)Domain.InstrumentController;
+            instrument.ProgressChanged += ProgressManager.SetProgress;
+            instrument.TaskCompleted += ProgressManager.Close;
+            instrument.ErrorOccurred += (exception, message) =>
+            {
+                ProgressManager.Close();
+                DialogManager.ShowCustomMessageBox(message, Strings.Error_Title);
+            };
+            // Measurements arriving from any source (base unit, browser import, file) show the
+            // session screen.
+            Domain.SessionController.Session.Measurements.CollectionChanged += (sender, e) =>
+            {
+                if (Domain.SessionController.Session.Measurements.Count > 0 && LeavingWelcomeScreen != null)
+                    LeavingWelcomeScreen();
+            };
+            var app = Application.Current as App;
+            if (app != null)
+                app.OpenRecentFileRequested += (sender, e) => OpenExternallyLoadedFile(e.Path);
+
+            SaveCommand = new RelayCommand(param => Save());
+            OpenMeasurementBrowserCommand = new RelayCommand(param => OpenMeasurementBrowser());
+            OpenSettingsCommand = new RelayCommand(param => OpenSettings());
+            OpenLogFileCommand = new RelayCommand(param => Domain.OpenLogFile());
+            TestLoggingCommand = new RelayCommand(param => Domain.TestLogging());
+            CrashInDomainCommand = new RelayCommand(param => Domain.CrashInDomain());
         }
+
+        public ICommand SaveCommand { get; private set; }
+        public ICommand OpenMeasurementBrowserCommand { get; private set; }
+        public ICommand OpenSettingsCommand { get; private set; }
+        public ICommand OpenLogFileCommand { get; private set; }
+        public ICommand TestLoggingCommand { get; private set; }
+        public ICommand CrashInDomainCommand { get; private set; }
 
         public event Action LeavingWelcomeScreen;
 
@@ -60,12 +102,60 @@ namespace X2View.GUI.ViewModels
         }
 
         /// <summary>
-        /// Whether the open session may be dropped: Cancel keeps it. It is let go (Ok) without a
-        /// question, since no text for a save question exists among the program's strings.
+        /// Whether the open session may be dropped: Cancel keeps it. A session with unsaved
+        /// changes asks first; Yes saves it, and a save that is cancelled or fails keeps it.
         /// </summary>
         public CustomDialogResult PerformSaveCheck()
         {
-            return CustomDialogResult.Ok;
+            if (!X2SessionController.SessionDirty)
+                return CustomDialogResult.Ok;
+
+            var result = DialogManager.ShowCustomMessageBox(Strings.MainWindow_Save_changes_to_the_session_, System.Windows.Forms.MessageBoxButtons.YesNoCancel);
+            if (result == CustomDialogResult.Yes && !Save())
+                return CustomDialogResult.Cancel;
+            return result;
+        }
+
+        /// <summary>
+        /// Saves the session to its file, asking for one while it has none.
+        /// </summary>
+        public bool Save()
+        {
+            var fileName = Domain.SessionController.FileName;
+            if (string.IsNullOrEmpty(fileName))
+            {
+                var dialog = new SaveFileDialog { Filter = "X2View (*.x2v)|*.x2v", DefaultExt = ".x2v" };
+                if (dialog.ShowDialog() != true)
+                    return false;
+                fileName = dialog.FileName;
+            }
+
+            if (!Domain.FileIO.ExportSession(fileName, false))
+            {
+                DialogManager.ShowCustomMessageBox(Domain.FileIO.LastException.Message, Strings.Error_Title);
+                return false;
+            }
+
+            var app = Application.Current as App;
+            if (app != null)
+                app.RecentFileOpened(fileName);
+            return true;
+        }
+
+        private void OpenMeasurementBrowser()
+        {
+            new MeasurementBrowser(Application.Current.MainWindow)
+            {
+                DataContext = new MeasurementBrowserViewModel(Domain.InstrumentController, Domain.SessionController)
+            }.ShowDialog();
+        }
+
+        private void OpenSettings()
+        {
+            new SettingsWindow(Application.Current.MainWindow)
+            {
+                DataContext = new SettingsViewModel(Domain.InstrumentController)
+            }.ShowDialog();
         }
 
         public void Dispose()

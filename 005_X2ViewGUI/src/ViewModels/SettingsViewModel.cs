@@ -4,7 +4,11 @@ using System.ComponentModel;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Windows.Input;
+using OfficeApplication.MSExcel;
 using X2View.Domain.InstrumentCommunication;
+using X2View.GUI.Properties;
+using X2View.GUI.Utilities;
 
 namespace X2View.GUI.ViewModels
 {
@@ -29,6 +33,36 @@ namespace X2View.GUI.ViewModels
         {
             this.instrumentController = instrumentController;
             instrumentController.PropertyChanged += InstrumentControllerOnPropertyChanged;
+            SaveCommand = new RelayCommand(param => Save());
+        }
+
+        public ICommand SaveCommand { get; private set; }
+
+        /// <summary>
+        /// The general settings, edited in place and stored by Save; closing the window reloads
+        /// them.
+        /// </summary>
+        public bool Sound
+        {
+            get { return Settings.Default.Sound; }
+            set { Settings.Default.Sound = value; }
+        }
+
+        public string ExcelStartCell
+        {
+            get { return Settings.Default.ExcelStartCell; }
+            set { Settings.Default.ExcelStartCell = value; }
+        }
+
+        public string Language
+        {
+            get { return Settings.Default.Language; }
+            set { Settings.Default.Language = value; }
+        }
+
+        public IEnumerable<string> LanguageNames
+        {
+            get { return Languages.Keys; }
         }
 
         public event Action ProbeConnectedAndReady;
@@ -64,6 +98,7 @@ namespace X2View.GUI.ViewModels
             if (ProbeSettings != null)
                 instrumentController.SetProbeSettings(ProbeSettings);
             Properties.Settings.Default.Save();
+            SpreadsheetWrapper.ExportStartCell = ExcelStartCell;
             Dirty = false;
             if (SettingsSaved != null)
                 SettingsSaved();
