@@ -32,7 +32,7 @@ namespace X2View.GUI.ViewModels
             SearchCommand = new RelayCommand(param => instrumentController.SearchBaseUnits());
             ConnectCommand = new RelayCommand(param => Connect(param as string), param => param != null);
             DisconnectCommand = new RelayCommand(param => Disconnect());
-            UpdateFirmwareCommand = new RelayCommand(param => OfferFirmwareUpdate());
+            UpdateFirmwareCommand = new RelayCommand(param => OfferFirmwareUpdate(), param => IsConnected);
             InstallUpdateCommand = new RelayCommand(param => InstallUpdate((UpdateMetaData)param));
 
             // A remembered Bluetooth unit is connected to again once a search finds it.
@@ -41,8 +41,9 @@ namespace X2View.GUI.ViewModels
 
             instrumentController.BaseunitsChanged += (sender, e) => OnPropertyChanged("BaseUnitNames");
             instrumentController.BaseUnitInitialized += () => BluetoothSettings.Save(instrumentController.ConnectionAddress, instrumentController.PreferredBaseUnitName);
+            // The controller words its connection errors here; InstrumentFailure repeats each
+            // failed (re)connection attempt and is left to it.
             instrumentController.LocalErrorOccurred += ShowError;
-            instrumentController.InstrumentFailure += (sender, e) => ShowError(FailureStrings.GetString(e.Failure, e.ConnectionType, instrumentController.InstrumentStatus.InstrumentState, instrumentController.ConnectionMode) ?? e.Exception.Message);
         }
 
         public IInstrumentController InstrumentController { get; private set; }
@@ -55,6 +56,11 @@ namespace X2View.GUI.ViewModels
         public ICommand DisconnectCommand { get; private set; }
         public ICommand UpdateFirmwareCommand { get; private set; }
         public ICommand InstallUpdateCommand { get; private set; }
+
+        private bool IsConnected
+        {
+            get { return InstrumentController.InstrumentStatus.InstrumentState == InstrumentStates.Connected; }
+        }
 
         public ReadOnlyCollection<string> BaseUnitNames
         {
