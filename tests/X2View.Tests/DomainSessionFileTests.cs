@@ -214,6 +214,19 @@ namespace X2View.Tests {
         }
 
         [Fact]
+        public void Import_InsertsTheMeasurementsInDateOrder() {
+            var session = domain.SessionController.Session;
+            session.Measurements.Add(Measurement("2", 2, new DateTime(2026, 3, 4, 9, 16, 0, DateTimeKind.Local), false, false, string.Empty));
+            session.Measurements.Add(Measurement("1", 1, new DateTime(2026, 3, 4, 9, 15, 30, DateTimeKind.Local), false, false, string.Empty));
+            var file = Save();
+
+            domain.SessionController.StartNewSession(string.Empty);
+            Assert.Null(Open(file));
+
+            Assert.Equal(new[] { "1", "2" }, domain.SessionController.Session.Measurements.Select(m => m.Id));
+        }
+
+        [Fact]
         public void SaveStateThenRecover_RestoresTheSessionAndDeletesTheRecoveryFile() {
             domain.RemovePreviousState();
             BuildSession();

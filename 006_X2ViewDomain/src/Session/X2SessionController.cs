@@ -325,7 +325,7 @@ namespace X2View.Domain.Session
                 {
                     backgroundWorker.ReportProgress((int)Math.Round(percentage));
                 }
-                var measurement = session.ReadMeasurements[i];
+                var measurement = measurements[i];
                 InsertOneMeasurement(measurement);
                 // Pauses 50 ms plus 1 ms for every 100 items already inserted, using integer
                 // division. For example, i = 250 gives 52 ms and i = 999 gives 59 ms.
