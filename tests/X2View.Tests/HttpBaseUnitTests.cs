@@ -55,11 +55,7 @@ namespace X2View.Tests {
         }
     }
 
-    /// <summary>
-    /// Runs alone: the domain tests in it create X2Domain, whose session controller resets the
-    /// static dirty flag that other domain tests read.
-    /// </summary>
-    [CollectionDefinition(Name, DisableParallelization = true)]
+    [CollectionDefinition(Name)]
     public class StandInBaseUnitCollection : ICollectionFixture<StandInBaseUnitFixture> {
         public const string Name = "Stand-in base unit";
     }
