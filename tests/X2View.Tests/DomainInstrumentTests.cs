@@ -301,7 +301,7 @@ namespace X2View.Tests {
             Controller.UpdateFirmwareVersion(new FileStream(file, FileMode.Open));
 
             Assert.True(done.WaitOne(wait));
-            Assert.NotEmpty(progress);
+            Assert.True(SpinWait.SpinUntil(() => !progress.IsEmpty, wait));
             using (var client = new WebClient()) {
                 Assert.Equal(image, client.DownloadData("http://127.0.0.1:8080/file/mnt/sdcard/update.zip"));
             }
