@@ -159,6 +159,7 @@ namespace X2View.Tests {
             Assert.Equal(ConnectionType.Bluetooth, Controller.InstrumentStatus.ConnectionType);
             Assert.Equal(VirtualBaseUnit.DefaultName, Controller.InstrumentStatus.Name);
             Assert.Equal("100001", Controller.InstrumentIdentity.SerialNumber);
+            WaitUntil(() => Controller.ProbeStatus.Count == 2);
 
             Controller.DisconnectBu();
             WaitUntil(() => Controller.InstrumentStatus.InstrumentState == InstrumentStates.Disconnected && Controller.ProbeStatus.Count == 0);
