@@ -141,7 +141,7 @@ namespace X2View.Tests {
             Assert.Equal(new object[] { 1m, "R/F", "2026-12-13", "10:00:00", 81200m, "V", 0.0000425m, "Gy", null, null, "BU-0042 / RF-0007", "Beam filter:Aluminium", "First shot" }, Cells("B2:N2"));
             Assert.Equal(new object[] { 2m, "R/F", "2026-12-13", "10:01:30", 81201m, "V" }, Cells("B3:G3"));
             Assert.Null(sheet.Range["N3"].Value2);
-            Assert.Empty(Cells("B4:N4").Where(v => v != null));
+            Assert.All(Cells("B4:N4"), v => Assert.Null(v));
             Assert.Equal("yyyy-MM-dd", sheet.Range["D3"].NumberFormat);
             Assert.Equal("HH:mm:ss", sheet.Range["E3"].NumberFormat);
             Assert.Equal(true, sheet.Range["N2"].WrapText);
@@ -194,7 +194,7 @@ namespace X2View.Tests {
             Export(new[] { live });
             Assert.Equal(1m, sheet.Range["B4"].Value2);
             Assert.Null(Run(() => sessionController.Session.RemoveMeasurements(new List<IMeasurement> { live })));
-            Assert.Empty(Cells("B4:N4").Where(v => v != null));
+            Assert.All(Cells("B4:N4"), v => Assert.Null(v));
             Assert.Equal(3m, sheet.Range["B3"].Value2);
             Assert.Equal(new ExcelCell("B4"), controller.SelectedCell);
         }
