@@ -138,12 +138,8 @@ namespace Microsoft.Office.Interop.Excel
 
     public interface _Workbook
     {
-        string Name { get; }
-        Sheets Sheets { get; }
         Sheets Worksheets { get; }
         Sheets Charts { get; }
-        dynamic ActiveSheet { get; }
-        void Activate();
     }
 
     public class Workbook : _Workbook
@@ -250,13 +246,12 @@ namespace Microsoft.Office.Interop.Excel
 
         /// <summary>
         /// Adds one sheet before Before, after After, or else before the active sheet, and activates
-        /// it. Chart sheets come from Charts or from Type xlChart.
+        /// it. Chart sheets come from Charts.
         /// </summary>
         public object Add(object Before = null, object After = null, object Count = null, object Type = null)
         {
-            var isChart = kind == typeof(Chart) || (!Application.IsMissing(Type) && (XlSheetType) Type == XlSheetType.xlChart);
             var sheets = workbook.AllSheets;
-            object sheet = isChart ? (object) new Chart(workbook, NewName("Chart")) : new Worksheet(workbook, NewName("Sheet"));
+            object sheet = kind == typeof(Chart) ? (object) new Chart(workbook, NewName("Chart")) : new Worksheet(workbook, NewName("Sheet"));
             int index;
             if (!Application.IsMissing(Before)) index = sheets.IndexOf(Before);
             else if (!Application.IsMissing(After)) index = sheets.IndexOf(After) + 1;
@@ -285,7 +280,6 @@ namespace Microsoft.Office.Interop.Excel
     public interface _Worksheet
     {
         string Name { get; set; }
-        Range Cells { get; }
         Range Columns { get; }
         Range Rows { get; }
         void Activate();

@@ -9,8 +9,6 @@ namespace Microsoft.Office.Interop.Excel
 {
     public enum XlSheetVisibility
     {
-        xlSheetVisible = -1,
-        xlSheetHidden = 0,
         xlSheetVeryHidden = 2
     }
 
@@ -21,7 +19,6 @@ namespace Microsoft.Office.Interop.Excel
 
     public enum XlRowCol
     {
-        xlRows = 1,
         xlColumns = 2
     }
 
@@ -39,14 +36,11 @@ namespace Microsoft.Office.Interop.Excel
 
     public enum XlChartLocation
     {
-        xlLocationAsNewSheet = 1,
-        xlLocationAsObject = 2,
         xlLocationAutomatic = 3
     }
 
     public enum XlSheetType
     {
-        xlChart = -4109,
         xlWorksheet = -4167
     }
 

@@ -114,11 +114,6 @@ namespace Microsoft.Office.Interop.Excel
             get { return new Range(worksheet, row1, column1, row2, column2, RangeKind.Columns); }
         }
 
-        public Range Rows
-        {
-            get { return new Range(worksheet, row1, column1, row2, column2, RangeKind.Rows); }
-        }
-
         /// <summary>In characters; null when the columns differ.</summary>
         public object ColumnWidth
         {
