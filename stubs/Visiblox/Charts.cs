@@ -9,7 +9,6 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Visiblox.Charts.Primitives;
 
 namespace Visiblox.Charts.Primitives
 {
@@ -22,19 +21,13 @@ namespace Visiblox.Charts
 {
     public interface IDataPoint
     {
-        IComparable this[object key] { get; }
         IComparable X { get; }
         IComparable Y { get; }
-        IComparable YValueMaximum { get; }
-        IComparable YValueMinimum { get; }
-        object Model { get; }
     }
 
     public interface IDataSeries : IEnumerable
     {
         string Title { get; }
-        ISearchableSeries GetSearchableSeries();
-        ISearchableSeries GetSearchableSeries(Comparison<IDataPoint> comparisonMethod);
     }
 
     /// <summary>
@@ -46,7 +39,6 @@ namespace Visiblox.Charts
         void ClearSample();
         int CurrentSampleSize { get; }
         bool IsValid { get; }
-        int NumberOfSampledPointsPerSample { get; }
         IEnumerable<IDataPoint> SampledPoints { get; }
     }
 
@@ -59,32 +51,20 @@ namespace Visiblox.Charts
         public static readonly object Lower = "Lower";
     }
 
+    /// <summary>
+    /// A point with further values by key (e.g. BandSeries.Upper); nothing here draws them, so only X
+    /// and Y are kept.
+    /// </summary>
     public class MultiValuedDataPoint<TX, TY> : IDataPoint where TX : IComparable where TY : IComparable
     {
-        private readonly IDictionary<object, TY> values;
-
         public MultiValuedDataPoint(TX x, TY y, IDictionary<object, TY> values)
         {
             X = x;
             Y = y;
-            this.values = values;
         }
 
-        public IComparable this[object key] { get { return values[key]; } }
         public IComparable X { get; private set; }
         public IComparable Y { get; private set; }
-        public IComparable YValueMaximum { get { return Extreme(1); } }
-        public IComparable YValueMinimum { get { return Extreme(-1); } }
-        public object Model { get { return this; } }
-
-        private IComparable Extreme(int sign)
-        {
-            var result = Y;
-            foreach (var value in values.Values)
-                if (value.CompareTo(result) * sign > 0)
-                    result = value;
-            return result;
-        }
     }
 
     /// <summary>
@@ -105,16 +85,6 @@ namespace Visiblox.Charts
 
         public IDataSeries OriginalDataSeries { get; private set; }
         public string Title { get { return OriginalDataSeries.Title; } }
-
-        public ISearchableSeries GetSearchableSeries()
-        {
-            return null;
-        }
-
-        public ISearchableSeries GetSearchableSeries(Comparison<IDataPoint> comparisonMethod)
-        {
-            return null;
-        }
 
         public IEnumerator GetEnumerator()
         {
@@ -340,7 +310,7 @@ namespace Visiblox.Charts
     }
 
     /// <summary>
-    /// Several behaviours on one chart; pointer input goes to each enabled one in order.
+    /// Several behaviours on one chart.
     /// </summary>
     public class BehaviourManager : BehaviourBase
     {
@@ -359,26 +329,6 @@ namespace Visiblox.Charts
         public override void DeInit()
         {
             foreach (var b in Behaviours) b.DeInit();
-        }
-
-        public override void PointerPressed(IBehaviourEventSource sender, PointerEventContext context)
-        {
-            foreach (var b in Behaviours) if (b.IsEnabled) b.PointerPressed(sender, context);
-        }
-
-        public override void PointerMoved(IBehaviourEventSource sender, PointerEventContext context)
-        {
-            foreach (var b in Behaviours) if (b.IsEnabled) b.PointerMoved(sender, context);
-        }
-
-        public override void PointerReleased(IBehaviourEventSource sender, PointerEventContext context)
-        {
-            foreach (var b in Behaviours) if (b.IsEnabled) b.PointerReleased(sender, context);
-        }
-
-        public override void PointerWheelChanged(IBehaviourEventSource sender, PointerEventContext context)
-        {
-            foreach (var b in Behaviours) if (b.IsEnabled) b.PointerWheelChanged(sender, context);
         }
     }
 
