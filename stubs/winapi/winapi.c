@@ -38,20 +38,6 @@ int SetupDiEnumDeviceInterfaces(void *deviceInfoSet, void *deviceInfoData, const
     return 0;
 }
 
-int SetupDiGetDeviceInterfaceDetail(void *deviceInfoSet, void *deviceInterfaceData, void *detailData,
-                                    int detailDataSize, int *requiredSize, void *deviceInfoData)
-{
-    errno = ERROR_NO_MORE_ITEMS;
-    return 0;
-}
-
-int SetupDiGetDeviceInstanceId(void *deviceInfoSet, void *deviceInfoData, void *deviceInstanceId,
-                               int deviceInstanceIdSize, int *requiredSize)
-{
-    errno = ERROR_NO_MORE_ITEMS;
-    return 0;
-}
-
 int SetupDiDestroyDeviceInfoList(void *deviceInfoSet)
 {
     free(deviceInfoSet);
