@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Management;
 using System.Reflection;
 using System.Text;
@@ -274,30 +276,22 @@ namespace X2View.Domain.Utilities
             // Only the first instance that has a non-null value is used; on multi-device systems
             // the others are ignored.
             string result = string.Empty;
-            try
+            foreach (ManagementObject managementObject in GetInstances(wmiClass))
             {
-                var mgmtClass = new ManagementClass(wmiClass);
-                foreach (ManagementObject managementObject in mgmtClass.GetInstances())
+                // Keeps going after a read that threw, so the next instance gets a try.
+                if (result != string.Empty)
+                    continue;
+                try
                 {
-                    // Keeps going after a read that threw, so the next instance gets a try.
-                    if (result != string.Empty)
-                        continue;
-                    try
-                    {
-                        if (managementObject[wmiProperty] != null)
-                            result = managementObject[wmiProperty].ToString();
-                        // Stops after the first instance that did not throw, even when its value was
-                        // null.
-                        break;
-                    }
-                    catch (Exception)
-                    {
-                    }
+                    if (managementObject[wmiProperty] != null)
+                        result = managementObject[wmiProperty].ToString();
+                    // Stops after the first instance that did not throw, even when its value was
+                    // null.
+                    break;
                 }
-            }
-            catch (Exception)
-            {
-                // The class cannot be queried (WMI unavailable or no such class).
+                catch (Exception)
+                {
+                }
             }
             return result;
         }
@@ -306,31 +300,39 @@ namespace X2View.Domain.Utilities
         private static string GetSystemIdentifier(string wmiClass, string wmiProperty, string wmiMustBeTrue)
         {
             string result = string.Empty;
+            foreach (ManagementObject managementObject in GetInstances(wmiClass))
+            {
+                // Skips instances whose flag property is not "True"; a null flag throws here,
+                // outside the try block.
+                if (managementObject[wmiMustBeTrue].ToString() != "True" ||
+                    result != string.Empty)
+                    continue;
+                try
+                {
+                    if (managementObject[wmiProperty] != null)
+                        result = managementObject[wmiProperty].ToString();
+                    break;
+                }
+                catch (Exception)
+                {}
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The instances of a WMI class; none when the class cannot be queried (WMI unavailable or
+        /// no such class).
+        /// </summary>
+        private static List<ManagementObject> GetInstances(string wmiClass)
+        {
             try
             {
-                var mgmtClass = new ManagementClass(wmiClass);
-                foreach (ManagementObject managementObject in mgmtClass.GetInstances())
-                {
-                    // Skips instances whose flag property is not "True"; a null flag ends the
-                    // lookup with an empty result.
-                    if (managementObject[wmiMustBeTrue].ToString() != "True" ||
-                        result != string.Empty)
-                        continue;
-                    try
-                    {
-                        if (managementObject[wmiProperty] != null)
-                            result = managementObject[wmiProperty].ToString();
-                        break;
-                    }
-                    catch (Exception)
-                    {}
-                }
+                return new ManagementClass(wmiClass).GetInstances().Cast<ManagementObject>().ToList();
             }
             catch (Exception)
             {
-                // The class cannot be queried (WMI unavailable or no such class).
+                return new List<ManagementObject>();
             }
-            return result;
         }
 
         /// <summary>
