@@ -685,7 +685,7 @@ namespace X2View.Domain.InstrumentCommunication
         }
 
         /// <summary>
-        /// AlreadyIsOpen is reported as another PC holding the unit only when no USB unit is
+        /// AlreadyConnected is reported as another PC holding the unit only when no USB unit is
         /// attached.
         /// </summary>
         private void NotifyIfConnectedToOtherPc(Exception exception)
