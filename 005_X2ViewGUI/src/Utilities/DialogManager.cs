@@ -1,6 +1,9 @@
+using System;
 using System.Windows;
 using System.Windows.Forms;
+using System.Windows.Threading;
 using X2View.GUI.Dialogs;
+using X2View.Language;
 
 namespace X2View.GUI.Utilities
 {
@@ -35,6 +38,14 @@ namespace X2View.GUI.Utilities
 
             box.ShowDialog();
             return box.Result;
+        }
+
+        /// <summary>
+        /// An error from a worker thread: the box is shown on the UI thread.
+        /// </summary>
+        public static void ShowErrorOnUiThread(string message)
+        {
+            System.Windows.Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => ShowCustomMessageBox(message, Strings.Error_Title)));
         }
 
         private static void Show(UIElement button, bool visible)

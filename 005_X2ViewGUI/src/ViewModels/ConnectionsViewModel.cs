@@ -4,14 +4,12 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Input;
-using System.Windows.Threading;
 using Microsoft.Win32;
 using X2View.Domain.InstrumentCommunication;
 using X2View.Domain.Utilities;
 using X2View.GUI.Dialogs;
 using X2View.GUI.Properties;
 using X2View.GUI.Utilities;
-using X2View.Language;
 
 namespace X2View.GUI.ViewModels
 {
@@ -43,7 +41,7 @@ namespace X2View.GUI.ViewModels
             instrumentController.BaseUnitInitialized += () => BluetoothSettings.Save(instrumentController.ConnectionAddress, instrumentController.PreferredBaseUnitName);
             // The controller words its connection errors here; InstrumentFailure repeats each
             // failed (re)connection attempt and is left to it.
-            instrumentController.LocalErrorOccurred += ShowError;
+            instrumentController.LocalErrorOccurred += DialogManager.ShowErrorOnUiThread;
         }
 
         public IInstrumentController InstrumentController { get; private set; }
@@ -117,13 +115,13 @@ namespace X2View.GUI.ViewModels
                 var error = check.Item as UpdateCheckError;
                 if (error != null)
                 {
-                    ShowError(error.Value);
+                    DialogManager.ShowErrorOnUiThread(error.Value);
                     return;
                 }
             }
             catch (Exception exception)
             {
-                ShowError(exception.Message);
+                DialogManager.ShowErrorOnUiThread(exception.Message);
                 return;
             }
 
@@ -140,14 +138,6 @@ namespace X2View.GUI.ViewModels
         {
             InstrumentController.UpdateFirmwareVersion(File.OpenRead(update.FileName));
             ProgressManager.Show(Application.Current.MainWindow, update.Name, true, true);
-        }
-
-        /// <summary>
-        /// Connection errors can come from a worker thread; the message is shown on the UI thread.
-        /// </summary>
-        private static void ShowError(string message)
-        {
-            Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => DialogManager.ShowCustomMessageBox(message, Strings.Error_Title)));
         }
     }
 

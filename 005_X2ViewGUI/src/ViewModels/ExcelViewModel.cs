@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Windows;
 using System.Windows.Input;
-using System.Windows.Threading;
 using X2View.Domain.ExcelConnection;
 using X2View.Domain.Session;
 using X2View.GUI.Utilities;
-using X2View.Language;
 
 namespace X2View.GUI.ViewModels
 {
@@ -24,8 +21,9 @@ namespace X2View.GUI.ViewModels
             RedoExportCommand = new RelayCommand(param => spreadsheetController.ExportLastDeletedRow());
             ExportChartCommand = new RelayCommand(param => spreadsheetController.ExportX2GraphToSpreadsheet());
 
-            spreadsheetController.LocalErrorOccurred += ShowError;
-            spreadsheetController.UnmergeErrorOccurred += ShowError;
+            // Export errors can come from the export worker.
+            spreadsheetController.LocalErrorOccurred += DialogManager.ShowErrorOnUiThread;
+            spreadsheetController.UnmergeErrorOccurred += DialogManager.ShowErrorOnUiThread;
         }
 
         public ISpreadsheetController SpreadsheetController { get; private set; }
@@ -57,14 +55,6 @@ namespace X2View.GUI.ViewModels
         {
             if (SpreadsheetController.SetExportData(measurements))
                 SpreadsheetController.InitiateExcelExport(true);
-        }
-
-        /// <summary>
-        /// Export errors can come from the export worker; the message is shown on the UI thread.
-        /// </summary>
-        private static void ShowError(string message)
-        {
-            Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => DialogManager.ShowCustomMessageBox(message, Strings.Error_Title)));
         }
     }
 }
