@@ -48,8 +48,8 @@ namespace X2View.GUI.ViewModels
         }
 
         /// <summary>
-        /// Writes the measurements at the selected cell; a rejected export (e.g. no custom columns
-        /// chosen) is reported by the controller's events.
+        /// Writes the measurements at the selected cell; a rejected export (the custom layout with
+        /// no columns chosen) writes nothing.
         /// </summary>
         public void ExportMeasurements(IEnumerable<IMeasurement> measurements)
         {
