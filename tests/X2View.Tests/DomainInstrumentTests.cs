@@ -66,14 +66,20 @@ namespace X2View.Tests {
             ((INotifyPropertyChanged)Sessions).PropertyChanged += delegate { };
         }
 
-        /// <summary>Ethernet mode: discovery finds the preferred unit and the controller connects.</summary>
-        private void ConnectOverEthernet() {
+        /// <summary>
+        /// Ethernet mode: discovery finds the preferred unit and the controller connects. Gives the
+        /// names each BaseunitsChanged after the Bluetooth scan listed.
+        /// </summary>
+        private BlockingCollection<string[]> ConnectOverEthernet() {
             Start(ConnectionMode.Ethernet);
             // The handler's first Bluetooth scan runs in every mode, and a scan that finds the preferred
             // name connects over Bluetooth; let it be handled before a name is preferred.
             WaitUntil(() => !BtConnectionManager.Instance.IsScanningStarted && Controller.BaseUnitNames.Count > 0);
+            var announced = new BlockingCollection<string[]>();
+            Controller.BaseunitsChanged += (sender, e) => announced.Add(Controller.BaseUnitNames.ToArray());
             Controller.PreferredBaseUnitName = VirtualBaseUnit.DefaultName;
             WaitUntilConnected();
+            return announced;
         }
 
         /// <summary>Normal mode: ConnectBu over the Bluetooth stand-in.</summary>
@@ -136,10 +142,14 @@ namespace X2View.Tests {
         }
 
         [Fact]
-        public void Ethernet_ConnectsToThePreferredUnit_WithItsStatusProbesFirmwareAndIdentity() {
-            ConnectOverEthernet();
+        public void Ethernet_ConnectsToThePreferredUnitItFoundAndNamed_WithItsStatusProbesFirmwareAndIdentity() {
+            var announced = ConnectOverEthernet();
 
+            string[] names;
+            Assert.True(announced.TryTake(out names, wait));
+            Assert.Contains(VirtualBaseUnit.DefaultName, names);
             var status = Controller.InstrumentStatus;
+            Assert.Equal(ConnectionType.Ethernet, status.ConnectionType);
             Assert.Equal(VirtualBaseUnit.DefaultName, status.Name);
             Assert.NotNull(status.InstrumentIcon);
             WaitUntil(() => Controller.ProbeStatus.Count == 2 && Controller.ProbeStatus.All(p => p.ProbeIcon != null));
@@ -269,6 +279,8 @@ namespace X2View.Tests {
             var session = Controller.GetSession("12");
             Assert.Equal("Mas", session.SensorKey);
             Assert.Equal(new[] { "1", "2" }, session.MeasurementIds.Select(m => m.MeasurementId));
+            // A failed read is an IOException, which the measurement browser handles, on this link too.
+            Assert.ThrowsAny<IOException>(() => Controller.GetSession("99"));
             var done = new ManualResetEvent(false);
             Controller.TaskCompleted += () => done.Set();
 

@@ -139,6 +139,7 @@ namespace X2View.GUI.ViewModels
             // Raised again even when the setter never ran, because SensorReady and ActionsEnabled
             // depend on probe states that may have changed without a new action state.
             OnPropertyChanged("ActionsEnabled");
+            OnPropertyChanged("ZeroAdjustEnabled");
             OnPropertyChanged("SensorReady");
             OnPropertyChanged("ActionImage");
             OnPropertyChanged("UseRedStyle");

@@ -38,10 +38,17 @@ namespace X2View.GUI.ViewModels
                 instrumentController.PreferredBaseUnitName = BluetoothSettings.Name;
 
             instrumentController.BaseunitsChanged += (sender, e) => OnPropertyChanged("BaseUnitNames");
-            instrumentController.BaseUnitInitialized += () => BluetoothSettings.Save(instrumentController.ConnectionAddress, instrumentController.PreferredBaseUnitName);
-            // The controller words its connection errors here; InstrumentFailure repeats each
-            // failed (re)connection attempt and is left to it.
+            instrumentController.BaseUnitInitialized += () =>
+            {
+                BluetoothSettings.Save(instrumentController.ConnectionAddress, instrumentController.PreferredBaseUnitName);
+                ConnectionFailure = null;
+            };
+            // The controller words its connection errors here. InstrumentFailure repeats each
+            // failed (re)connection attempt, so it is shown in the panel's status line, not in a
+            // dialog.
             instrumentController.LocalErrorOccurred += DialogManager.ShowErrorOnUiThread;
+            instrumentController.InstrumentFailure += (sender, e) => ConnectionFailure = FailureStrings.GetString(
+                e.Failure, e.ConnectionType, instrumentController.InstrumentStatus.InstrumentState, instrumentController.ConnectionMode);
         }
 
         public IInstrumentController InstrumentController { get; private set; }
@@ -54,6 +61,21 @@ namespace X2View.GUI.ViewModels
         public ICommand DisconnectCommand { get; private set; }
         public ICommand UpdateFirmwareCommand { get; private set; }
         public ICommand InstallUpdateCommand { get; private set; }
+
+        private string connectionFailure;
+
+        /// <summary>
+        /// The last failed connection attempt, in words; cleared once a unit is initialized.
+        /// </summary>
+        public string ConnectionFailure
+        {
+            get { return connectionFailure; }
+            private set
+            {
+                connectionFailure = value;
+                OnPropertyChanged("ConnectionFailure");
+            }
+        }
 
         private bool IsConnected
         {

@@ -85,7 +85,8 @@ namespace X2View.GUI.ViewModels
 
         /// <summary>
         /// Opens a session file given on the command line or by a second instance; failures are
-        /// shown through FileIO.ErrorOccurred.
+        /// shown through FileIO.ErrorOccurred. The welcome screen is left once the opened
+        /// session's measurements arrive.
         /// </summary>
         public void OpenExternallyLoadedFile(string path)
         {
@@ -96,9 +97,6 @@ namespace X2View.GUI.ViewModels
             var app = Application.Current as App;
             if (app != null)
                 app.RecentFileOpened(path);
-
-            if (LeavingWelcomeScreen != null)
-                LeavingWelcomeScreen();
         }
 
         /// <summary>

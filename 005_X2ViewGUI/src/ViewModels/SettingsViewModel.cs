@@ -28,6 +28,7 @@ namespace X2View.GUI.ViewModels
         };
 
         private readonly IInstrumentController instrumentController;
+        private ProbeSettings probeSettings;
 
         public SettingsViewModel(IInstrumentController instrumentController)
         {
@@ -71,14 +72,17 @@ namespace X2View.GUI.ViewModels
         public bool Dirty { get; set; }
 
         /// <summary>
-        /// The settings of the first probe that has any; null while there is none.
+        /// The probe settings, read from the base unit with GetProbeSettings once a probe is
+        /// connected and kept while that probe stays, so the controls edit the objects that Save
+        /// sends; null while there is no probe.
         /// </summary>
         public ProbeSettings ProbeSettings
         {
             get
             {
-                var probe = instrumentController.ProbeStatus.FirstOrDefault(x => x.ProbeSettings != null);
-                return probe == null ? null : probe.ProbeSettings;
+                if (probeSettings == null && instrumentController.ProbeStatus.Count > 0)
+                    probeSettings = instrumentController.GetProbeSettings();
+                return probeSettings;
             }
         }
 
@@ -106,7 +110,12 @@ namespace X2View.GUI.ViewModels
 
         private void InstrumentControllerOnPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName != "ProbeStatus" || ProbeSettings == null)
+            if (e.PropertyName != "ProbeStatus")
+                return;
+            // The settings of a probe that has left are read again for the next one.
+            if (probeSettings != null && instrumentController.ProbeStatus.All(x => x.Key != probeSettings.ProbeKey))
+                probeSettings = null;
+            if (ProbeSettings == null)
                 return;
             OnPropertyChanged("ProbeSettings");
             if (ProbeConnectedAndReady != null)

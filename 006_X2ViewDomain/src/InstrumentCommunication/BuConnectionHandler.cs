@@ -323,6 +323,7 @@ namespace X2View.Domain.InstrumentCommunication
 
             foundBaseUnitNames.Clear();
             foundBaseUnitNames.AddRange(baseUnits.Select(x => x.Name));
+            OnBaseUnitsChanged(this, null);
 
             // When the preferred unit is absent, the flag is cleared so the next loop pass scans
             // again straight away.
@@ -340,6 +341,7 @@ namespace X2View.Domain.InstrumentCommunication
                 return;
             }
 
+            instrumentStatus.ConnectionType = ConnectionType.Ethernet;
             ISdkConnection oldConnection = Connection;
             Connection = new HttpSdkConnection(discoveredBaseUnit.Address);
             OpenConnection(Connection, oldConnection);
@@ -726,10 +728,17 @@ namespace X2View.Domain.InstrumentCommunication
         /// <summary>
         /// The checks run in priority order, and the first match wins: Inactive, Connecting,
         /// Scanning during a visual search, Connected, then Standby. Connected but not yet
-        /// initialized shows as WaitingForApps.
+        /// initialized shows as WaitingForApps. While a USB or Ethernet link is held, the state is
+        /// that link's, not Bluetooth's, and is left as it is.
         /// </summary>
         private void UpdateConnectionState()
         {
+            ConnectionType linkType = GetConnectionType(Connection);
+            if (linkType == ConnectionType.Usb || linkType == ConnectionType.Ethernet)
+            {
+                return;
+            }
+
             ConnectionState stateBefore = CurrentConnectionState;
 
             if (!Active)
