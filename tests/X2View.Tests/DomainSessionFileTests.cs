@@ -192,9 +192,12 @@ namespace X2View.Tests {
         public void ExportThenImport_GivesTheSameSessionBack() {
             BuildSession();
             var saved = domain.SessionController.Session.Measurements.ToList();
+            domain.SessionController.SelectedMeasurement = saved[0];
             var file = Save();
 
+            // The commented measurement still selected neither makes the new session dirty nor loses its comment.
             domain.SessionController.StartNewSession(string.Empty);
+            Assert.False(X2SessionController.SessionDirty);
             Assert.Null(Open(file));
 
             var session = domain.SessionController.Session;

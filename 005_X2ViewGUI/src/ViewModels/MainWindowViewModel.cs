@@ -60,6 +60,9 @@ namespace X2View.GUI.ViewModels
                 app.OpenRecentFileRequested += (sender, e) => OpenExternallyLoadedFile(e.Path);
 
             SaveCommand = new RelayCommand(param => Save());
+            // Save As always asks for the name; SessionSavedAs ignores the null of a save that was
+            // cancelled or failed.
+            SaveAsCommand = new RelayCommand(param => Domain.SessionController.SessionSavedAs(SaveTo(null)));
             OpenMeasurementBrowserCommand = new RelayCommand(param => OpenMeasurementBrowser());
             OpenSettingsCommand = new RelayCommand(param => OpenSettings());
             OpenLogFileCommand = new RelayCommand(param => Domain.OpenLogFile());
@@ -68,6 +71,7 @@ namespace X2View.GUI.ViewModels
         }
 
         public ICommand SaveCommand { get; private set; }
+        public ICommand SaveAsCommand { get; private set; }
         public ICommand OpenMeasurementBrowserCommand { get; private set; }
         public ICommand OpenSettingsCommand { get; private set; }
         public ICommand OpenLogFileCommand { get; private set; }
@@ -119,25 +123,33 @@ namespace X2View.GUI.ViewModels
         /// </summary>
         public bool Save()
         {
-            var fileName = Domain.SessionController.FileName;
+            return SaveTo(Domain.SessionController.FileName) != null;
+        }
+
+        /// <summary>
+        /// Exports the session to the file, asking for a *.x2v name when none is given (Save As
+        /// gives none); returns the file saved to, or null when cancelled or failed.
+        /// </summary>
+        private string SaveTo(string fileName)
+        {
             if (string.IsNullOrEmpty(fileName))
             {
                 var dialog = new SaveFileDialog { Filter = "X2View (*.x2v)|*.x2v", DefaultExt = ".x2v" };
                 if (dialog.ShowDialog() != true)
-                    return false;
+                    return null;
                 fileName = dialog.FileName;
             }
 
             if (!Domain.FileIO.ExportSession(fileName, false))
             {
                 DialogManager.ShowCustomMessageBox(Domain.FileIO.LastException.Message, Strings.Error_Title);
-                return false;
+                return null;
             }
 
             var app = Application.Current as App;
             if (app != null)
                 app.RecentFileOpened(fileName);
-            return true;
+            return fileName;
         }
 
         private void OpenMeasurementBrowser()

@@ -69,10 +69,12 @@ namespace X2View.GUI.ViewModels {
             this.excelViewModel = excelViewModel;
             SpreadsheetController = excelViewModel.SpreadsheetController;
 
+            // Export is enabled by CanExport; the others, like it, need rows selected to act on.
+            Predicate<object> rowsSelected = param => SessionController.SelectedMeasurements.Count > 0;
             SelectedMeasurementExported = new RelayCommand(param => ExportSelectedMeasurements());
-            SelectedMeasurementDeleted = new RelayCommand(param => DeleteSelectedMeasurements());
-            SelectedMeasurementMarked = new RelayCommand(param => MarkSelectedMeasurements());
-            SelectedMeasurementUnmarked = new RelayCommand(param => UnmarkSelectedMeasurements());
+            SelectedMeasurementDeleted = new RelayCommand(param => DeleteSelectedMeasurements(), rowsSelected);
+            SelectedMeasurementMarked = new RelayCommand(param => MarkSelectedMeasurements(), rowsSelected);
+            SelectedMeasurementUnmarked = new RelayCommand(param => UnmarkSelectedMeasurements(), rowsSelected);
 
             SelectedMeasurementsChanged = new RelayCommand(SelectionChanged);
 

@@ -117,6 +117,13 @@ namespace X2View.Domain.Session
                 SetSelectedMeasurement(value);
             }
         }
+        /// <summary>
+        /// Whether a measurement is selected; raised with SelectedMeasurement.
+        /// </summary>
+        public bool HasSelectedMeasurement
+        {
+            get { return selectedMeasurement != null; }
+        }
         public ObservableCollection<IMeasurement> SelectedMeasurements { get; private set; }
         public bool HasUnmarked
         {
@@ -276,9 +283,11 @@ namespace X2View.Domain.Session
         {
             SelectedMeasurements.Clear();
             SelectedMeasurementData = new List<Metadata>();
-            SelectedMeasurementComment = string.Empty;
-            // Raised explicitly because both setters above can return without notifying, for
-            // example when the comment is already empty or nothing is selected.
+            // The field, not the property: the property writes the comment into the measurement
+            // that is still selected, which marked the new session dirty.
+            selectedMeasurementComment = string.Empty;
+            // Raised explicitly because the data setter can return without notifying, and the
+            // comment is set without one.
             PropertyChanged(this, new PropertyChangedEventArgs("SelectedMeasurementData"));
             PropertyChanged(this, new PropertyChangedEventArgs("SelectedMeasurementComment"));
         }
