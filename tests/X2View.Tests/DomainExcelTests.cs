@@ -1,6 +1,7 @@
 namespace X2View.Tests {
     using System;
     using System.Collections.Generic;
+    using System.ComponentModel;
     using System.Globalization;
     using System.Linq;
     using System.Threading;
@@ -40,6 +41,7 @@ namespace X2View.Tests {
             controller.SelectedWorkbook = new WorkbookListItem(bookWrapper);
             controller.SelectedWorksheet = new WorksheetListItem(bookWrapper.GetWorksheetWrapper(sheet.Name));
             controller.SelectedCell = new ExcelCell("B2");
+            sheet.Range["B2"].Select();
 
             // Dates are written in the short date pattern of the current culture.
             var dates = (CultureInfo)CultureInfo.InvariantCulture.Clone();
@@ -104,9 +106,16 @@ namespace X2View.Tests {
             return error;
         }
 
-        /// <summary>As the program's export of selected measurements: SetExportData, then InitiateExcelExport.</summary>
+        /// <summary>
+        /// As the panel exports selected measurements (ExcelViewModel.ExportMeasurements): from Excel's
+        /// active cell on the chosen sheet, SetExportData, down to the next empty area, then InitiateExcelExport.
+        /// </summary>
         private void Export(IEnumerable<IMeasurement> measurements) {
+            controller.ChangeCellToSelectedCellOfSelectedSheet();
             Assert.True(controller.SetExportData(measurements));
+            if (!controller.IsExportAreaEmpty()) {
+                controller.FindEmptyExportArea();
+            }
             Assert.Null(Run(() => Assert.True(controller.InitiateExcelExport(true))));
         }
 
@@ -123,9 +132,13 @@ namespace X2View.Tests {
             controller.ChangeCellToSelectedCellOfSelectedSheet();
             Assert.Equal(new ExcelCell("D7"), controller.SelectedCell);
 
+            // The panel's combos hear the selection as WPF's bindings listen, through INotifyPropertyChanged.
+            var heard = new List<string>();
+            ((INotifyPropertyChanged)fixture.Domain.SpreadsheetController).PropertyChanged += (sender, e) => heard.Add(e.PropertyName);
             controller.Refresh();
             fixture.Drain();
 
+            Assert.Contains("SelectedWorkbook", heard);
             Assert.False(controller.Connected);
             Assert.False(controller.Ready);
             Assert.Empty(controller.Workbooks);
@@ -150,10 +163,13 @@ namespace X2View.Tests {
             Assert.Equal(new ExcelCell("B4"), new ExcelCell(application.ActiveCell));
             Assert.True(controller.ExistHistory);
 
+            // An export onto a filled area moves down to the next empty one instead of clearing it.
+            sheet.Range["C4"].Value2 = "kept";
             SpreadsheetController.ExportFormat = ExcelExportFormat.XiView;
             Export(measurements.Take(1));
-            Assert.Equal(new object[] { 81200m, "V", 0.0000425m, "Gy" }, Cells("B4:E4"));
-            Assert.Equal(new object[] { "1", "BU-0042 / RF-0007", "2026-12-13", "10:00:00", "Beam filter:Aluminium", "First shot" }, Cells("V4:AA4"));
+            Assert.Equal("kept", sheet.Range["C4"].Value2);
+            Assert.Equal(new object[] { 81200m, "V", 0.0000425m, "Gy" }, Cells("B5:E5"));
+            Assert.Equal(new object[] { "1", "BU-0042 / RF-0007", "2026-12-13", "10:00:00", "Beam filter:Aluminium", "First shot" }, Cells("V5:AA5"));
 
             SpreadsheetController.ExportFormat = ExcelExportFormat.Custom;
             var noColumns = 0;
@@ -168,8 +184,8 @@ namespace X2View.Tests {
                 CustomExportItemHelpers.SettingsKey, CustomExportItemHelpers.CommentsKey
             };
             Export(measurements.Take(1));
-            Assert.Equal(new object[] { "1", "R/F sensor", 0.0000425m, "Gy", null, null, "BU-0042", "RF-0007", "R/F sensor 2026-01-15", "2026-12-13", "Beam filter: Aluminium", "First shot" }, Cells("B5:M5"));
-            Assert.Equal(new ExcelCell("B6"), controller.SelectedCell);
+            Assert.Equal(new object[] { "1", "R/F sensor", 0.0000425m, "Gy", null, null, "BU-0042", "RF-0007", "R/F sensor 2026-01-15", "2026-12-13", "Beam filter: Aluminium", "First shot" }, Cells("B6:M6"));
+            Assert.Equal(new ExcelCell("B7"), controller.SelectedCell);
         }
 
         [Fact]

@@ -32,7 +32,7 @@ namespace X2View.GUI.ViewModels
 
             SpreadsheetWrapper.ExportStartCell = Settings.Default.ExcelStartCell;
 
-            VmExcel = new ExcelViewModel(Domain.SpreadsheetController);
+            VmExcel = new ExcelViewModel(Domain.SpreadsheetController, Domain.SessionController, Domain.InstrumentController);
             VmMeasurementView = new MeasurementsViewModel(Domain.SessionController, VmExcel, Domain.InstrumentController);
             VmConnections = new ConnectionsViewModel(Domain.InstrumentController, VmMeasurementView.DoseBarViewModel);
             VmMeasurementInformation = new VmMeasurementInformation(Domain.SessionController);

@@ -69,9 +69,10 @@ namespace X2View.GUI.ViewModels {
             this.excelViewModel = excelViewModel;
             SpreadsheetController = excelViewModel.SpreadsheetController;
 
-            // Export is enabled by CanExport; the others, like it, need rows selected to act on.
+            // Export is enabled by CanExport, and while no export worker runs (a second one would
+            // make RunWorkerAsync throw); the others, like it, need rows selected to act on.
             Predicate<object> rowsSelected = param => SessionController.SelectedMeasurements.Count > 0;
-            SelectedMeasurementExported = new RelayCommand(param => ExportSelectedMeasurements());
+            SelectedMeasurementExported = new RelayCommand(param => ExportSelectedMeasurements(), param => !SpreadsheetController.Busy);
             SelectedMeasurementDeleted = new RelayCommand(param => DeleteSelectedMeasurements(), rowsSelected);
             SelectedMeasurementMarked = new RelayCommand(param => MarkSelectedMeasurements(), rowsSelected);
             SelectedMeasurementUnmarked = new RelayCommand(param => UnmarkSelectedMeasurements(), rowsSelected);

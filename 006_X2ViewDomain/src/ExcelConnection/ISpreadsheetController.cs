@@ -10,11 +10,10 @@ namespace X2View.Domain.ExcelConnection
 {
     /// <summary>
     /// Links the session's measurements to an open Excel workbook and worksheet, and raises errors
-    /// and progress through IThreadHandler.
+    /// and progress through IThreadHandler; its property changes reach the panel's bindings.
     /// </summary>
-    public interface ISpreadsheetController : IThreadHandler
+    public interface ISpreadsheetController : IThreadHandler, INotifyPropertyChanged
     {
-        event PropertyChangedEventHandler PropertyChanged;
         event Action<string> LocalErrorOccurred;
         event Action<string> UnmergeErrorOccurred;
         /// <summary>

@@ -18,10 +18,10 @@ namespace X2View.Domain.ExcelConnection {
 		public event Action<string> UnmergeErrorOccurred;
 		public event Action NoExportColumnsSelected;
 		/// <summary>
-		/// This hides the inherited member of the same name, and NotifyPropertyChanged raises only
-		/// this event.
+		/// INotifyPropertyChanged's event, through ISpreadsheetController; NotifyPropertyChanged
+		/// raises it.
 		/// </summary>
-		public new event PropertyChangedEventHandler PropertyChanged;
+		public event PropertyChangedEventHandler PropertyChanged;
 		private const int errorCodeExportToMergedCell = -2146827284;
 	
 		private bool existHistory;
