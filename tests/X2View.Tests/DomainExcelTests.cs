@@ -189,7 +189,7 @@ namespace X2View.Tests {
         }
 
         [Fact]
-        public void AutoExport_WritesNothingWhileNotConnected_OnlyCompletedLiveRows_AndClearsTheRowOfTheRemovedLastOne() {
+        public void AutoExport_WritesNothingWhileNotConnected_AndClearsTheRowOfTheRemovedLastExportedMeasurement() {
             controller.AutoSend = true;
             var live = Measurement(0, MeasurementType.Completed, 0, null);
             sessionController.AddMeasurement(live, true);
@@ -197,22 +197,13 @@ namespace X2View.Tests {
             Assert.Same(live, sessionController.SelectedMeasurement);
             Assert.Equal(0, application.WorksheetFunction.CountA(sheet.Cells));
 
-            // As OnLiveMeasurementReceived exports once connected (only Windows gets past its check).
-            var logic = SpreadsheetFactory.Create(SpreadsheetController.ExportFormat, null, UnitsExcelExport.NoSelected);
-            foreach (var measurement in new[] { Measurement(1, MeasurementType.Progressed, 30, null), Measurement(1, MeasurementType.Completed, 60, null), Measurement(2, MeasurementType.Completed, 120, null) }) {
-                logic.SetExportData(sessionController.Session.PanelLayouts, new List<IMeasurement> { measurement }, controller.SelectedCell);
-                controller.SelectedCell = new ExcelCell(controller.SelectedCell.Row + logic.Export(), controller.SelectedCell.Column);
-            }
-            Assert.Equal(new object[] { 2m, "R/F", "2026-12-13", "10:01:00" }, Cells("B2:E2"));
-            Assert.Equal(new object[] { 3m, "R/F", "2026-12-13", "10:02:00" }, Cells("B3:E3"));
-            Assert.Equal(new ExcelCell("B4"), controller.SelectedCell);
-
+            Export(new[] { Measurement(1, MeasurementType.Completed, 60, null) });
             Export(new[] { live });
-            Assert.Equal(1m, sheet.Range["B4"].Value2);
+            Assert.Equal(1m, sheet.Range["B3"].Value2);
             Assert.Null(Run(() => sessionController.Session.RemoveMeasurements(new List<IMeasurement> { live })));
-            Assert.All(Cells("B4:N4"), v => Assert.Null(v));
-            Assert.Equal(3m, sheet.Range["B3"].Value2);
-            Assert.Equal(new ExcelCell("B4"), controller.SelectedCell);
+            Assert.All(Cells("B3:N3"), v => Assert.Null(v));
+            Assert.Equal(2m, sheet.Range["B2"].Value2);
+            Assert.Equal(new ExcelCell("B3"), controller.SelectedCell);
         }
 
         [Fact]

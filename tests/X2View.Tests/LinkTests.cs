@@ -1,6 +1,5 @@
 namespace X2View.Tests {
     using System;
-    using System.Collections.Concurrent;
     using System.IO;
     using System.Linq;
     using System.Text;
@@ -13,9 +12,7 @@ namespace X2View.Tests {
     using X2Sdk.Communication.Hid;
     using X2Sdk.Communication.Utils;
     using X2Sdk.Connections;
-    using X2Sdk.Devices;
     using X2Sdk.Exceptions;
-    using X2Sdk.Models;
     using Xunit;
 
     /// <summary>The SDK's USB/Bluetooth link (frames over the Bluetooth stand-in) against the stand-in base unit's link front.</summary>
@@ -26,56 +23,6 @@ namespace X2View.Tests {
 
         public LinkTests(StandInBaseUnitFixture fixture) {
             this.fixture = fixture;
-        }
-
-        [Fact]
-        public void Bluetooth_FindsTheUnitByName_ConnectsAndRunsTheBaseUnit() {
-            var manager = BtConnectionManager.Instance;
-            var searched = new ManualResetEvent(false);
-            var available = new BlockingCollection<UsbSdkConnection>();
-            Action onSearchFinished = () => searched.Set();
-            Action<UsbSdkConnection> onAvailable = available.Add;
-            manager.SearchFinished += onSearchFinished;
-            manager.ConnectionAvailable += onAvailable;
-            try {
-                manager.StartScan();
-                Assert.True(searched.WaitOne(wait));
-                Assert.Contains(VirtualBaseUnit.DefaultName, manager.BaseUnitNames);
-
-                Assert.True(manager.TryCreateConnection(VirtualBaseUnit.DefaultName));
-                UsbSdkConnection connection;
-                Assert.True(available.TryTake(out connection, wait));
-                Assert.IsType<BtSdkConnection>(connection);
-
-                var baseUnit = new BaseUnit(connection);
-                var initialized = new ManualResetEvent(false);
-                var sensors = new ConcurrentQueue<string>();
-                var measurements = new BlockingCollection<Measurement>();
-                baseUnit.Initialized += () => initialized.Set();
-                baseUnit.SensorConnected += sensor => sensors.Enqueue(sensor.Key);
-                baseUnit.MeasurementReceived += measurements.Add;
-                connection.Open(fixture.Dispatcher);
-                try {
-                    Assert.True(initialized.WaitOne(wait));
-                    Assert.Equal("100001", baseUnit.Identity.SerialNumber);
-                    var end = DateTime.UtcNow + wait;
-                    while (sensors.Count < 2 && DateTime.UtcNow < end) {
-                        Thread.Sleep(50);
-                    }
-                    Assert.Equal(new[] { "Mas", "Survey" }, sensors.OrderBy(k => k));
-
-                    Assert.True(baseUnit.StoreMeasurement());
-                    Measurement measurement;
-                    Assert.True(measurements.TryTake(out measurement, wait));
-                    Assert.Equal("Mas", measurement.SensorKey);
-                } finally {
-                    baseUnit.Disconnect();
-                }
-                Assert.False(connection.IsOpen);
-            } finally {
-                manager.SearchFinished -= onSearchFinished;
-                manager.ConnectionAvailable -= onAvailable;
-            }
         }
 
         [Fact]

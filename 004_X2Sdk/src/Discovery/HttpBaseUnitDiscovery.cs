@@ -14,7 +14,7 @@ namespace X2Sdk.Discovery
 {
     /// <summary>
     /// Finds base units on the LAN: one UDP datagram goes to appSettings X2.Discovery.Address
-    /// (default 255.255.255.255), port X2.Discovery.Port (default 30303). Each base unit answers
+    /// (default 255.255.255.255), port 30303. Each base unit answers
     /// with its name in UTF-8, from its own address. After 2 s SearchFinished is raised on the
     /// dispatcher with all that answered.
     /// </summary>
@@ -22,6 +22,7 @@ namespace X2Sdk.Discovery
     {
         private static readonly Logger log = LogManager.GetCurrentClassLogger();
         private const int searchMilliseconds = 2000;
+        private const int port = 30303;
         private static readonly byte[] probe = Encoding.UTF8.GetBytes("X2 discovery");
 
         private readonly object lockObject = new object();
@@ -51,9 +52,7 @@ namespace X2Sdk.Discovery
 
         public void StartSearch(Dispatcher dispatcher)
         {
-            var settings = ConfigurationManager.AppSettings;
-            var address = IPAddress.Parse(settings["X2.Discovery.Address"] ?? "255.255.255.255");
-            var port = int.Parse(settings["X2.Discovery.Port"] ?? "30303");
+            var address = IPAddress.Parse(ConfigurationManager.AppSettings["X2.Discovery.Address"] ?? "255.255.255.255");
 
             lock (lockObject)
             {

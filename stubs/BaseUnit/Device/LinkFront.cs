@@ -33,8 +33,7 @@ namespace X2BaseUnit
 
         private const ushort getVersion = 0x0201, readFile = 0x0202, startOfFile = 0x0203, fileData = 0x0204,
             endOfFile = 0x0205, openWrite = 0x0206, writeNext = 0x0207, closeFile = 0x0208, hostReady = 0x0209,
-            asyncStartOfFile = 0x020B, asyncFileData = 0x020C, asyncEndOfFile = 0x020D, probeMode = 0x0212,
-            setAck = 0x021A, pong = 0x02f1, setAccessMode = 0x02f4;
+            asyncStartOfFile = 0x020B, asyncFileData = 0x020C, asyncEndOfFile = 0x020D, setAck = 0x021A;
 
         private readonly VirtualBaseUnit unit;
         private readonly TcpListener listener;
@@ -132,14 +131,10 @@ namespace X2BaseUnit
                     link.Send(commandId, typeResponse, noError, UInt32Bytes(0));
                     break;
                 case setAck:
-                case setAccessMode:
-                case probeMode:
                     link.Send(commandId, typeResponse, noError, new byte[0]);
                     break;
                 case hostReady:
                     new Thread(() => PushLoop(link)) { Name = "LinkFront push", IsBackground = true }.Start();
-                    break;
-                case pong:
                     break;
                 case readFile:
                     var data = unit.Read(Encoding.UTF8.GetString(payload));
