@@ -149,7 +149,7 @@ namespace X2View.GUI.ViewModels {
         }
 
         private void SpreadsheetControllerOnPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs propertyChangedEventArgs) {
-            if (!propertyChangedEventArgs.PropertyName.Equals("Connected"))
+            if (!propertyChangedEventArgs.PropertyName.Equals("Connected") && !propertyChangedEventArgs.PropertyName.Equals("SelectedWorksheet"))
                 return;
 
             UpdateCanExportProperty();
@@ -233,9 +233,10 @@ namespace X2View.GUI.ViewModels {
         }
 
         private void UpdateCanExportProperty() {
-            // Export needs both a selection and a connected spreadsheet. It is recomputed when the
-            // selection changes and when Connected changes.
-            CanExport = SessionController.SelectedMeasurements.Count > 0 && SpreadsheetController.Connected;
+            // Export needs a selection, a connected spreadsheet and a chosen sheet, whose active
+            // cell it starts from. It is recomputed when the selection, Connected or the sheet
+            // changes.
+            CanExport = SessionController.SelectedMeasurements.Count > 0 && SpreadsheetController.Connected && SpreadsheetController.SelectedWorksheet != null;
         }
 
         public bool ShouldAlwaysScrollToAddedMeasurement {
