@@ -40,9 +40,9 @@ namespace OfficeApplication.MSExcel
                 var serialCollection = (SeriesCollection)chart.SeriesCollection(Type.Missing);
                 // Charts.Add may pre-fill series from the current selection, so they are removed
                 // before the intended series is added.
-                foreach (Series s in serialCollection)
+                for (var i = serialCollection.Count; i > 0; i--)
                 {
-                    s.Delete();
+                    serialCollection.Item(i).Delete();
                 }
 
                 var series = serialCollection.NewSeries();
@@ -194,9 +194,9 @@ namespace OfficeApplication.MSExcel
                 return;
             }
 
-            foreach (Series s in serialCollection)
+            for (var i = serialCollection.Count; i > 0; i--)
             {
-                s.Delete();
+                serialCollection.Item(i).Delete();
             }
         }
 

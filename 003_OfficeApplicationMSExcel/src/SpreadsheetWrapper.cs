@@ -330,7 +330,7 @@ namespace OfficeApplication.MSExcel
             title = GetContent(title);
 
             var content = string.Format("{0} - {1} - {2} : {3}", className, title.ToUpper(), name, value);
-            FillString(150, 10, content, '*');
+            Console.WriteLine(FillString(150, 10, content, '*'));
         }
 
         /// <summary>
@@ -509,6 +509,7 @@ namespace OfficeApplication.MSExcel
                 {
                     process.Kill();
                 }
+                process.Dispose();
             }
         }
 
@@ -554,7 +555,11 @@ namespace OfficeApplication.MSExcel
                     range = dataChart.Worksheet.Range[cbd.HeaderCell.Name];
 
                     range.Value2 = cbd.ColumnHeader;
-                    range.EntireColumn.AutoFit();
+                    var entireColumn = range.EntireColumn;
+                    entireColumn.AutoFit();
+                    Marshal.ReleaseComObject(entireColumn);
+                    Marshal.ReleaseComObject(range);
+                    range = null;
 
                     range = dataChart.Worksheet.Range[cbd.DataColumnStart.Name, cbd.DataColumnEnd.Name];
                     var values = new T[cbd.DataColumn.Count, 1];
@@ -568,6 +573,7 @@ namespace OfficeApplication.MSExcel
                 catch (COMException ex)
                 {
                     Console.WriteLine(@"Error:" + ex.Message);
+                    throw;
                 }
                 finally
                 {
