@@ -29,10 +29,9 @@ namespace X2View.GUI.Converters
         /// </returns>
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            // Only an actual List<Metadata> is accepted; any other value, including another IList,
-            // becomes null here and the loop below then throws.
-            IList<Metadata> metadata = value as List<Metadata>;
-            return CreateExpanderSerieFromMetadata(metadata);
+            // Any metadata collection is accepted; a null or other value shows nothing.
+            IEnumerable<Metadata> metadata = value as IEnumerable<Metadata>;
+            return metadata == null ? null : CreateExpanderSerieFromMetadata(metadata);
         }
         /// <summary>
         /// Converts a value. 

@@ -24,7 +24,7 @@ namespace X2View.GUI.ViewModels {
 
         public VmMeasurementInformation(ISessionController sessionController) {
             copyCommand = new RelayCommand(CopyExecuted, CopyCanExecute);
-            ViewDebugDataCommand = new RelayCommand(ViewDebugDataExecute);
+            ViewDebugDataCommand = new RelayCommand(ViewDebugDataExecute, CopyCanExecute);
 
             SessionController = sessionController;
             SessionController.PropertyChanged += SessionControllerPropertyChanged;
@@ -156,6 +156,7 @@ namespace X2View.GUI.ViewModels {
                 txtCommunication.Text += String.Format("{0}: {1}", value.Name, value.Text) + Environment.NewLine;
 
             form.ShowDialog();
+            form.Dispose();
         }
     }
 }

@@ -30,8 +30,8 @@ namespace X2View.GUI.Views.Chart
       }
       set
       {
-        // Values are cast to float before being stored, so they keep only float precision.
-        this.x = (float) value;
+        // Values are converted to float before being stored, so they keep only float precision.
+        this.x = Convert.ToSingle(value);
       }
     }
     
@@ -43,7 +43,7 @@ namespace X2View.GUI.Views.Chart
       }
       set
       {
-        this.y = (float) value;
+        this.y = Convert.ToSingle(value);
       }
     }
 

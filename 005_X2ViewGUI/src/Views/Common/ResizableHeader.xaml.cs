@@ -70,7 +70,7 @@ namespace X2View.GUI.Views.Common
         {
             var uc = property as ResizableHeader;
             if (uc != null)
-                uc.title.Text = args.NewValue.ToString();
+                uc.title.Text = (string)args.NewValue;
         }
 
         public enum DirectionEnum

@@ -323,7 +323,7 @@ namespace X2View.GUI.Views.MeasurementView
 
 		/// <summary>
 		/// Rows are rounded up: 7 values in 3 columns give 3 rows. Without a PanelLayout 3 columns
-		/// are used, although SetupChildren then reads PanelLayout.Keys.
+		/// are used and SetupChildren places no items.
 		/// </summary>
 		private void UpdateGridSpecs()
 		{
@@ -349,6 +349,7 @@ namespace X2View.GUI.Views.MeasurementView
 
 		private void SetupChildren()
 		{
+			if (PanelLayout == null) return;
 			int keyCount = PanelLayout.Keys.Count;
 			for (int i = 0; i < keyCount; i++)
 				SetupChildAt(i);

@@ -68,6 +68,8 @@ namespace X2View.GUI.Views.MeasurementView
             // Regrouping happens on every new source, and the old group descriptions are cleared
             // first so that groups are not nested twice.
             ICollectionView collectionView = CollectionViewSource.GetDefaultView(ItemsSource);
+            // A cleared source has no view to group.
+            if (collectionView == null) return;
             collectionView.GroupDescriptions.Clear();
             collectionView.GroupDescriptions.Add(
                 new PropertyGroupDescription("MeasurementContext.SessionStartDate"));
