@@ -146,6 +146,8 @@ namespace X2View.GUI.ViewModels
             OnPropertyChanged("ShowActionImage");
             OnPropertyChanged("ActionText");
             OnPropertyChanged("ToolTip");
+            OnPropertyChanged("ControlEnabled");
+            OnPropertyChanged("ShouldShowZeroAdjustmentButton");
         }
 
 
@@ -182,14 +184,15 @@ namespace X2View.GUI.ViewModels
                     break;
                 }
             }
-            catch (System.IO.IOException)
+            catch (System.IO.IOException ex)
             {
-                // Only a failed store is reported; an IOException while starting or stopping a
-                // survey is swallowed without a message.
+                // A failed store has its own message; a failed survey start or stop shows the
+                // error's message under the button's text.
                 if(CurrentActionState == ActionState.Action)
                 {
                     DialogManager.ShowCustomMessageBox(Strings.ActionControl_ErrorMessage, Strings.ActionControl_Button_StoreMeasurement, MessageBoxButtons.OK);
                 }
+                else DialogManager.ShowCustomMessageBox(ex.Message, ActionText, MessageBoxButtons.OK);
             }
         }
 

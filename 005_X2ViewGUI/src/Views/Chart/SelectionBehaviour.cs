@@ -75,9 +75,8 @@ namespace X2View.GUI.Views.Chart
 
       this.interval[1] = (float) context.Point.X;
 
-      // Dragging left of the start moves the rectangle's left edge so its width can stay positive.
-      if (context.Point.X < this.interval[0])
-        Canvas.SetLeft(this.selectionRectangle, context.Point.X);
+      // The left edge is the smaller of the start and the pointer, so the width can stay positive.
+      Canvas.SetLeft(this.selectionRectangle, Math.Min(context.Point.X, this.interval[0]));
       this.selectionRectangle.Width = Math.Abs(context.Point.X - this.interval[0]);
     }
     

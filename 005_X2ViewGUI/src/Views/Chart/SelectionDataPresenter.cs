@@ -247,9 +247,9 @@ namespace X2View.GUI.Views.Chart
 
         private static string GetTimeUnit(string unitPart)
         {
-            // The time unit is the text after the last '/' with the closing bracket removed, for
-            // example "µSv/min]" gives "min".
-            return unitPart.Substring(unitPart.LastIndexOf('/')).Replace("/", "").Replace("]", "");
+            // The time unit is the text after the last '/' with the closing bracket and spaces
+            // removed, for example "µSv/min]" or "µSv / min]" gives "min".
+            return unitPart.Substring(unitPart.LastIndexOf('/')).Replace("/", "").Replace("]", "").Trim();
         }
 
         public void CloseSelectionData()

@@ -114,20 +114,15 @@ namespace X2View.GUI.Views.MeasurementView
         {
             var updatedValues = new List<DataGridClipboardCellContent>();
 
-            var columnIndex = 0;
             foreach (var cell in clipboard)
             {
                 // The date cell is dropped from the copy. Every other cell's content is the key
-                // taken from ClipboardContentBinding.
-                if (columnIndex == 0)       // Skip the Date column
-                {
-                    columnIndex++;
+                // taken from ClipboardContentBinding; each cell carries its own column, whatever
+                // the selection or the display order.
+                if (cell.Column == dataGrid.Columns[0])       // Skip the Date column
                     continue;
-                }
 
-                // Assumes that clipboard cells line up one-to-one with grid columns in index
-                // order.
-                DataGridColumn dataGridColumn = dataGrid.Columns[columnIndex++];
+                DataGridColumn dataGridColumn = cell.Column;
                 IEnumerable<DataGridClipboardCellContent> clipboardCells = ReconstructClipboardCells(dataGridColumn, measurement, cell.Content);
 
                 updatedValues.AddRange(clipboardCells);

@@ -27,8 +27,11 @@ namespace X2View.GUI.Views.Settings
             contentFrame.SetBinding(HeaderedContentControl.HeaderProperty, titleBinding);
             
             // The radios are set before Checked is subscribed, so the initial value does not write
-            // back to the setting.
+            // back to the setting; a later load first drops the handlers of the one before.
+            radioOn.Checked -= RadioChecked;
+            radioOff.Checked -= RadioChecked;
             radioOn.IsChecked = ((DataContext as SettingsViewModel)[Name] as X2View.Domain.InstrumentCommunication.BooleanSetting).Value;
+            radioOff.IsChecked = !radioOn.IsChecked;
             // The group name is built from the setting name, so the radio pairs of different
             // settings on one page do not uncheck each other.
             radioOn.GroupName = radioOff.GroupName = Name +  "Group";

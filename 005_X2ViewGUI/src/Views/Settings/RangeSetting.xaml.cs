@@ -33,6 +33,8 @@ namespace X2View.GUI.Views.Settings
 			// setting key.
 			rangeSetting = (DataContext as SettingsViewModel)[Name] as Domain.InstrumentCommunication.RangeSetting;
 			textBlock.Text = FormatSettingsValue(rangeSetting);
+			// Loaded comes again after each unload, so the bindings of an earlier load are dropped first.
+			CommandBindings.Clear();
 			CommandBindings.Add(new CommandBinding(IncreaseCommand, IncreaseExecuted, IncreaseCanExecute));
 			CommandBindings.Add(new CommandBinding(DecreaseCommand, DecreaseExecuted, DecreaseCanExecute));
 			contentFrame.SetBinding(HeaderedContentControl.HeaderProperty, new Binding("title" + Name + "Binding")
@@ -74,12 +76,13 @@ namespace X2View.GUI.Views.Settings
 		}
 
 		/// <summary>
-		/// Decimals kept are |min(1, (int)log10(Step))|: Step 0.1 gives 1, Step 0.01 gives 2, Step
-		/// 5 or 10 gives 0 and Step 100 gives 1.
+		/// Decimals kept are the larger of Step's own decimals and |min(1, (int)log10(Step))|: Step
+		/// 0.1 or 0.5 gives 1, Step 0.01 or 0.25 gives 2, Step 5 gives 0 and Step 10 or 100 gives 1.
 		/// </summary>
 		public static string FormatSettingsValue(Domain.InstrumentCommunication.RangeSetting rangeSetting)
 		{
-			return Math.Round(rangeSetting.Value, Math.Abs(Math.Min(1, (int)Math.Log10((double)rangeSetting.Step)))) + " " + rangeSetting.Unit;
+			int stepDecimals = (decimal.GetBits(rangeSetting.Step)[3] >> 16) & 0xFF;
+			return Math.Round(rangeSetting.Value, Math.Max(stepDecimals, Math.Abs(Math.Min(1, (int)Math.Log10((double)rangeSetting.Step))))) + " " + rangeSetting.Unit;
 		}
 	}
 }
