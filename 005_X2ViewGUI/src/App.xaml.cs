@@ -104,6 +104,12 @@ namespace X2View.GUI
                     recentFileListMenus.Insert(0, CreateMenuItemForPath(path));
                 else if (recentFileListMenus.IndexOf(menuItem) != 0)
                     recentFileListMenus.Move(recentFileListMenus.IndexOf(menuItem), 0);
+
+                // The queue keeps five paths; the entries of a recorded path it dropped go as well.
+                foreach (var stale in recentFileListMenus.Where(it => IsValidX2ViewFilePath(it.CommandParameter as string) && !recentFilePaths.Contains((string)it.CommandParameter)).ToList())
+                    recentFileListMenus.Remove(stale);
+                foreach (var stale in jumpList.JumpItems.OfType<JumpTask>().Where(it => IsValidX2ViewFilePath(it.Arguments.Trim('"')) && !recentFilePaths.Contains(it.Arguments.Trim('"'))).ToList())
+                    jumpList.JumpItems.Remove(stale);
             }
             else
             {

@@ -50,6 +50,17 @@ namespace X2View.GUI.Dialogs
         }
 
         /// <summary>
+        /// A closed window no longer hears the chart, which would otherwise keep it alive and close
+        /// it again.
+        /// </summary>
+        protected override void OnClosed(EventArgs e)
+        {
+            owner.ResetOccurred -= OwnerOnResetOccurred;
+            owner.ResizeOccurred -= OwnerOnResizeOccurred;
+            base.OnClosed(e);
+        }
+
+        /// <summary>
         /// Runs on every activation, so a window dragged past the edge is pulled back the next time
         /// it gains focus.
         /// </summary>

@@ -44,6 +44,18 @@ namespace X2View.GUI.Dialogs
                 Close();
         }
 
+        /// <summary>
+        /// A closed window no longer hears the update list, which would otherwise keep it alive and
+        /// close it again.
+        /// </summary>
+        protected override void OnClosed(System.EventArgs e)
+        {
+            var collection = DataContext as ViewModels.ConnectionsViewModel;
+            if (collection != null)
+                collection.AvailableUpdates.CollectionChanged -= AvailableUpdatesOnCollectionChanged;
+            base.OnClosed(e);
+        }
+
         private void ButtonClick(object sender, RoutedEventArgs e)
         {
             Close();
