@@ -14,7 +14,7 @@ namespace HidLib
     public sealed class HidDeviceManager : IDisposable, INotifyPropertyChanged
     {
         private readonly DeviceManagement deviceManagement = new DeviceManagement();
-        private readonly Dictionary<string, ILinkDevice> connectedDevices = new Dictionary<string, ILinkDevice>();
+        private readonly Dictionary<string, ILinkDevice> connectedDevices = new Dictionary<string, ILinkDevice>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// The Vendor-Id of the device you are looking for.
@@ -168,9 +168,9 @@ namespace HidLib
                     // as we dont now the hierarchy id on device connect, we need to search it manually
                     for (int i = 0; i < devicePathNames.Length; i++)
                     {
-                        // String == is ordinal and case-sensitive, so the notice path must match
-                        // the enumerated path exactly. Null slots never match a non-empty path.
-                        if (devicePathNames[i]==devicePathName)
+                        // Windows device paths are case-insensitive, and the notice path may differ
+                        // in case from the enumerated path. Null slots never match a non-empty path.
+                        if (string.Equals(devicePathNames[i], devicePathName, StringComparison.OrdinalIgnoreCase))
                         {
                             deviceHierarchyOut = deviceHierarchyIds[i];
                             break;

@@ -2,6 +2,7 @@ namespace X2View.Tests {
     using System;
     using System.IO;
     using System.Linq;
+    using System.Runtime.InteropServices;
     using System.Text;
     using System.Threading;
     using HidLib;
@@ -68,6 +69,30 @@ namespace X2View.Tests {
             Assert.Equal(0xCBF43926u, calculator.GetCrc());
         }
 
+        [Fact]
+        public void UsbUnplugNotice_WithThePathInOtherLetterCase_RemovesTheDevice() {
+            var manager = new HidDeviceManager(IntPtr.Zero, 0x24E9, new ushort[] { 0x09CE });
+            var device = new NoisyLink();
+            ILinkDevice removed = null;
+            manager.DeviceDisconnected += (sender, e) => removed = e.LinkDevice;
+            manager.ConnectedDevices.Add(@"\\?\hid#vid_24e9&pid_09ce#7&1a2b3c4d&0&0000#{4d1e55b2-f16f-11cf-88cb-001111000030}", device);
+
+            // A DEV_BROADCAST_DEVICEINTERFACE as Windows sends it on removal: size, type 5, then the name at byte 28.
+            var name = Encoding.Unicode.GetBytes(@"\\?\HID#VID_24E9&PID_09CE#7&1A2B3C4D&0&0000#{4d1e55b2-f16f-11cf-88cb-001111000030}" + "\0");
+            var notice = Marshal.AllocHGlobal(28 + name.Length);
+            try {
+                Marshal.WriteInt32(notice, 28 + name.Length);
+                Marshal.WriteInt32(notice, 4, 5);
+                Marshal.Copy(name, 0, notice + 28, name.Length);
+                var message = System.Windows.Forms.Message.Create(IntPtr.Zero, 0x0219, new IntPtr(0x8004), notice);
+                manager.OnWndProcMessage(ref message);
+            } finally {
+                Marshal.FreeHGlobal(notice);
+            }
+            Assert.Same(device, removed);
+            Assert.Empty(manager.ConnectedDevices);
+        }
+
         /// <summary>Opens a connection over a Bluetooth link to the link front, optionally through a wrapper.</summary>
         private void WithConnection(NoisyLink noise, Action<UsbSdkConnection> use) {
             var radio = new BthDeviceManager();
@@ -103,7 +128,7 @@ namespace X2View.Tests {
             public string Address { get { return Device.Address; } }
 
             public void Disconnect() {
-                Device.Disconnect();
+                Device?.Disconnect();
             }
 
             public bool Read(int timeout) {
