@@ -15,6 +15,7 @@ namespace HidLib {
         internal const int OPEN_EXISTING = 3;
         internal const int WAIT_OBJECT_0 = 0;
         internal const int WAIT_TIMEOUT = 0x102;
+        internal const int ERROR_IO_PENDING = 997;
 
         [DllImport("kernel32.dll", SetLastError = true)]
         internal static extern int CancelIo(SafeFileHandle hFile);

@@ -58,10 +58,11 @@ namespace HidLib {
             deviceAttributes.Size = Marshal.SizeOf(deviceAttributes);
             if (HidD_GetAttributes(hidHandle, ref deviceAttributes) && VendorId == vid && PidsContainsProductId(pids, ProductId)) {
                 Connected = CreateReadAndWriteHandles();
-                return;
+                if (Connected)
+                    return;
             }
-            // This is reached when the attribute query fails or the IDs differ. Connected stays
-            // false.
+            // This is reached when the attribute query fails, the IDs differ or the read or write
+            // handle cannot be opened. Connected stays false.
             hidHandle.Close();
         }
 
@@ -115,15 +116,18 @@ namespace HidLib {
         }
 
         /// <summary>
-        /// When InputReportByteLength is 0, no I/O happens and the result is false. Each call
-        /// replaces InputReportBuffer with a new array that holds only the latest report.
+        /// When InputReportByteLength is 0 or the device is not connected (after Disconnect or a
+        /// failed read wait, which closes the handles), no I/O happens and the result is false.
+        /// Each call replaces InputReportBuffer with a new array that holds only the latest report.
         /// </summary>
         public bool Read(int timeout) {
             var success = false;
-            if (InputReportByteLength > 0) {
+            if (Connected && InputReportByteLength > 0) {
                 InputReportBuffer = new byte[InputReportByteLength];
                 var inputReport = new InputReportViaInterruptTransfer { TimeoutMs = timeout };
                 inputReport.Read(hidHandle, readHandle, writeHandle, ref deviceDetected, ref inputReportBuffer, ref success);
+                if (!deviceDetected)
+                    Connected = false;
             }
             return success;
         }
@@ -137,8 +141,9 @@ namespace HidLib {
         /// </summary>
         public bool Write(byte[] data) {
             // deviceDetected is cleared only by a failed read wait and is never set back.
+            // Connected is false after Disconnect, which closes the handles.
             // writeHandle is null when the IDs did not match or the open failed.
-            if (!deviceDetected || writeHandle == null)
+            if (!Connected || !deviceDetected || writeHandle == null)
                 return false;
             var success = false;
             if (!readHandle.IsInvalid && !writeHandle.IsInvalid && OutputReportByteLength > 0) {
@@ -199,7 +204,8 @@ namespace HidLib {
                 var result = HidP_GetCaps(preparsedData, ref capabilities);
                 if (result != 0) {
                     int numberInputValueCaps = capabilities.NumberInputValueCaps;
-                    var valueCaps = new byte[numberInputValueCaps];
+                    // Each entry is a 72-byte HIDP_VALUE_CAPS struct.
+                    var valueCaps = new byte[numberInputValueCaps * 72];
                     HidP_GetValueCaps(HidPInput, valueCaps, ref numberInputValueCaps, preparsedData);
                 }
             } catch (Exception ex) {
@@ -305,7 +311,7 @@ namespace HidLib {
             // uses HidD_GetInputReport
             internal override void Read(SafeFileHandle hidHandle, SafeFileHandle readHandle, SafeFileHandle writeHandle, ref bool myDeviceDetected, ref byte[] inputReportBuffer, ref bool success) {
                 try {
-                    success = HidD_GetInputReport(hidHandle, inputReportBuffer, inputReportBuffer.Length + 1);
+                    success = HidD_GetInputReport(hidHandle, inputReportBuffer, inputReportBuffer.Length);
                 } catch (Exception ex) {
                     DisplayException(moduleName, ex);
                     throw;
@@ -356,6 +362,8 @@ namespace HidLib {
                     unmanagedInputBuffer = Marshal.AllocHGlobal(inputReportBuffer.Length);
                     success = FileIO.ReadFile(readHandle, unmanagedInputBuffer, inputReportBuffer.Length, ref bytesRead, (IntPtr)hidOverlapped);
                     if (!success) {
+                        // Only a pending read can complete after the wait; a failed one never does.
+                        var pending = Marshal.GetLastWin32Error() == FileIO.ERROR_IO_PENDING;
                         var wait = FileIO.WaitForSingleObject(eventObject, TimeoutMs);
                         switch (wait) {
                             case FileIO.WAIT_OBJECT_0:
@@ -366,12 +374,16 @@ namespace HidLib {
                                 success = true;
                                 break;
                             case FileIO.WAIT_TIMEOUT:
+                                // A pending read is cancelled and awaited, so the kernel no longer
+                                // writes to the overlapped struct or the buffer freed below.
                                 FileIO.CancelIo(readHandle);
+                                if (pending)
+                                    FileIO.GetOverlappedResult(readHandle, (IntPtr)hidOverlapped, ref bytesRead, true);
                                 success = false;
                                 break;
                             // A wait that is neither signalled nor timed out closes all three
-                            // handles and clears myDeviceDetected. After this, Hid.Write returns
-                            // false until a new Hid is built.
+                            // handles and clears myDeviceDetected. After this, Hid.Read clears
+                            // Connected, and Read and Write return false until a new Hid is built.
                             default:
                                 CancelTransfer(hidHandle, readHandle, writeHandle, eventObject);
                                 success = false;
@@ -425,7 +437,7 @@ namespace HidLib {
             // uses HidD_SetOutputReport
             internal override bool Write(byte[] outputReportBuffer, SafeFileHandle hidHandle) {
                 try {
-                    var success = HidD_SetOutputReport(hidHandle, outputReportBuffer, outputReportBuffer.Length + 1);
+                    var success = HidD_SetOutputReport(hidHandle, outputReportBuffer, outputReportBuffer.Length);
                     return success;
                 } catch (Exception ex) {
                     DisplayException(moduleName, ex);
@@ -435,8 +447,9 @@ namespace HidLib {
         }
 
         /// <summary>
-        /// WriteFile waits a fixed 2000 ms. A timeout or any other wait failure cancels the write
-        /// and returns false. bytesWritten is not compared with the buffer length.
+        /// WriteFile waits a fixed 2000 ms. A timeout or any other wait failure cancels the write,
+        /// awaits a pending one and returns false. bytesWritten is not compared with the buffer
+        /// length.
         /// </summary>
         internal class OutputReportViaInterruptTransfer : ReportOut {
             // uses WriteFile()
@@ -449,9 +462,13 @@ namespace HidLib {
                     var bytesWritten = 0;
                     eventObject = FileIO.CreateEvent(IntPtr.Zero, false, false, string.Empty);
                     var overlapped = new Overlapped(0, 0, eventObject, null);
-                    hidOverlapped = overlapped.Pack(null, null);
+                    // Pack pins the report buffer until Overlapped.Free, so it cannot move while the
+                    // write is pending.
+                    hidOverlapped = overlapped.Pack(null, outputReportBuffer);
                     var result = FileIO.WriteFile(writeHandle, outputReportBuffer, outputReportBuffer.Length, ref bytesWritten, (IntPtr)hidOverlapped);
                     if (!result) {
+                        // Only a pending write can complete after the wait; a failed one never does.
+                        var pending = Marshal.GetLastWin32Error() == FileIO.ERROR_IO_PENDING;
                         var wait = FileIO.WaitForSingleObject(eventObject, timeoutMs);
                         switch (wait) {
                             case FileIO.WAIT_OBJECT_0:
@@ -459,9 +476,13 @@ namespace HidLib {
                                 break;
                             case FileIO.WAIT_TIMEOUT:
                                 FileIO.CancelIo(writeHandle);
+                                if (pending)
+                                    FileIO.GetOverlappedResult(writeHandle, (IntPtr)hidOverlapped, ref bytesWritten, true);
                                 break;
                             default:
                                 FileIO.CancelIo(writeHandle);
+                                if (pending)
+                                    FileIO.GetOverlappedResult(writeHandle, (IntPtr)hidOverlapped, ref bytesWritten, true);
                                 break;
                         }
                     }
