@@ -29,12 +29,11 @@ namespace Microsoft.Office.Interop.Excel
             Hwnd = Interlocked.Increment(ref lastHwnd);
             Workbooks = new Workbooks(this);
             WorksheetFunction = new WorksheetFunction();
+            Ready = true;
         }
 
-        public bool Ready
-        {
-            get { return true; }
-        }
+        /// <summary>False stands for an Excel that is busy, e.g. while a cell is being edited.</summary>
+        public bool Ready { get; set; }
 
         /// <summary>Stands for the main window handle: unique per instance.</summary>
         public int Hwnd { get; private set; }

@@ -4,11 +4,13 @@ namespace X2View.Tests {
     using System.ComponentModel;
     using System.Globalization;
     using System.Linq;
+    using System.Reflection;
     using System.Threading;
     using Microsoft.Office.Interop.Excel;
     using OfficeApplication.MSExcel;
     using X2View.Domain.ExcelConnection;
     using X2View.Domain.Session;
+    using X2View.Language;
     using Xunit;
 
     /// <summary>
@@ -52,6 +54,17 @@ namespace X2View.Tests {
         public void Dispose() {
             Thread.CurrentThread.CurrentCulture = culture;
             controller.AutoSend = false;
+            // Closing every workbook drops a connected stand-in again, as Excel's last close does.
+            foreach (Workbook open in application.Workbooks) {
+                open.Close();
+            }
+            fixture.Drain();
+        }
+
+        /// <summary>Registers the stand-in as SpreadsheetWrapper registers a running Excel it finds (under Mono it finds none).</summary>
+        private void Connect() {
+            typeof(SpreadsheetWrapper).GetMethod("AppendApplicationWrapper", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new ApplicationWrapper(application) });
+            fixture.Drain();
         }
 
         private static Metadata Meta(string key, string name, string text, params Metadata[] children) {
@@ -70,7 +83,7 @@ namespace X2View.Tests {
                 Meta("Rf", "R/F sensor", string.Empty, Meta("SerialNumber", "Serial number", "RF-0007"), Meta("Calibration", "Calibration", "2026-01-15")));
             return new X2Measurement("m" + index, index, type, new DateTime(2026, 12, 13, 10, 0, 0).AddSeconds(seconds), "Rf", "R/F sensor",
                 new MeasurementContext("12", index.ToString(), new DateTime(2026, 12, 13)), values, values, waveforms.ToList(), metadata,
-                new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("Beam filter", "Aluminium") },
+                new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("Beam filter", "Aluminium {2 mm}") },
                 Meta("Debug", "Debug", string.Empty), none, false, comment);
         }
 
@@ -144,6 +157,17 @@ namespace X2View.Tests {
             Assert.Empty(controller.Workbooks);
             Assert.Null(controller.SelectedWorkbook);
             Assert.Equal(new ExcelCell("A1"), controller.SelectedCell);
+
+            // With Excel found, closing the chosen workbook drops it from the list and chooses another.
+            Connect();
+            var other = application.Workbooks.Add();
+            controller.Refresh();
+            fixture.Drain();
+            controller.SelectedWorkbook = controller.Workbooks.Single(w => w.Name == book.Name);
+            book.Close();
+            fixture.Drain();
+            Assert.Equal(new[] { other.Name }, controller.Workbooks.Select(w => w.Name));
+            Assert.Equal(other.Name, controller.SelectedWorkbook.Name);
         }
 
         [Fact]
@@ -151,7 +175,7 @@ namespace X2View.Tests {
             var measurements = SessionMeasurements();
 
             Export(measurements);
-            Assert.Equal(new object[] { 1m, "R/F", "2026-12-13", "10:00:00", 81200m, "V", 0.0000425m, "Gy", null, null, "BU-0042 / RF-0007", "Beam filter:Aluminium", "First shot" }, Cells("B2:N2"));
+            Assert.Equal(new object[] { 1m, "R/F", "2026-12-13", "10:00:00", 81200m, "V", 0.0000425m, "Gy", null, null, "BU-0042 / RF-0007", "Beam filter:Aluminium {2 mm}", "First shot" }, Cells("B2:N2"));
             Assert.Equal(new object[] { 2m, "R/F", "2026-12-13", "10:01:30", 81201m, "V" }, Cells("B3:G3"));
             Assert.Null(sheet.Range["N3"].Value2);
             Assert.All(Cells("B4:N4"), v => Assert.Null(v));
@@ -169,7 +193,7 @@ namespace X2View.Tests {
             Export(measurements.Take(1));
             Assert.Equal("kept", sheet.Range["C4"].Value2);
             Assert.Equal(new object[] { 81200m, "V", 0.0000425m, "Gy" }, Cells("B5:E5"));
-            Assert.Equal(new object[] { "1", "BU-0042 / RF-0007", "2026-12-13", "10:00:00", "Beam filter:Aluminium", "First shot" }, Cells("V5:AA5"));
+            Assert.Equal(new object[] { "1", "BU-0042 / RF-0007", "2026-12-13", "10:00:00", "Beam filter:Aluminium {2 mm}", "First shot" }, Cells("V5:AA5"));
 
             SpreadsheetController.ExportFormat = ExcelExportFormat.Custom;
             var noColumns = 0;
@@ -184,7 +208,7 @@ namespace X2View.Tests {
                 CustomExportItemHelpers.SettingsKey, CustomExportItemHelpers.CommentsKey
             };
             Export(measurements.Take(1));
-            Assert.Equal(new object[] { "1", "R/F sensor", 0.0000425m, "Gy", null, null, "BU-0042", "RF-0007", "R/F sensor 2026-01-15", "2026-12-13", "Beam filter: Aluminium", "First shot" }, Cells("B6:M6"));
+            Assert.Equal(new object[] { "1", "R/F sensor", 0.0000425m, "Gy", null, null, "BU-0042", "RF-0007", "R/F sensor 2026-01-15", "2026-12-13", "Beam filter: Aluminium {2 mm}", "First shot" }, Cells("B6:M6"));
             Assert.Equal(new ExcelCell("B7"), controller.SelectedCell);
         }
 
@@ -204,6 +228,16 @@ namespace X2View.Tests {
             Assert.All(Cells("B3:N3"), v => Assert.Null(v));
             Assert.Equal(2m, sheet.Range["B2"].Value2);
             Assert.Equal(new ExcelCell("B3"), controller.SelectedCell);
+
+            // Excel found but busy: the error is shown and nothing is written.
+            Connect();
+            application.Ready = false;
+            var errors = new List<string>();
+            controller.LocalErrorOccurred += errors.Add;
+            sessionController.AddMeasurement(Measurement(3, MeasurementType.Completed, 180, null), true);
+            fixture.Drain();
+            Assert.Equal(new[] { Strings.SpreadsheetController_ExportX2Graph_ExcelNotReady }, errors);
+            Assert.All(Cells("B3:N3"), v => Assert.Null(v));
         }
 
         [Fact]

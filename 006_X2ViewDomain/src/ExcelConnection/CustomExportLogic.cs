@@ -58,7 +58,7 @@ namespace X2View.Domain.ExcelConnection
                 }
                 else if (customToExportKey == CustomExportItemHelpers.SettingsKey)
                 {
-                    rowValues.Add(new CellDataFormat(cell, myColumnOffset++, 0, string.Join("; ", measurement.Settings.Select(it => string.Format(string.Format("{0}: {1}", it.Key, it.Value))))));
+                    rowValues.Add(new CellDataFormat(cell, myColumnOffset++, 0, string.Join("; ", measurement.Settings.Select(it => string.Format("{0}: {1}", it.Key, it.Value)))));
                 }
                 else if (customToExportKey == CustomExportItemHelpers.CommentsKey)
                 {
@@ -146,8 +146,8 @@ namespace X2View.Domain.ExcelConnection
             var sensors = X2MetaDataParser.Sensors(measurement.Metadata);
             // Calibration dates of all sensors are joined with "; ". With no sensor list, the cell
             // is empty.
-            return sensors == null ? string.Empty : string.Format(string.Format("{0}", 
-                string.Join("; ", sensors.Select(it => it.CalibrationDate))));
+            return sensors == null ? string.Empty : string.Format("{0}", 
+                string.Join("; ", sensors.Select(it => it.CalibrationDate)));
         }
     }
 }

@@ -257,7 +257,7 @@ namespace X2View.Domain.ExcelConnection {
 
 			SpreadsheetWrapper.LogConsole("SpreadsheetController", "Event - Workbook Close", "Workbook", e.WorkbookName);
 	        
-			if (SelectedWorkbook == null || SelectedWorkbook.Name != null) return;
+			if (SelectedWorkbook == null || SelectedWorkbook.Name != e.WorkbookName) return;
 	        
 			SpreadsheetModel.RefreshWorkbookListItems();
 			ClearExportHistory();
@@ -368,6 +368,7 @@ namespace X2View.Domain.ExcelConnection {
 			if (!Ready) {
 				// display error
 				ShowLocalError(Strings.SpreadsheetController_ExportX2Graph_ExcelNotReady);
+				return;
 			}
 
 			// The lock object is static, so live exports from every controller instance run one at
