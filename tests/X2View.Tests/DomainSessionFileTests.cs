@@ -81,13 +81,16 @@ namespace X2View.Tests {
         private static X2Measurement Measurement(string id, int number, DateTime time, bool withWaveform, bool tagged, string comment) {
             var itemMeta = Meta("Filter", "Filter", "2.5 mm Al");
             var error = new KeyValuePair<string, string>("UnderRange", "Below range");
+            var none = new KeyValuePair<string, string>(string.Empty, string.Empty);
             var scaled = new List<MeasurementValue> {
-                new MeasurementValue("Dose", "Dose", "µGy", 125.4m, 3, new KeyValuePair<string, string>(string.Empty, string.Empty), itemMeta),
-                new MeasurementValue("Tube voltage", "Kvp", "kV", null, null, error, itemMeta)
+                new MeasurementValue("Dose", "Dose", "µGy", 125.4m, 3, none, itemMeta),
+                new MeasurementValue("Tube voltage", "Kvp", "kV", null, null, error, itemMeta),
+                new MeasurementValue("Time", "Time", "ms", 12.5m, null, none, itemMeta)
             };
             var unscaled = new List<MeasurementValue> {
-                new MeasurementValue("Dose", "Dose", "Gy", 0.0001254m, 7, new KeyValuePair<string, string>(string.Empty, string.Empty), itemMeta),
-                new MeasurementValue("Tube voltage", "Kvp", "V", null, null, error, itemMeta)
+                new MeasurementValue("Dose", "Dose", "Gy", 0.0001254m, 7, none, itemMeta),
+                new MeasurementValue("Tube voltage", "Kvp", "V", null, null, error, itemMeta),
+                new MeasurementValue("Time", "Time", "s", 0.0125m, null, none, itemMeta)
             };
             var waveforms = new List<Waveform>();
             if (withWaveform) {
@@ -214,6 +217,10 @@ namespace X2View.Tests {
             var again = Path.Combine(folder, "again.x2v");
             Assert.True(domain.FileIO.ExportSession(again, false), "second export failed: " + domain.FileIO.LastException);
             Assert.Equal(File.ReadAllText(file), File.ReadAllText(again));
+
+            // Values without metadata are equal only with the same label, key, unit and value.
+            Assert.Equal(new MeasurementValue("Dose", "Dose", "Gy", 1m), new MeasurementValue("Dose", "Dose", "Gy", 1m));
+            Assert.NotEqual(new MeasurementValue("Dose", "Dose", "Gy", 1m), new MeasurementValue("Dose", "Dose", "Gy", 2m));
         }
 
         [Fact]
@@ -312,6 +319,18 @@ namespace X2View.Tests {
             }
             Assert.Contains("X2Domain.ThrowExceptionCatchLogAndOpenLogfile()", File.ReadAllText(logFile));
             Assert.Contains("System.Exception: Testing to throw an exception", File.ReadAllText(logFile));
+
+            // A write while the file is held open elsewhere loses that entry; the program goes on
+            // (an exception left unhandled on the writing thread would end it).
+            var unhandled = new List<object>();
+            UnhandledExceptionEventHandler record = (sender, e) => unhandled.Add(e.ExceptionObject);
+            AppDomain.CurrentDomain.UnhandledException += record;
+            using (new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.None)) {
+                X2VLogger.Log("Written while the file is held open");
+                Thread.Sleep(1000);
+            }
+            AppDomain.CurrentDomain.UnhandledException -= record;
+            Assert.Empty(unhandled);
 
             domain.OpenLogFile();
             Assert.Same(window, Application.OpenForms.Cast<Form>().Single(f => f.Text == "X2 View log file"));

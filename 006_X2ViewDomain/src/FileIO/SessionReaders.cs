@@ -146,9 +146,9 @@ namespace X2View.Domain.FileIO
 
 												int digits = 0;
 												// The waveform's display digits come from the
-												// sibling scaled value and stay 0 when that value is
-												// absent.
-												if (measurementItems["ScaledValue"]["Value"] != null)
+												// sibling scaled value and stay 0 when that value or
+												// its digits are absent.
+												if (measurementItems["ScaledValue"]["Value"] != null && measurementItems["ScaledValue"]["Value"].Attributes["digits"] != null)
 													digits = Int32.Parse(measurementItems["ScaledValue"]["Value"].Attributes["digits"].InnerText);
 
 												waveforms.Add(new Waveform(unit, key, name, sampleRate, xValues, yValues, digits, timeOrigin, containsInvalidSample));
@@ -288,8 +288,9 @@ namespace X2View.Domain.FileIO
 			{
 				value = decimal.Parse(item["Value"].InnerText, CultureInfo.InvariantCulture);
 				// The digits attribute is only read when a Value element is present; without one,
-				// both value and digits stay null.
-				digits = int.Parse(item["Value"].Attributes["digits"].InnerText);
+				// both value and digits stay null, and digits stays null without the attribute.
+				if (item["Value"].Attributes["digits"] != null)
+					digits = int.Parse(item["Value"].Attributes["digits"].InnerText);
 			}
 
 			string errorValue;

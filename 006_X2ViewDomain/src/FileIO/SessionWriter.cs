@@ -124,9 +124,9 @@ namespace X2View.Domain.FileIO
                             if (measurement.ScaledValues[i].Value != null)
                             {
                                 xmlWriter.WriteStartElement("Value");
-                                // Digits is written even when null, as the text of a null int?;
-                                // the reader parses this attribute with Int32.Parse.
-                                WriteAttribute(xmlWriter, "digits", measurement.ScaledValues[i].Digits.ToString());
+                                // Digits is left out when null; the reader then keeps it null.
+                                if (measurement.ScaledValues[i].Digits != null)
+                                    WriteAttribute(xmlWriter, "digits", measurement.ScaledValues[i].Digits.ToString());
                                 xmlWriter.WriteValue(measurement.ScaledValues[i].Value);
                                 xmlWriter.WriteEndElement();
                             }
@@ -137,7 +137,8 @@ namespace X2View.Domain.FileIO
                             if (measurement.UnscaledValues[i].Value != null)
                             {
                                 xmlWriter.WriteStartElement("Value");
-                                WriteAttribute(xmlWriter, "digits", measurement.UnscaledValues[i].Digits.ToString());
+                                if (measurement.UnscaledValues[i].Digits != null)
+                                    WriteAttribute(xmlWriter, "digits", measurement.UnscaledValues[i].Digits.ToString());
                                 xmlWriter.WriteValue(measurement.UnscaledValues[i].Value);
                                 xmlWriter.WriteEndElement();
                             }

@@ -29,8 +29,7 @@ namespace X2View.Domain.Session
         public int? Digits { get; set; }
 
         /// <summary>
-        /// Error code and text as a pair; a default pair has null key and value, which Equals does
-        /// not allow.
+        /// Error code and text as a pair; a default pair has null key and value.
         /// </summary>
         public KeyValuePair<string, string> Error { get; set; }
 
@@ -67,20 +66,13 @@ namespace X2View.Domain.Session
             {
                 return false;
             }
-            // When both Metadata are null this returns true without comparing label, unit, value
-            // or key.
-            if (Metadata == null && measurementValue.Metadata == null)
-            {
-                return true;
-            }
             if (measurementValue.Metadata != null && Metadata != null && !measurementValue.Metadata.Equals(Metadata))
             {
                 return false;
             }
-            // Throws if Label, Unit, Key or Error.Key is null on the compared value.
+            // Throws if Label, Unit or Key is null on the compared value.
             return measurementValue.Label.Equals(Label) && measurementValue.Unit.Equals(Unit) && measurementValue.Value.Equals(Value) &&
-                   measurementValue.Key.Equals(Key) && measurementValue.Error.Key.Equals(Error.Key) &&
-                   measurementValue.Error.Value.Equals(Error.Value);
+                   measurementValue.Key.Equals(Key) && measurementValue.Error.Equals(Error);
         }
 
         /// <summary>

@@ -71,17 +71,28 @@ namespace X2View.Domain.Utilities
             {
                 lock (lockObject)
                 {
-                    // Called on every write so that a missing file gets a header and an oversized
-                    // file is trimmed before the entry is added.
-                    InitializeLogFile();
-                    var sb = GetLogTextStringBuilder();
-                    sb.AppendLine(message + Environment.NewLine);
+                    try
+                    {
+                        // Called on every write so that a missing file gets a header and an oversized
+                        // file is trimmed before the entry is added.
+                        InitializeLogFile();
+                        var sb = GetLogTextStringBuilder();
+                        sb.AppendLine(message + Environment.NewLine);
 
-                    if (ex != null)
-                       sb.AppendLine(ex + Environment.NewLine);
+                        if (ex != null)
+                           sb.AppendLine(ex + Environment.NewLine);
 
-                    sb.AppendLine(Environment.NewLine + Environment.NewLine); //For readablity between Logs
-                    File.AppendAllText(logFilename, sb.ToString());
+                        sb.AppendLine(Environment.NewLine + Environment.NewLine); //For readablity between Logs
+                        File.AppendAllText(logFilename, sb.ToString());
+                    }
+                    catch (IOException)
+                    {
+                        // A file that cannot be written now (e.g. held open elsewhere) loses this
+                        // entry; an exception here would end the whole program.
+                    }
+                    catch (UnauthorizedAccessException)
+                    {
+                    }
                 }
             });
             // A background thread does not keep the process alive after the main thread exits.
@@ -148,9 +159,9 @@ namespace X2View.Domain.Utilities
         /// </summary>
         public static void InitializeLogFile()
         {
-            // The header is skipped when the file already exists and was not trimmed, which also
-            // covers the case where trimming failed.
-            if (File.Exists(logFilename) && !TrunkateIfNeeded())
+            // The header is skipped when the file already exists with content (an empty one comes
+            // from OpenLogFile) and was not trimmed, which also covers the case where trimming failed.
+            if (File.Exists(logFilename) && new FileInfo(logFilename).Length > 0 && !TrunkateIfNeeded())
                 return;
 
             var sb = new StringBuilder("SelvoDor X2 View Error Log | Initialized: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
