@@ -159,7 +159,10 @@ namespace X2View.Tests {
             Assert.Equal(4, Controller.InstrumentFirmware.PcInterfaceGeneration);
             Assert.Equal("100001", Controller.InstrumentIdentity.SerialNumber);
             Assert.Equal(4, Controller.SensorInterfaceGeneration);
-            Assert.NotEmpty(Controller.InstrumentInfo);
+            // The unit's meta files, zipped as parts of their own content type.
+            using (var package = System.IO.Packaging.Package.Open(new MemoryStream(Controller.InstrumentInfo), FileMode.Open, FileAccess.Read)) {
+                Assert.Equal(new[] { "application/xml", "application/xml", "application/xml" }, package.GetParts().Select(part => part.ContentType));
+            }
         }
 
         [Fact]

@@ -19,8 +19,7 @@ namespace X2View.Domain.Utilities
 
         public void AddFile(Stream fileDataStream, string contentType, Uri fileUri)
         {
-            // Every part is stored as "text/xml" no matter which contentType is passed in.
-            var part = package.CreatePart(fileUri, "text/xml", CompressionOption.Normal);
+            var part = package.CreatePart(fileUri, contentType, CompressionOption.Normal);
             fileDataStream.CopyTo(part.GetStream());
         }
 
