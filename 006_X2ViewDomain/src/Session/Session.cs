@@ -46,6 +46,7 @@ namespace X2View.Domain.Session
             Measurements.Clear();
             PanelLayouts.Clear();
             DetectorIcons.Clear();
+            detectorBitmapImages.Clear();
         }
 
         public BitmapImage GetDetectorBitMapImage(string detectorKey)
@@ -60,11 +61,13 @@ namespace X2View.Domain.Session
             Detector detector;
             if (DetectorIcons.TryGetValue(detectorKey, out detector))
             {
-                var detectorImage = GetDetectorImage(detectorKey);
                 // The stream is not disposed because BitmapImage reads StreamSource lazily and
                 // still needs it after EndInit.
                 var stream = new MemoryStream();
-                detectorImage.Save(stream, ImageFormat.Png);
+                using (var detectorImage = GetDetectorImage(detectorKey))
+                {
+                    detectorImage.Save(stream, ImageFormat.Png);
+                }
                 // Rewound so BitmapImage reads the PNG from the start rather than from the end of
                 // the written data.
                 stream.Seek(0, SeekOrigin.Begin);
@@ -85,10 +88,9 @@ namespace X2View.Domain.Session
             Image image = null;
             if (DetectorIcons.TryGetValue(detectorKey, out detector))
             {
-                using (var ms = new MemoryStream(detector.Icon))
-                {
-                    image = Image.FromStream(ms);
-                }
+                // GDI+ reads the stream for the image's whole life, so it stays open; a MemoryStream
+                // holds nothing to release.
+                image = Image.FromStream(new MemoryStream(detector.Icon));
             }
             return image;
         }
