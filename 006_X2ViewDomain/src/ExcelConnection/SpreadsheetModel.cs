@@ -359,8 +359,8 @@ namespace X2View.Domain.ExcelConnection
 
         static Worksheet GetActiveWorksheet()
         {
-            var applicationWrapper = SelectedApplicationWrapper;
-            return applicationWrapper == null ? null : (applicationWrapper.Application.ActiveSheet as Worksheet);
+            var workbookWrapper = SelectedWorkbookWrapper;
+            return workbookWrapper == null ? null : (workbookWrapper.Workbook.ActiveSheet as Worksheet);
         }
 
         static void InsertNewWorksheetListItems(IEnumerable<WorksheetListItem> worksheetItems)

@@ -56,8 +56,9 @@ namespace X2View.Domain.FileIO
 						X2SessionController.SessionDirty = false;
 						sessionController.FileName = filename;
 					}
-					catch (Exception)
+					catch (Exception exception)
 					{
+						X2VLogger.Log("Error in export of " + filename, exception);
 						LastException = new IOException(Strings.X2SessionExporter_ExportSession_Saving_file_failed);
 						//This exception is used to catch the error in the ErrorOccurred event.
 						throw LastException;

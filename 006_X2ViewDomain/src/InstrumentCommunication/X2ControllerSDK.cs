@@ -249,14 +249,15 @@ namespace X2View.Domain.InstrumentCommunication
 
         private void InitBaseUnit()
         {
-            // A unit that reports no PC interface generation is treated as incompatible. Here only
-            // the status changes to Disconnected, and no SDK events have been hooked yet.
+            // A unit that reports no PC interface generation is treated as incompatible. The status
+            // changes to Disconnected and the link is closed; no SDK events have been hooked yet.
             if (
                 !buConnectionHandler.ConnectedBu.Firmware.PcInterfaceGeneration.HasValue
                 || !AreCompatiblePcInterfaceGenerations(buConnectionHandler.ConnectedBu.Firmware.PcInterfaceGeneration.Value, 4)
                 )
             {
                 instrumentStatus.InstrumentState = InstrumentStates.Disconnected;
+                buConnectionHandler.Disconnect();
                 NotifyLocalErrorOccurred(new ApplicationException(),
                         Strings.X2Controller_OnInitCompleted_Base_unit_not_compatible_with_X2_View);
                 return;
@@ -1187,7 +1188,9 @@ namespace X2View.Domain.InstrumentCommunication
 
             try
             {
-                icon = Image.FromStream(new MemoryStream(bytes));
+                var decoded = Image.FromStream(new MemoryStream(bytes));
+                icon.Dispose();
+                icon = decoded;
             }
             catch (Exception e)
             {

@@ -178,9 +178,9 @@ namespace X2View.Domain.Session
             var deltaY = valueTo - valueFrom;
             for(var offset = 0; offset <= indexCount; offset++)
             {
-                // When two source samples map to the same index, indexCount is 0 and 0/0 gives
-                // NaN.
-                destination[destFrom + offset] = valueFrom + deltaY*offset/indexCount;
+                // When two source samples map to the same index, indexCount is 0 and the earlier
+                // sample is kept.
+                destination[destFrom + offset] = indexCount == 0 ? valueFrom : valueFrom + deltaY*offset/indexCount;
             }
 
         }

@@ -94,6 +94,7 @@ namespace X2View.Domain.Session
                 selectedMeasurement.Comment = value;
                 selectedMeasurementComment = value;
 
+                if (PropertyChanged == null) return;
                 PropertyChanged(this, new PropertyChangedEventArgs("SelectedMeasurementComment"));
             }
         }
@@ -106,6 +107,7 @@ namespace X2View.Domain.Session
                 if (EqualMetadataList(value, selectedMeasurementData)) return;
 
                 selectedMeasurementData = value;
+                if (PropertyChanged == null) return;
                 PropertyChanged(this, new PropertyChangedEventArgs("SelectedMeasurementData"));
             }
         }
@@ -131,6 +133,7 @@ namespace X2View.Domain.Session
             set
             {
                 hasUnmarked = value;
+                if (PropertyChanged == null) return;
                 PropertyChanged(this, new PropertyChangedEventArgs("HasUnmarked"));
             }
         }
@@ -140,6 +143,7 @@ namespace X2View.Domain.Session
             set
             {
                 hasMarked = value;
+                if (PropertyChanged == null) return;
                 PropertyChanged(this, new PropertyChangedEventArgs("HasMarked"));
             }
         }
@@ -288,6 +292,7 @@ namespace X2View.Domain.Session
             selectedMeasurementComment = string.Empty;
             // Raised explicitly because the data setter can return without notifying, and the
             // comment is set without one.
+            if (PropertyChanged == null) return;
             PropertyChanged(this, new PropertyChangedEventArgs("SelectedMeasurementData"));
             PropertyChanged(this, new PropertyChangedEventArgs("SelectedMeasurementComment"));
         }
@@ -431,6 +436,7 @@ namespace X2View.Domain.Session
             IMeasurement measurement = null;
 
             var countSelected = SelectedMeasurements.Count;
+            if (countSelected == 0) return;
             var countStored = Session.Measurements.Count;
             // The replacement is chosen before removal, while positions are still valid. When
             // every stored measurement is selected, no replacement is chosen.

@@ -38,8 +38,11 @@ namespace X2View.Domain.Utilities
 
             // The key's default value holds the path of excel.exe, and the build number is read
             // from that file's version resource.
-            var fileVersionInfo = FileVersionInfo.GetVersionInfo(excelReg.GetValue(string.Empty).ToString());
-            return fileVersionInfo.FileVersion;
+            using (excelReg)
+            {
+                var fileVersionInfo = FileVersionInfo.GetVersionInfo(excelReg.GetValue(string.Empty).ToString());
+                return fileVersionInfo.FileVersion;
+            }
         }
 
         private static RegistryKey ExcelRegKey(RegistryKey user)
