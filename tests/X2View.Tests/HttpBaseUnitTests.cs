@@ -90,6 +90,24 @@ namespace X2View.Tests {
         }
 
         [Fact]
+        public void AUnitThatBecomesUnreachable_ClosesTheConnectionOnce() {
+            var front = new HttpFront(new VirtualBaseUnit(SdkTranslatorTests.DataFolder, VirtualBaseUnit.DefaultName), 8081);
+            var connection = new HttpSdkConnection(new Uri("http://127.0.0.1:8081"));
+            var closed = 0;
+            connection.Closed += c => Interlocked.Increment(ref closed);
+            connection.Open(fixture.Dispatcher);
+            front.Dispose();
+
+            var end = DateTime.UtcNow + wait;
+            while (connection.IsOpen && DateTime.UtcNow < end) {
+                Thread.Sleep(50);
+            }
+            Thread.Sleep(500);
+            Assert.False(connection.IsOpen);
+            Assert.Equal(1, closed);
+        }
+
+        [Fact]
         public void Survey_ASecondStartIsRefused() {
             var connection = new HttpSdkConnection(IPAddress.Loopback);
             var baseUnit = new BaseUnit(connection);

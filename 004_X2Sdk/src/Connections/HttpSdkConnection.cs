@@ -262,7 +262,8 @@ namespace X2Sdk.Connections
         /// <summary>
         /// Polls "/events" under the shared lock, and an empty body means nothing arrived. A
         /// non-empty body is a file named by the Location header. On a WebException, Close is
-        /// queued on the dispatcher rather than called here, because Close joins this very thread.
+        /// queued on the dispatcher rather than called here, because Close joins this very thread,
+        /// and the loop ends, so Close is queued once.
         /// </summary>
         private void AsyncThreadMain()
         {
@@ -293,6 +294,7 @@ namespace X2Sdk.Connections
                 {
                     log.Warn("Could not read from event file, closing connection to {0}.", this.uri);
                     this.dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action) this.Close);
+                    break;
                 }
             }
         }
