@@ -12,6 +12,7 @@ namespace X2View.Tests {
     using X2Sdk.Communication.Hid;
     using X2Sdk.Communication.Utils;
     using X2Sdk.Connections;
+    using X2Sdk.Devices;
     using X2Sdk.Exceptions;
     using Xunit;
 
@@ -58,6 +59,36 @@ namespace X2View.Tests {
         }
 
         [Fact]
+        public void BaseUnit_KeepsItsSensorSnapshot_AndHearsTheUnitAfterAReopen() {
+            var link = new NoisyLink { Device = Connect() };
+            var connection = new UsbSdkConnection(link);
+            var baseUnit = new BaseUnit(connection);
+            var atStart = baseUnit.Sensors;
+            var initialized = new AutoResetEvent(false);
+            var measured = new AutoResetEvent(false);
+            baseUnit.Initialized += () => initialized.Set();
+            baseUnit.MeasurementReceived += m => measured.Set();
+            connection.Open(fixture.Dispatcher);
+            try {
+                Assert.True(initialized.WaitOne(wait));
+                connection.WriteFile("/measurement/store", new byte[0]);
+                Assert.True(measured.WaitOne(wait));
+                Assert.NotEmpty(baseUnit.Sensors);
+                Assert.Empty(atStart);
+
+                // The same connection is closed and opened again, over a new link.
+                connection.Close();
+                link.Device = Connect();
+                connection.Open(fixture.Dispatcher);
+                Assert.True(initialized.WaitOne(wait));
+                connection.WriteFile("/measurement/store", new byte[0]);
+                Assert.True(measured.WaitOne(wait));
+            } finally {
+                baseUnit.Disconnect();
+            }
+        }
+
+        [Fact]
         public void Crc32_IsTheCommonCrc_AndAgreesInParts() {
             var data = Encoding.ASCII.GetBytes("123456789");
             var calculator = new CrcCalculator.Crc32Calculator();
@@ -68,14 +99,19 @@ namespace X2View.Tests {
             Assert.Equal(0xCBF43926u, calculator.GetCrc());
         }
 
-        /// <summary>Opens a connection over a Bluetooth link to the link front, optionally through a wrapper.</summary>
-        private void WithConnection(NoisyLink noise, Action<UsbSdkConnection> use) {
+        /// <summary>A Bluetooth link to the link front.</summary>
+        private static ILinkDevice Connect() {
             var radio = new BthDeviceManager();
             var connected = new ManualResetEvent(false);
             radio.DeviceConnected += (sender, e) => connected.Set();
             radio.ConnectAddr("127.0.0.1:" + LinkFront.DefaultPort);
             Assert.True(connected.WaitOne(wait));
-            ILinkDevice device = radio.Baseunit;
+            return radio.Baseunit;
+        }
+
+        /// <summary>Opens a connection over a Bluetooth link to the link front, optionally through a wrapper.</summary>
+        private void WithConnection(NoisyLink noise, Action<UsbSdkConnection> use) {
+            var device = Connect();
             if (noise != null) {
                 noise.Device = device;
                 device = noise;
@@ -89,7 +125,7 @@ namespace X2View.Tests {
             }
         }
 
-        /// <summary>Changes one payload byte of the next frame with the given command id, either way.</summary>
+        /// <summary>Changes one payload byte of the next frame with the given command id, either way; with none given it passes the reports on.</summary>
         private class NoisyLink : ILinkDevice {
             public ILinkDevice Device;
             public BuCommandIds? Corrupt;

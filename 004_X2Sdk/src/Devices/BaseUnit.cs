@@ -21,8 +21,8 @@ namespace X2Sdk.Devices
     public class BaseUnit : IDisposable
     {
         /// <summary>
-        /// Guards the sensors collection. State events change it under this lock, and Sensors takes
-        /// the lock only to return the wrapper.
+        /// Guards the sensors collection. State events change it under this lock, and Sensors copies
+        /// it under the lock.
         /// </summary>
         private static readonly NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
         private readonly object lockObject = new object();
@@ -71,7 +71,7 @@ namespace X2Sdk.Devices
             {
                 lock (lockObject)
                 {
-                    return sensorsReadOnly;
+                    return new ReadOnlyCollection<Sensor>(sensorsReadOnly.ToList());
                 }
             }
         }
@@ -392,7 +392,7 @@ namespace X2Sdk.Devices
                 return;
             }
 
-            // Parse and handler failures are only logged here and never reach BackgroundException.
+            // Parse and handler failures are logged here and passed on to BackgroundException.
             try
             {
                 var surveyMode = surveyModeTranslator.ReadBytes(xmlData);
@@ -402,6 +402,7 @@ namespace X2Sdk.Devices
             catch (Exception e)
             {
                 log.Info("Error parsing surveymode: " + e.Message);
+                throw;
             }
         }
 
@@ -413,7 +414,7 @@ namespace X2Sdk.Devices
                 return;
             }
 
-            // As for surveymode, failures are logged only and not raised.
+            // As for surveymode, failures are logged and passed on.
             try
             {
                 var surveyScale = surveyScaleTranslator.ReadBytes(xmlData);
@@ -423,6 +424,7 @@ namespace X2Sdk.Devices
             catch (Exception e)
             {
                 log.Info("Error parsing surveyscale: " + e.Message);
+                throw;
             }
         }
 
@@ -599,6 +601,10 @@ namespace X2Sdk.Devices
                 return;
             }
 
+            // File delivery, detached when the connection closed, is attached again (once).
+            Connection.FileReceived -= ConnectionFileReceived;
+            Connection.FileReceived += ConnectionFileReceived;
+
             // The background thread keeps the metadata retries off the thread raising Opened and
             // does not keep the process alive on exit.
             var thread = new Thread(Initialize) { Name = "InitBaseUnit", IsBackground = true };
@@ -612,7 +618,8 @@ namespace X2Sdk.Devices
                 return;
             }
             
-            // Only file delivery is detached here; Opened and Closed stay subscribed.
+            // Only file delivery is detached here; Opened and Closed stay subscribed, and
+            // ConnectionOpened attaches it again.
             if (Connection != null)
             {
                 Connection.FileReceived -= ConnectionFileReceived;
@@ -651,12 +658,19 @@ namespace X2Sdk.Devices
         {
             UnitsKeyValueClear();
 
-            // Unlike Disconnect, this leaves the handlers attached and the keep-alive running.
+            // As in Disconnect, the keep-alive is stopped and the handlers are detached.
+            if (keepAlive != null && keepAlive.IsRunning)
+            {
+                keepAlive.Stop();
+            }
             if (Connection == null)
             {
                 return;
             }
 
+            Connection.FileReceived -= ConnectionFileReceived;
+            Connection.Opened -= ConnectionOpened;
+            Connection.Closed -= ConnectionClosed;
             if (Connection.IsOpen)
             {
                 Connection.Close();
