@@ -335,9 +335,11 @@ namespace X2Sdk.Connections
                 this.connection = new BtSdkConnection(device);
                 
                 string addr = this.btDeviceManager.GetMacAddr(device.Info.DeviceName);
-                // A device whose address cannot be resolved ends the attempt with false.
+                // A device whose address cannot be resolved ends the attempt with false, and the
+                // connection made for it is dropped.
                 if (addr == null)
                 {
+                    this.connection = null;
                     this.isStartingConnection = false;
                     return false;
                 }
@@ -406,7 +408,7 @@ namespace X2Sdk.Connections
 
         /// <summary>
         /// Wraps the library's failure in a ConnectionException whose error is derived from the
-        /// Win32Exception's ErrorCode.
+        /// Win32Exception's NativeErrorCode.
         /// </summary>
         private void BtDeviceManager_ConnectionFailed(object sender, EventArgsConnectFailure e)
         {
@@ -433,7 +435,7 @@ namespace X2Sdk.Connections
 
             if (nativeException != null)
             {
-                return nativeException.ErrorCode;
+                return nativeException.NativeErrorCode;
             }
             return -1;
         }
