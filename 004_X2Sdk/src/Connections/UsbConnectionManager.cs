@@ -82,7 +82,7 @@ namespace X2Sdk.Connections
         /// <summary>
         /// Keyed by device path, so each path has at most one connection.
         /// </summary>
-        private readonly Dictionary<string, UsbSdkConnection> connections = new Dictionary<string, UsbSdkConnection>();
+        private readonly ConcurrentDictionary<string, UsbSdkConnection> connections = new ConcurrentDictionary<string, UsbSdkConnection>();
 
         #endregion
 
@@ -129,7 +129,7 @@ namespace X2Sdk.Connections
             log.Info("Closing USB connection to {0}.", device.PathName);
 
             connection.Close();
-            this.connections.Remove(device.PathName);
+            this.connections.TryRemove(device.PathName, out connection);
 
             if (this.ConnectionUnavailable != null)
             {
@@ -156,7 +156,7 @@ namespace X2Sdk.Connections
 
             // The connection is created unopened; subscribers decide when to open it.
             var connection = new UsbSdkConnection(device);
-            this.connections.Add(device.PathName, connection);
+            this.connections.TryAdd(device.PathName, connection);
 
             if (this.ConnectionAvailable != null)
             {
