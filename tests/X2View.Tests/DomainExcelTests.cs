@@ -6,6 +6,7 @@ namespace X2View.Tests {
     using System.Linq;
     using System.Reflection;
     using System.Threading;
+    using System.Windows.Threading;
     using Microsoft.Office.Interop.Excel;
     using OfficeApplication.MSExcel;
     using X2View.Domain.ExcelConnection;
@@ -18,7 +19,8 @@ namespace X2View.Tests {
     /// stand-in Application. Under Mono no COM exists, so the controller finds no Excel and is not
     /// connected; the workbook and sheet the user would pick from its lists are handed to it here.
     /// </summary>
-    public class DomainExcelTests : IClassFixture<DomainFixture>, IDisposable {
+    [Collection(DomainCollection.Name)]
+    public class DomainExcelTests : IDisposable {
         private readonly DomainFixture fixture;
         private readonly SpreadsheetController controller;
         private readonly X2SessionController sessionController;
@@ -55,16 +57,34 @@ namespace X2View.Tests {
             Thread.CurrentThread.CurrentCulture = culture;
             controller.AutoSend = false;
             // Closing every workbook drops a connected stand-in again, as Excel's last close does.
-            foreach (Workbook open in application.Workbooks) {
-                open.Close();
-            }
+            OnDispatcher(() => {
+                foreach (Workbook open in application.Workbooks) {
+                    open.Close();
+                }
+            });
+        }
+
+        /// <summary>
+        /// Does what raises the stand-in's events on the domain's dispatcher thread. Every controller
+        /// hears these static events: those of the instrument tests' domains, made on test threads,
+        /// then only queue them instead of changing the shared workbook list beside this one.
+        /// </summary>
+        private void OnDispatcher(Action action) {
+            Exception error = null;
+            fixture.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => {
+                try {
+                    action();
+                } catch (Exception e) {
+                    error = e;
+                }
+            }));
             fixture.Drain();
+            Assert.Null(error);
         }
 
         /// <summary>Registers the stand-in as SpreadsheetWrapper registers a running Excel it finds (under Mono it finds none).</summary>
         private void Connect() {
-            typeof(SpreadsheetWrapper).GetMethod("AppendApplicationWrapper", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new ApplicationWrapper(application) });
-            fixture.Drain();
+            OnDispatcher(() => typeof(SpreadsheetWrapper).GetMethod("AppendApplicationWrapper", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new ApplicationWrapper(application) }));
         }
 
         private static Metadata Meta(string key, string name, string text, params Metadata[] children) {
@@ -160,12 +180,12 @@ namespace X2View.Tests {
 
             // With Excel found, closing the chosen workbook drops it from the list and chooses another.
             Connect();
-            var other = application.Workbooks.Add();
+            Workbook other = null;
+            OnDispatcher(() => other = application.Workbooks.Add());
             controller.Refresh();
             fixture.Drain();
             controller.SelectedWorkbook = controller.Workbooks.Single(w => w.Name == book.Name);
-            book.Close();
-            fixture.Drain();
+            OnDispatcher(() => book.Close());
             Assert.Equal(new[] { other.Name }, controller.Workbooks.Select(w => w.Name));
             Assert.Equal(other.Name, controller.SelectedWorkbook.Name);
         }

@@ -17,7 +17,7 @@ namespace X2View.Tests {
     using Xunit;
 
     /// <summary>
-    /// One domain for the session-file tests, created as the program creates it (file version 2)
+    /// One domain for the domain tests, created as the program creates it (file version 2)
     /// on a thread that runs its dispatcher, as the program's UI thread does.
     /// </summary>
     public sealed class DomainFixture : IDisposable {
@@ -54,8 +54,19 @@ namespace X2View.Tests {
         }
     }
 
+    /// <summary>
+    /// One domain for all domain tests: every spreadsheet controller hears the spreadsheet
+    /// wrapper's static events, so a second live domain would change the shared workbook list at
+    /// the same time.
+    /// </summary>
+    [CollectionDefinition(Name)]
+    public class DomainCollection : ICollectionFixture<DomainFixture> {
+        public const string Name = "Domain";
+    }
+
     /// <summary>Saving and opening session files, and the crash recovery, through the domain.</summary>
-    public class DomainSessionFileTests : IClassFixture<DomainFixture>, IDisposable {
+    [Collection(DomainCollection.Name)]
+    public class DomainSessionFileTests : IDisposable {
         private readonly DomainFixture fixture;
         private readonly X2Domain domain;
         private readonly string folder = Path.Combine(Path.GetTempPath(), "x2v-tests-" + Guid.NewGuid().ToString("N"));
