@@ -61,6 +61,9 @@ namespace X2Sdk.Devices
 
         private KeepAlive keepAlive;
 
+        /// <summary>Set while file delivery is detached after the connection closed.</summary>
+        private bool fileDeliveryDetached;
+
         /// <summary>
         /// Gets a readonly snapshot list of the available sensors at the point of time invoking the method.
         /// Note: To refresh the collection the method has to be invoked again.
@@ -601,9 +604,13 @@ namespace X2Sdk.Devices
                 return;
             }
 
-            // File delivery, detached when the connection closed, is attached again (once).
-            Connection.FileReceived -= ConnectionFileReceived;
-            Connection.FileReceived += ConnectionFileReceived;
+            // File delivery, detached when the connection closed, is attached again. It is never
+            // detached here, so no file that the new link delivers meanwhile is dropped.
+            if (fileDeliveryDetached)
+            {
+                Connection.FileReceived += ConnectionFileReceived;
+                fileDeliveryDetached = false;
+            }
 
             // The background thread keeps the metadata retries off the thread raising Opened and
             // does not keep the process alive on exit.
@@ -623,6 +630,7 @@ namespace X2Sdk.Devices
             if (Connection != null)
             {
                 Connection.FileReceived -= ConnectionFileReceived;
+                fileDeliveryDetached = true;
             }
         }
 
