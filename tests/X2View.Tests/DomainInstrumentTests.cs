@@ -226,8 +226,11 @@ namespace X2View.Tests {
             Assert.Equal(autoReset.Value, readBack.Items.OfType<BooleanSetting>().Single().Value);
             Assert.Equal(filter.Value, readBack.Items.OfType<EnumSetting>().Single().Value);
             Assert.Equal(delay.Value, readBack.Items.OfType<RangeSetting>().Single().Value);
-            // The unit pushes the settings back; the probe shows them.
-            WaitUntil(() => Controller.ProbeStatus.First(p => p.Key == "Mas").ProbeSettings.Items.OfType<EnumSetting>().Single().Value == filter.Value);
+            // The unit pushes the settings back; the probe shows them (it has none before the first push).
+            WaitUntil(() => {
+                var shown = Controller.ProbeStatus.First(p => p.Key == "Mas").ProbeSettings;
+                return shown != null && shown.Items.OfType<EnumSetting>().Single().Value == filter.Value;
+            });
         }
 
         [Fact]
