@@ -1,5 +1,5 @@
 // Stand-in for the third-party WPF chart library "Visiblox.Charts", which no package registry
-// serves. It holds only the members X2View's chart code (005_X2ViewGUI/src/Views/Chart) calls, so
+// serves. It holds only the members X2View's chart code (X2View.GUI/src/Views/Chart) calls, so
 // the GUI compiles: a chart with series, linear axes with zoom, and behaviours that receive the
 // chart and its behaviour canvas. It draws nothing; WPF does not run on the build machine.
 using System;
