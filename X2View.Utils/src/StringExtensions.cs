@@ -23,9 +23,8 @@ namespace X2View.Utils {
             if (thisString.Length < searchString.Length){
                 return 0;
             }
-            int searchStringLength = searchString.Length;
             // Counts non-overlapping matches: "aaa" with "aa" leaves "a", so (3 - 1) / 2 = 1.
-            return (thisString.Length - thisString.Replace(searchString, "").Length) / searchStringLength;
+            return (thisString.Length - thisString.Replace(searchString, "").Length) / searchString.Length;
         }
     }
 }
