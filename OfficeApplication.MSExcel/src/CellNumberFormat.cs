@@ -56,7 +56,7 @@ namespace OfficeApplication.MSExcel
                         // A null Data gives an empty string, so the format becomes "0" and the
                         // cell is cleared.
                         var dataText = Data.ToString();
-                        var newNumberFormat = NewGetNumberFormat(dataText);
+                        var newNumberFormat = GetNumberFormat(dataText);
 
                         ((Range) worksheet.Cells[Row, Column]).NumberFormat = newNumberFormat;
                         worksheet.Cells[Row, Column] = dataText;
@@ -77,19 +77,19 @@ namespace OfficeApplication.MSExcel
         /// Builds a format with as many decimal zeros as the text has, e.g. "12.340" gives "0.000"
         /// and "7" gives "0".
         /// </summary>
-        private static string NewGetNumberFormat(string value)
+        private static string GetNumberFormat(string value)
         {
-            var integers = "0";
+            var format = "0";
             if (value.Contains("."))
             {
-                integers += ".";
+                format += ".";
                 var decimalDigits = value.Split(".".ToCharArray());
                 for (var i = 0; i < decimalDigits[1].Length; i++)
                 {
-                    integers += "0";
+                    format += "0";
                 }
             }
-            return integers;
+            return format;
         }
 
         public override string ToString()

@@ -76,8 +76,8 @@ namespace OfficeApplication.MSExcel
             // weight, and it is shared by all charts. An empty valueAxisData throws here because
             // charts[0] does not exist.
             double widthInPoints = (double)chartsSheet.Columns.ColumnWidth + Convert.ToDouble(charts[0].ChartArea.Border.Weight.ToString());
-            var left = (double)chartsSheet.Rows.Top;
-            var top = left + (double)chartsSheet.Rows.RowHeight;
+            var rowsTop = (double)chartsSheet.Rows.Top;
+            var top = rowsTop + (double)chartsSheet.Rows.RowHeight;
 
             foreach (var chart in charts)
             {

@@ -563,10 +563,10 @@ namespace OfficeApplication.MSExcel
 
                     range = dataChart.Worksheet.Range[cbd.DataColumnStart.Name, cbd.DataColumnEnd.Name];
                     var values = new T[cbd.DataColumn.Count, 1];
-                    IList<T> dateValues = cbd.DataColumn;
-                    for (var i = 0; i < dateValues.Count; i++)
+                    IList<T> columnValues = cbd.DataColumn;
+                    for (var i = 0; i < columnValues.Count; i++)
                     {
-                        values[i, 0] = dateValues[i];
+                        values[i, 0] = columnValues[i];
                     }
                     range.Value2 = values;
                 }
