@@ -44,8 +44,7 @@ namespace OfficeApplication.MSExcel
 
         public override string ToString()
         {
-            var worksheetsToString = ListWorksheets();
-            return WorkbookName + ": " + worksheetsToString;
+            return WorkbookName + ": " + ListWorksheets();
         }
 
         /// <summary>

@@ -130,8 +130,7 @@ namespace OfficeApplication.MSExcel
                 NotifyCommunicationError();
                 return applicationWrapper;
             }
-            applicationWrapper = new ApplicationWrapper(application);
-            return applicationWrapper;
+            return new ApplicationWrapper(application);
         }
 
         private static bool IsNullOrEmpty(ApplicationWrapper applicationWrapper)
@@ -255,8 +254,7 @@ namespace OfficeApplication.MSExcel
             {
                 return;
             }
-            var newArgs = new EventArgsWorkbookClose(closingWorkbook);
-            WorkbookClose(null, newArgs);
+            WorkbookClose(null, new EventArgsWorkbookClose(closingWorkbook));
         }
 
         private static void NotifyConnectionChanged()
