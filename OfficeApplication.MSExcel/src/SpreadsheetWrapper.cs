@@ -130,8 +130,7 @@ namespace OfficeApplication.MSExcel
                 NotifyCommunicationError();
                 return applicationWrapper;
             }
-            applicationWrapper = new ApplicationWrapper(application);
-            return applicationWrapper;
+            return new ApplicationWrapper(application);
         }
 
         private static bool IsNullOrEmpty(ApplicationWrapper applicationWrapper)
@@ -255,8 +254,7 @@ namespace OfficeApplication.MSExcel
             {
                 return;
             }
-            var newArgs = new EventArgsWorkbookClose(closingWorkbook);
-            WorkbookClose(null, newArgs);
+            WorkbookClose(null, new EventArgsWorkbookClose(closingWorkbook));
         }
 
         private static void NotifyConnectionChanged()
@@ -563,10 +561,10 @@ namespace OfficeApplication.MSExcel
 
                     range = dataChart.Worksheet.Range[cbd.DataColumnStart.Name, cbd.DataColumnEnd.Name];
                     var values = new T[cbd.DataColumn.Count, 1];
-                    IList<T> dateValues = cbd.DataColumn;
-                    for (var i = 0; i < dateValues.Count; i++)
+                    IList<T> columnValues = cbd.DataColumn;
+                    for (var i = 0; i < columnValues.Count; i++)
                     {
-                        values[i, 0] = dateValues[i];
+                        values[i, 0] = columnValues[i];
                     }
                     range.Value2 = values;
                 }
