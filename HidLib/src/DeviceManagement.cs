@@ -8,8 +8,8 @@ namespace HidLib {
     /// </summary>
     internal sealed class DeviceManagement {
         internal enum DBT : long {
-            DevicearrivalDEVICE = 0x8000,
-            Deviceremovecompletcomplete = 0x8004
+            DeviceArrival = 0x8000,
+            DeviceRemoveComplete = 0x8004
         }
 
         private const int DBT_DEVTYP_DEVICEINTERFACE = 5;

@@ -149,7 +149,7 @@ namespace HidLib
             if (m.Msg != 537) return;
 
             // ToInt64 compares WParam the same way in 32-bit and 64-bit processes.
-            if (m.WParam.ToInt64() == ((long)DeviceManagement.DBT.DevicearrivalDEVICE))
+            if (m.WParam.ToInt64() == ((long)DeviceManagement.DBT.DeviceArrival))
             {
                 //get the device path name that windows assigns to the device.
                 String devicePathName = deviceManagement.GetDevicePathName(m);
@@ -181,7 +181,7 @@ namespace HidLib
                 }
             }
 
-            else if (m.WParam.ToInt64() == ((long)DeviceManagement.DBT.Deviceremovecompletcomplete))
+            else if (m.WParam.ToInt64() == ((long)DeviceManagement.DBT.DeviceRemoveComplete))
             {
                 String devicePathName = deviceManagement.GetDevicePathName(m);
                 if (devicePathName != string.Empty)
