@@ -144,9 +144,8 @@ namespace HidLib
         /// <param name="m"></param>
         public void OnWndProcMessage(ref Message m)
         {
-            // 537 is 0x0219, the same WM_DEVICECHANGE value as wmDevicechange in HidWindow. Every
-            // other message is ignored.
-            if (m.Msg != 537) return;
+            // Every message other than WM_DEVICECHANGE is ignored.
+            if (m.Msg != HidWindow.wmDevicechange) return;
 
             // ToInt64 compares WParam the same way in 32-bit and 64-bit processes.
             if (m.WParam.ToInt64() == ((long)DeviceManagement.DBT.DeviceArrival))

@@ -14,7 +14,7 @@ namespace HidLib
         /// Do not change this!<br/>
         /// This is the windows message.
         /// </summary>
-        private const int wmDevicechange = 0X0219;
+        internal const int wmDevicechange = 0X0219;
 
         /// <summary>
         /// The ref parameter lets the Message struct reach subscribers without a copy and lets them
