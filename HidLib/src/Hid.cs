@@ -401,7 +401,7 @@ namespace HidLib {
                 } finally {
                     if (eventObject != IntPtr.Zero)
                         FileIO.CloseHandle(eventObject);
-                    if ((IntPtr)hidOverlapped != (IntPtr)0)
+                    if (hidOverlapped != null)
                         Overlapped.Free(hidOverlapped);
                     if (unmanagedInputBuffer != IntPtr.Zero)
                         Marshal.FreeHGlobal(unmanagedInputBuffer);
@@ -493,7 +493,7 @@ namespace HidLib {
                 } finally {
                     if (eventObject != IntPtr.Zero)
                         FileIO.CloseHandle(eventObject);
-                    if ((IntPtr)hidOverlapped != (IntPtr)0)
+                    if (hidOverlapped != null)
                         Overlapped.Free(hidOverlapped);
                 }
             }
