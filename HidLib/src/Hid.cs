@@ -185,8 +185,7 @@ namespace HidLib {
 
         internal bool FlushQueue(SafeFileHandle hidHandle) {
             try {
-                var success = HidD_FlushQueue(hidHandle);
-                return success;
+                return HidD_FlushQueue(hidHandle);
             } catch (Exception ex) {
                 DisplayException(moduleName, ex);
                 throw;
@@ -260,8 +259,7 @@ namespace HidLib {
             try {
                 var osInfo = Environment.OSVersion;
                 var win98 = new Version(4, 10, 2183);
-                var isWin98 = osInfo.Version < win98;
-                return isWin98;
+                return osInfo.Version < win98;
             } catch (Exception ex) {
                 DisplayException(moduleName, ex);
                 throw;
@@ -424,8 +422,7 @@ namespace HidLib {
                 // Function returns TRUE if successful; otherwise it returns FALSE
                 // Requirements: the class of HID device must support Feature reports
                 try {
-                    var success = HidD_SetFeature(hidHandle, outFeatureReportBuffer, outFeatureReportBuffer.Length);
-                    return success;
+                    return HidD_SetFeature(hidHandle, outFeatureReportBuffer, outFeatureReportBuffer.Length);
                 } catch (Exception ex) {
                     DisplayException(moduleName, ex);
                     throw;
@@ -437,8 +434,7 @@ namespace HidLib {
             // uses HidD_SetOutputReport
             internal override bool Write(byte[] outputReportBuffer, SafeFileHandle hidHandle) {
                 try {
-                    var success = HidD_SetOutputReport(hidHandle, outputReportBuffer, outputReportBuffer.Length);
-                    return success;
+                    return HidD_SetOutputReport(hidHandle, outputReportBuffer, outputReportBuffer.Length);
                 } catch (Exception ex) {
                     DisplayException(moduleName, ex);
                     throw;
