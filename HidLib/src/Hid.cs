@@ -69,8 +69,8 @@ namespace HidLib {
         /// <summary>
         /// An empty list never matches, so the device is closed.
         /// </summary>
-        private bool PidsContainsProductId(IEnumerable<ushort> pids, ushort ProductId) {
-            foreach (var pid in pids) if (pid == ProductId) return true;
+        private bool PidsContainsProductId(IEnumerable<ushort> pids, ushort productId) {
+            foreach (var pid in pids) if (pid == productId) return true;
             return false;
         }
 
