@@ -11,21 +11,21 @@ namespace HidLib.Properties
         /// <summary>
         /// A constructor to annotate the method with.
         /// </summary>
-        /// <param name="fdt"><b>Inspect-Code</b> will check for the return value, to match this annotation</param>
-        public ContractAnnotationAttribute([NotNull] string fdt)
-            : this(fdt, false)
+        /// <param name="contract"><b>Inspect-Code</b> will check for the return value, to match this annotation</param>
+        public ContractAnnotationAttribute([NotNull] string contract)
+            : this(contract, false)
         {
         }
 
         /// <summary>
         /// A constructor to annotate the method with, optionally forcing full states.
         /// </summary>
-        /// <param name="fdt"><b>Inspect-Code</b> will check for the return value, to match this annotation</param>
+        /// <param name="contract"><b>Inspect-Code</b> will check for the return value, to match this annotation</param>
         /// <param name="forceFullStates">Whether all states must be given.</param>
-        public ContractAnnotationAttribute([NotNull] string fdt, bool forceFullStates)
+        public ContractAnnotationAttribute([NotNull] string contract, bool forceFullStates)
         {
             // The contract text is stored unchanged. Nothing here parses or checks it.
-            FDT = fdt;
+            Contract = contract;
             // The single-argument constructor always passes false here.
             ForceFullStates = forceFullStates;
         }
@@ -33,7 +33,7 @@ namespace HidLib.Properties
         /// <summary>
         /// The contract annotation text.
         /// </summary>
-        public string FDT { get; private set; }
+        public string Contract { get; private set; }
         /// <summary>
         /// Whether all states must be given.
         /// </summary>
