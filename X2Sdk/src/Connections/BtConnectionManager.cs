@@ -447,9 +447,9 @@ namespace X2Sdk.Connections
         {
             switch (errorCode)
             {
-                case (int) 0x274c:
+                case 0x274c:
                     return ConnectionError.BaseunitDistantOrAdapterNotAttached;
-                case (int) 0x2750:
+                case 0x2750:
                     return ConnectionError.BaseunitConnectedOtherPcBth;
                 default:
                     return ConnectionError.Unknown;

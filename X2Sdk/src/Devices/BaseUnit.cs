@@ -469,7 +469,7 @@ namespace X2Sdk.Devices
                 else if (sensor != null)
                 {
                     // One of our existing sensors connection state has changed.
-                    ((Sensor)sensor).UpdateSensorState(state);
+                    sensor.UpdateSensorState(state);
                 }
                 else
                 {
@@ -523,7 +523,7 @@ namespace X2Sdk.Devices
                 return;
             }
 
-            ((Sensor)sensor).UpdateSensorSettings(settings);
+            sensor.UpdateSensorSettings(settings);
             log.Debug("Settings changed for {0}.", sensor.Name);
         }
 
