@@ -4,6 +4,7 @@ using System.Net;
 using System.Threading;
 using System.Windows.Threading;
 using NLog;
+using X2Sdk.Constants;
 using X2Sdk.Exceptions;
 using X2Sdk.Interfaces;
 
@@ -143,7 +144,7 @@ namespace X2Sdk.Connections
             {
                 // Reading the identity file is the reachability check. Any failure, a timeout
                 // included, becomes a ConnectionException before the polling thread starts.
-                this.ReadFile("/meta/BaseUnit/identity.xml");
+                this.ReadFile(VirtualFilesConstants.IdentityFileName);
 
                 // IsOpen is set first: the polling thread runs only while it is true.
                 this.IsOpen = true;
