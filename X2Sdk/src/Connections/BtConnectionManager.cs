@@ -515,7 +515,7 @@ namespace X2Sdk.Connections
         {
             // BaseunitsChanged fires only when the names differ from the snapshot in count or
             // membership. SearchFinished fires on every call, also when zero units are found.
-            bool notUpdatedBefore = false;
+            bool namesChanged = false;
             log.Debug("BtDeviceManagerBaseunitsChanged " + this.btDeviceManager.BaseunitNames.Count + " First:" + (this.btDeviceManager.BaseunitNames.Count > 0 ? this.btDeviceManager.BaseunitNames.First() : "<none>"));
             if (this.lastFoundBaseUnitNames.Count != this.btDeviceManager.BaseunitNames.Count ||
                 !this.btDeviceManager.BaseunitNames.All(this.lastFoundBaseUnitNames.Contains))
@@ -527,11 +527,11 @@ namespace X2Sdk.Connections
                     return;
                 }
                 this.lastFoundBaseUnitNames.AddRange(this.btDeviceManager.BaseunitNames);
-                notUpdatedBefore = true;
+                namesChanged = true;
             }
 
             // sometimes search is finished and new device is added - so let app handle base unit changes after search is finished
-            if (notUpdatedBefore)
+            if (namesChanged)
             {
                 this.OnBaseUnitsChanged();
             }

@@ -108,7 +108,7 @@ namespace X2Sdk.Devices
             // Both reads go to the base unit and may throw, so a sensor whose icon or layout
             // cannot be read is never constructed. They take the connection parameter because the
             // field is assigned only afterwards.
-            ReadMetaFiles(connection);
+            ReadIcon(connection);
             ReadPanelLayout(connection);
             this.connection = connection;
         }
@@ -146,7 +146,7 @@ namespace X2Sdk.Devices
             OnPropertyChanged(SettingsPropertyName);
         }
 
-        private void ReadMetaFiles(ISdkConnection connection)
+        private void ReadIcon(ISdkConnection connection)
         {
             // The stream is left open because Bitmap(Stream) requires it to stay open for the
             // bitmap's lifetime.
