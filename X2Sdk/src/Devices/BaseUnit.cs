@@ -20,11 +20,11 @@ namespace X2Sdk.Devices
     /// </summary>
     public class BaseUnit : IDisposable
     {
+        private static readonly NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
         /// <summary>
         /// Guards the sensors collection. State events change it under this lock, and Sensors copies
         /// it under the lock.
         /// </summary>
-        private static readonly NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
         private readonly object lockObject = new object();
 
         /// <summary>
