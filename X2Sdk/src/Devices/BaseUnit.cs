@@ -20,11 +20,11 @@ namespace X2Sdk.Devices
     /// </summary>
     public class BaseUnit : IDisposable
     {
+        private static readonly NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
         /// <summary>
         /// Guards the sensors collection. State events change it under this lock, and Sensors copies
         /// it under the lock.
         /// </summary>
-        private static readonly NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
         private readonly object lockObject = new object();
 
         /// <summary>
@@ -469,7 +469,7 @@ namespace X2Sdk.Devices
                 else if (sensor != null)
                 {
                     // One of our existing sensors connection state has changed.
-                    ((Sensor)sensor).UpdateSensorState(state);
+                    sensor.UpdateSensorState(state);
                 }
                 else
                 {
@@ -523,7 +523,7 @@ namespace X2Sdk.Devices
                 return;
             }
 
-            ((Sensor)sensor).UpdateSensorSettings(settings);
+            sensor.UpdateSensorSettings(settings);
             log.Debug("Settings changed for {0}.", sensor.Name);
         }
 
