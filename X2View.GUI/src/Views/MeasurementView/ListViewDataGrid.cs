@@ -298,12 +298,11 @@ namespace X2View.GUI.Views.MeasurementView
                 return true;
 
             bool measurementIsCompleted = IsCompleted(measurement);
-            bool lastMeasurementWasStarted = lastAddedType == MeasurementType.Completed;
-            // True when less than 800 ms has passed since the last completed measurement, despite
-            // the name.
-            bool timePassedHasBeenSignificant = (DateTime.Now - lastCompleteAddedTime).TotalMilliseconds < 800;
+            bool lastMeasurementWasCompleted = lastAddedType == MeasurementType.Completed;
+            // True when less than 800 ms has passed since the last completed measurement.
+            bool timePassedHasBeenShort = (DateTime.Now - lastCompleteAddedTime).TotalMilliseconds < 800;
             bool measurementWasFollowedBySecondOfTwoAutomaticMeasurements =
-                    lastMeasurementWasStarted && timePassedHasBeenSignificant;
+                    lastMeasurementWasCompleted && timePassedHasBeenShort;
 
 
             // A non-completed item scrolls only when the previous item was Completed and was added
