@@ -213,9 +213,9 @@ namespace X2View.GUI.ViewModels {
             var measurements = new List<MeasurementIdentifyer>();
             // Sessions are ordered by start time, so ids reach the meter in chronological session
             // order. Within a session the meter's id order is kept.
-            var sortedSelectedMeasurments = SortSessions(SelectedSessions);
+            var sortedSelectedSessions = SortSessions(SelectedSessions);
             var alreadyImportedMeasurements = SessionController.Session.Measurements;
-            foreach (var selectedSession in sortedSelectedMeasurments) {
+            foreach (var selectedSession in sortedSelectedSessions) {
                 foreach (var measurementId in selectedSession.MeasurementIds) {
                     // Only a Completed record with the same id counts as already imported.
                     IMeasurement sameAlreadyImportedMeasurment = alreadyImportedMeasurements.FirstOrDefault(
@@ -256,9 +256,9 @@ namespace X2View.GUI.ViewModels {
                     // session with even one imported record is skipped whole, so this command
                     // never completes a partly imported session.
                     var simpleSession = InstrumentController.GetSession(session.Id);
-                    var shouldImportFromEmptySession = simpleSession == null || !InInterval(simpleSession.StartDate);
-                    var alreayImportedSession = !shouldImportFromEmptySession && SessionAlreadyAdded(simpleSession);
-                    if (shouldImportFromEmptySession || alreayImportedSession)
+                    var sessionMissingOrOutsideDay = simpleSession == null || !InInterval(simpleSession.StartDate);
+                    var alreadyImportedSession = !sessionMissingOrOutsideDay && SessionAlreadyAdded(simpleSession);
+                    if (sessionMissingOrOutsideDay || alreadyImportedSession)
                         continue;
 
                     measurementIDs.AddRange(simpleSession.MeasurementIds);
