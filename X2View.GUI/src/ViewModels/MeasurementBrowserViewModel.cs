@@ -100,8 +100,7 @@ namespace X2View.GUI.ViewModels {
 
             // Uses >= rather than ==, so a session with no measurement ids counts as imported (0
             // >= 0). With 3 ids and 3 imported Completed records, the session is imported.
-            var sessionIsImported = importedAmountOfMeasurements >= totalAmountOfMeasurements;
-            return sessionIsImported;
+            return importedAmountOfMeasurements >= totalAmountOfMeasurements;
         }
 
         private int CountImportedMeasurementOf(SimpleSession session) {
@@ -226,8 +225,7 @@ namespace X2View.GUI.ViewModels {
                 }
             }
 
-            var sortedMeasurements = measurements;
-            return sortedMeasurements;
+            return measurements;
         }
 
         private static IEnumerable<SimpleSession> SortSessions(IEnumerable<SimpleSession> list) {

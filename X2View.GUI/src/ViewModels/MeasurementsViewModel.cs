@@ -107,8 +107,7 @@ namespace X2View.GUI.ViewModels {
         }
 
         private static CustomDialogResult GetDeleteConfirmResult() {
-            var result = DialogManager.ShowCustomMessageBox(Strings.ListViewDataGrid_Delete_the_currently_selected_rows, Strings.ListViewDataGrid_Delete_row_confirmation, System.Windows.Forms.MessageBoxButtons.YesNo, null, false);
-            return result;
+            return DialogManager.ShowCustomMessageBox(Strings.ListViewDataGrid_Delete_the_currently_selected_rows, Strings.ListViewDataGrid_Delete_row_confirmation, System.Windows.Forms.MessageBoxButtons.YesNo, null, false);
         }
 
         private void PerformDeleteOnSelectedMeasurements() {

@@ -222,9 +222,7 @@ namespace X2View.GUI.Views.Chart
             timeUnit = GetTimeUnit(parts[1]);
             // The dose unit is the text between '[' and the last '/', for example "µSv/h]" gives
             // "µSv".
-            string unit = parts[1].Substring(0, parts[1].LastIndexOf('/'));
-
-            return unit;
+            return parts[1].Substring(0, parts[1].LastIndexOf('/'));
         }
 
         private static bool IsValidTimeUnit(string perTimeUnit)

@@ -409,8 +409,7 @@ namespace X2View.GUI.Views.MeasurementView
 			foreach (GridViewItem child in Children)
 			{
 				// A key that no longer matches any value sets the item's value to null.
-				MeasurementValue key = GetMeasurementValue(child.Key);
-				child.MeasurementValue = key;
+				child.MeasurementValue = GetMeasurementValue(child.Key);
 			}
 		}
 	}
