@@ -35,7 +35,7 @@ namespace X2View.GUI.Views.MeasurementView
 		{
 			var doseBar = d as DoseBar;
 			if (Math.Abs(doseBar.lastPeak - doseBar.Peak) > 0.00001)
-				Repaint(d as DoseBar);
+				Repaint(doseBar);
 			doseBar.lastPeak = doseBar.Peak;
 		}
 
@@ -52,7 +52,7 @@ namespace X2View.GUI.Views.MeasurementView
 		{
 			var doseBar = d as DoseBar;
 			if (Math.Abs(doseBar.lastLevel - doseBar.Level) > 0.00001)
-				Repaint(d as DoseBar);
+				Repaint(doseBar);
 			doseBar.lastLevel = doseBar.Level;
 		}
 
@@ -113,7 +113,7 @@ namespace X2View.GUI.Views.MeasurementView
 
 				// Peak is capped at 1 so the marker stays inside the bar; the 2 subtracted below
 				// centres the 4-wide marker on the peak, clamped at 0 near the left edge.
-				float peak = Peak <= 1 ? Peak : (float)1;
+				float peak = Peak <= 1 ? Peak : 1;
 				Thickness margin = _peak.Margin;
 				double newMargin = _totalBar.ActualWidth * peak - 2;
 				if (newMargin < 0)
@@ -127,7 +127,7 @@ namespace X2View.GUI.Views.MeasurementView
 		{
 			// Level is a fraction of the full width and is capped at 1; an infinite Level
 			// therefore fills the whole bar.
-			float level = (float)(Level > 1 ? 1 : Level);
+			float level = Level > 1 ? 1 : Level;
 			_bar.Width = _totalBar.ActualWidth * level;
 		}
 
