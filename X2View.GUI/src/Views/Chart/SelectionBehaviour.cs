@@ -122,7 +122,7 @@ namespace X2View.GUI.Views.Chart
       {
         // Converts the pixel bounds into data values under the current zoom, so the times match
         // what is on screen.
-        double xMiddle =
+        double xStart =
           (double) this.Chart.XAxis.GetRenderPositionAsDataValueWithZoom(this.interval[0]);
         
         double xStop =
@@ -132,9 +132,9 @@ namespace X2View.GUI.Views.Chart
         {
           MetaData = new SelectionMetadata
           {
-            Duration = (decimal) Math.Abs(xMiddle - xStop),
-            StartTime = (decimal) Math.Min(xMiddle, xStop),
-            StopTime = (decimal) Math.Max(xMiddle, xStop)
+            Duration = (decimal) Math.Abs(xStart - xStop),
+            StartTime = (decimal) Math.Min(xStart, xStop),
+            StopTime = (decimal) Math.Max(xStart, xStop)
           },
           Results = new List<SelectionResult>()
         };

@@ -112,8 +112,8 @@ namespace X2View.GUI.Views.Chart
             int significantDigits = GetSignificantDigits(result.Name);
             var label = result.Name;
             string peaks = GetDosePeaks(result, significantDigits);
-            object poData = GetTotalDose(result, significantDigits);
-            return label + lf + peaks + lf + poData;
+            object totalDose = GetTotalDose(result, significantDigits);
+            return label + lf + peaks + lf + totalDose;
         }
 
         /// <summary>
