@@ -17,10 +17,10 @@ namespace X2View.GUI.Converters
         public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             string sessionId = (string)values[0];
-            ISessionController device = ((ISessionController)values[1]);
+            ISessionController sessionController = (ISessionController)values[1];
             // Stored in a field so the counter below reads the same session; the instance holds
-            // the last device's measurements between calls.
-            importedMeasurements = device.Session.Measurements;
+            // the last session controller's measurements between calls.
+            importedMeasurements = sessionController.Session.Measurements;
 
             List<MeasurementIdentifyer> allMeasurementsOfFile = (List<MeasurementIdentifyer>)values[2];
 

@@ -24,9 +24,9 @@ namespace X2View.GUI.Dialogs
         /// </summary>
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs dependencyPropertyChangedEventArgs)
         {
-            var collection = dependencyPropertyChangedEventArgs.NewValue as ViewModels.ConnectionsViewModel;
-            if (collection != null)
-                collection.AvailableUpdates.CollectionChanged += AvailableUpdatesOnCollectionChanged;
+            var viewModel = dependencyPropertyChangedEventArgs.NewValue as ViewModels.ConnectionsViewModel;
+            if (viewModel != null)
+                viewModel.AvailableUpdates.CollectionChanged += AvailableUpdatesOnCollectionChanged;
         }
 
         private void AvailableUpdatesOnCollectionChanged(object sender, NotifyCollectionChangedEventArgs notifyCollectionChangedEventArgs)
@@ -50,9 +50,9 @@ namespace X2View.GUI.Dialogs
         /// </summary>
         protected override void OnClosed(System.EventArgs e)
         {
-            var collection = DataContext as ViewModels.ConnectionsViewModel;
-            if (collection != null)
-                collection.AvailableUpdates.CollectionChanged -= AvailableUpdatesOnCollectionChanged;
+            var viewModel = DataContext as ViewModels.ConnectionsViewModel;
+            if (viewModel != null)
+                viewModel.AvailableUpdates.CollectionChanged -= AvailableUpdatesOnCollectionChanged;
             base.OnClosed(e);
         }
 

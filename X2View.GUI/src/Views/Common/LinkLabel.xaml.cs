@@ -102,11 +102,11 @@ namespace X2View.GUI.Views.Common
 
             // Only a RelayCommand is run; any other ICommand assigned to Command is ignored, and
             // CommandTarget is never consulted.
-            var routedCommand = command as X2View.GUI.Utilities.RelayCommand;
-            if (routedCommand != null
-                && routedCommand.CanExecute(parameter))
+            var relayCommand = command as X2View.GUI.Utilities.RelayCommand;
+            if (relayCommand != null
+                && relayCommand.CanExecute(parameter))
             {
-                routedCommand.Execute(parameter);
+                relayCommand.Execute(parameter);
             }
         }
     }
