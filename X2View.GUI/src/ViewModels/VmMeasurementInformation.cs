@@ -64,11 +64,11 @@ namespace X2View.GUI.ViewModels {
 
             // The tab variant is used for the clipboard so that the fields are split by tabs.
             var format = useTabs ? "{0}\t{1}\t{2}" : "{0} {1} – {2}";
-            var argTitle = Strings.MeasurementInformation_MeasurementNrLabel;
-            var arg1 = SessionController.SelectedMeasurement.Number;
+            var label = Strings.MeasurementInformation_MeasurementNrLabel;
+            var number = SessionController.SelectedMeasurement.Number;
             // "g" is short date plus short time in the user's culture.
-            var arg2 = SessionController.SelectedMeasurement.DateTime.ToString("g", CultureInfo.CurrentCulture);
-            return string.Format(format, argTitle, arg1, arg2);
+            var dateTime = SessionController.SelectedMeasurement.DateTime.ToString("g", CultureInfo.CurrentCulture);
+            return string.Format(format, label, number, dateTime);
         }
 
         private void CopyExecuted(object obj) {

@@ -90,11 +90,11 @@ namespace X2View.GUI.Views.MeasurementView
 
 		private void AttachChangeListeners()
 		{
-			var prop = DependencyPropertyDescriptor.FromProperty(ContentProperty, typeof(GridViewDataGrid));
-			prop.AddValueChanged(this, OnMeasurementContentChanged);
+			var contentDescriptor = DependencyPropertyDescriptor.FromProperty(ContentProperty, typeof(GridViewDataGrid));
+			contentDescriptor.AddValueChanged(this, OnMeasurementContentChanged);
 
-			var prop2 = DependencyPropertyDescriptor.FromProperty(PanelLayoutProperty, typeof(GridViewDataGrid));
-			prop2.AddValueChanged(this, OnMeasurementLayoutChanged);
+			var layoutDescriptor = DependencyPropertyDescriptor.FromProperty(PanelLayoutProperty, typeof(GridViewDataGrid));
+			layoutDescriptor.AddValueChanged(this, OnMeasurementLayoutChanged);
 		}
 
 		/// <summary>
