@@ -16,9 +16,9 @@ namespace X2View.GUI
     public partial class MainWindow
     {
         private const int resizeableHeaderHeight = 28;
-        private const int resizeableHeaderHeightForChart = 22;
+        private const int resizeableHeaderHeightForInformation = 22;
         private readonly GridLength minimizedGridLength = new GridLength(resizeableHeaderHeight);
-        private readonly GridLength minimizedGridLengthForInformation = new GridLength(resizeableHeaderHeightForChart);
+        private readonly GridLength minimizedGridLengthForInformation = new GridLength(resizeableHeaderHeightForInformation);
         private WindowState fullWindowState;
         private bool handledSaveCase;
         public MainWindowViewModel VmMainWindow { get; set; }

@@ -46,7 +46,7 @@ namespace X2View.GUI.Dialogs
             {
                 AddDetectorSettings();
             }
-            (DataContext as SettingsViewModel).ProbeConnectedAndReady += ProbeStatusOnPropertyChanged;
+            (DataContext as SettingsViewModel).ProbeConnectedAndReady += OnProbeConnectedAndReady;
             (DataContext as SettingsViewModel).SettingsSaved += OnSettingsSaved;
             // Hooked after loading, so initial values set by bindings do not mark the settings
             // dirty.
@@ -62,13 +62,13 @@ namespace X2View.GUI.Dialogs
             Close();
         }
 
-        private void ProbeStatusOnPropertyChanged()
+        private void OnProbeConnectedAndReady()
         {
             // The readiness event can come from a non-UI thread; the controls must be built on the
             // dispatcher thread.
             if (!Dispatcher.CheckAccess())
             {
-                Dispatcher.BeginInvoke(new Action(ProbeStatusOnPropertyChanged));
+                Dispatcher.BeginInvoke(new Action(OnProbeConnectedAndReady));
                 return;
             }
             AddDetectorSettings();
@@ -141,7 +141,7 @@ namespace X2View.GUI.Dialogs
         /// </summary>
         protected override void OnClosed(EventArgs e)
         {
-            (DataContext as SettingsViewModel).ProbeConnectedAndReady -= ProbeStatusOnPropertyChanged;
+            (DataContext as SettingsViewModel).ProbeConnectedAndReady -= OnProbeConnectedAndReady;
             (DataContext as SettingsViewModel).SettingsSaved -= OnSettingsSaved;
             checkBoxSound.Checked -= CheckBoxChanged;
             checkBoxSound.Unchecked -= CheckBoxChanged;
