@@ -100,8 +100,7 @@ namespace X2View.GUI.ViewModels {
 
             // Uses >= rather than ==, so a session with no measurement ids counts as imported (0
             // >= 0). With 3 ids and 3 imported Completed records, the session is imported.
-            var sessionIsImported = importedAmountOfMeasurements >= totalAmountOfMeasurements;
-            return sessionIsImported;
+            return importedAmountOfMeasurements >= totalAmountOfMeasurements;
         }
 
         private int CountImportedMeasurementOf(SimpleSession session) {
@@ -213,9 +212,9 @@ namespace X2View.GUI.ViewModels {
             var measurements = new List<MeasurementIdentifyer>();
             // Sessions are ordered by start time, so ids reach the meter in chronological session
             // order. Within a session the meter's id order is kept.
-            var sortedSelectedMeasurments = SortSessions(SelectedSessions);
+            var sortedSelectedSessions = SortSessions(SelectedSessions);
             var alreadyImportedMeasurements = SessionController.Session.Measurements;
-            foreach (var selectedSession in sortedSelectedMeasurments) {
+            foreach (var selectedSession in sortedSelectedSessions) {
                 foreach (var measurementId in selectedSession.MeasurementIds) {
                     // Only a Completed record with the same id counts as already imported.
                     IMeasurement sameAlreadyImportedMeasurment = alreadyImportedMeasurements.FirstOrDefault(
@@ -226,8 +225,7 @@ namespace X2View.GUI.ViewModels {
                 }
             }
 
-            var sortedMeasurements = measurements;
-            return sortedMeasurements;
+            return measurements;
         }
 
         private static IEnumerable<SimpleSession> SortSessions(IEnumerable<SimpleSession> list) {
@@ -256,9 +254,9 @@ namespace X2View.GUI.ViewModels {
                     // session with even one imported record is skipped whole, so this command
                     // never completes a partly imported session.
                     var simpleSession = InstrumentController.GetSession(session.Id);
-                    var shouldImportFromEmptySession = simpleSession == null || !InInterval(simpleSession.StartDate);
-                    var alreayImportedSession = !shouldImportFromEmptySession && SessionAlreadyAdded(simpleSession);
-                    if (shouldImportFromEmptySession || alreayImportedSession)
+                    var sessionMissingOrOutsideDay = simpleSession == null || !InInterval(simpleSession.StartDate);
+                    var alreadyImportedSession = !sessionMissingOrOutsideDay && SessionAlreadyAdded(simpleSession);
+                    if (sessionMissingOrOutsideDay || alreadyImportedSession)
                         continue;
 
                     measurementIDs.AddRange(simpleSession.MeasurementIds);

@@ -90,11 +90,11 @@ namespace X2View.GUI.Views.MeasurementView
 
 		private void AttachChangeListeners()
 		{
-			var prop = DependencyPropertyDescriptor.FromProperty(ContentProperty, typeof(GridViewDataGrid));
-			prop.AddValueChanged(this, OnMeasurementContentChanged);
+			var contentDescriptor = DependencyPropertyDescriptor.FromProperty(ContentProperty, typeof(GridViewDataGrid));
+			contentDescriptor.AddValueChanged(this, OnMeasurementContentChanged);
 
-			var prop2 = DependencyPropertyDescriptor.FromProperty(PanelLayoutProperty, typeof(GridViewDataGrid));
-			prop2.AddValueChanged(this, OnMeasurementLayoutChanged);
+			var layoutDescriptor = DependencyPropertyDescriptor.FromProperty(PanelLayoutProperty, typeof(GridViewDataGrid));
+			layoutDescriptor.AddValueChanged(this, OnMeasurementLayoutChanged);
 		}
 
 		/// <summary>
@@ -409,8 +409,7 @@ namespace X2View.GUI.Views.MeasurementView
 			foreach (GridViewItem child in Children)
 			{
 				// A key that no longer matches any value sets the item's value to null.
-				MeasurementValue key = GetMeasurementValue(child.Key);
-				child.MeasurementValue = key;
+				child.MeasurementValue = GetMeasurementValue(child.Key);
 			}
 		}
 	}
