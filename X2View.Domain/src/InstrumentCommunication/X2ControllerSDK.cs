@@ -253,7 +253,7 @@ namespace X2View.Domain.InstrumentCommunication
             // changes to Disconnected and the link is closed; no SDK events have been hooked yet.
             if (
                 !buConnectionHandler.ConnectedBu.Firmware.PcInterfaceGeneration.HasValue
-                || !AreCompatiblePcInterfaceGenerations(buConnectionHandler.ConnectedBu.Firmware.PcInterfaceGeneration.Value, 4)
+                || !AreCompatiblePcInterfaceGenerations(buConnectionHandler.ConnectedBu.Firmware.PcInterfaceGeneration.Value, PcInterfaceGeneration)
                 )
             {
                 instrumentStatus.InstrumentState = InstrumentStates.Disconnected;
@@ -277,7 +277,7 @@ namespace X2View.Domain.InstrumentCommunication
                     ConnectedBuSensorConnected(sensor);
                 }
 
-                var bytes = buConnectionHandler.Connection.ReadFile(string.Format("/icons/{0}.png",
+                var bytes = buConnectionHandler.Connection.ReadFile(string.Format(Constants.IconPngVirtualFileName,
                                                                                  "BaseUnit"));
                 AddIcon(bytes, "BaseUnit");
 
@@ -433,7 +433,7 @@ namespace X2View.Domain.InstrumentCommunication
             try
             {
                 // For example, key "Survey" reads "/icons/Survey.png".
-                byte[] bytes = buConnectionHandler.Connection.ReadFile(string.Format("/icons/{0}.png", sensorKey));
+                byte[] bytes = buConnectionHandler.Connection.ReadFile(string.Format(Constants.IconPngVirtualFileName, sensorKey));
                 AddIcon(bytes, sensorKey);
             }
             catch
@@ -541,7 +541,7 @@ namespace X2View.Domain.InstrumentCommunication
                     metaInformation =
                         metaInfoTranslator.ReadBytes(
                             buConnectionHandler.Connection.ReadFile(
-                                "/meta/BaseUnit/apk.xml")).Apks[0];
+                                Constants.ApkInfoBaseUnitVirtualFileName)).Apks[0];
                 }
                 catch (Exception)
                 {
@@ -609,8 +609,8 @@ namespace X2View.Domain.InstrumentCommunication
 
         public int PcInterfaceGeneration
         {
-            // This matches the literal 4 that InitBaseUnit passes to
-            // AreCompatiblePcInterfaceGenerations.
+            // InitBaseUnit passes this to AreCompatiblePcInterfaceGenerations as this program's
+            // generation.
             get { return 4; }
         }
 
@@ -960,7 +960,7 @@ namespace X2View.Domain.InstrumentCommunication
                                Thread.Sleep(2000);
 
                                // The image is written to this fixed path on the unit.
-                               buConnectionHandler.ConnectedBu.Connection.WriteFile("/file/mnt/sdcard/update.zip", buffer,
+                               buConnectionHandler.ConnectedBu.Connection.WriteFile(Constants.BuUpdateFileName, buffer,
                                                                                     UpdateProgressCallback);
                            }
                            catch (Exception e)
@@ -992,7 +992,7 @@ namespace X2View.Domain.InstrumentCommunication
 
         public UpdateCheck UpdatePossible()
         {
-            var bytes = buConnectionHandler.Connection.ReadFile("/update/check.xml");
+            var bytes = buConnectionHandler.Connection.ReadFile(Constants.BuUpdateCheckVirtualFileName);
 
             // The check file is decoded as UTF-8 before deserializing.
             return UpdateCheck.Deserialize(Encoding.UTF8.GetString(bytes));
@@ -1011,7 +1011,7 @@ namespace X2View.Domain.InstrumentCommunication
 
             try
             {
-                var bytes = buConnectionHandler.Connection.ReadFile("/logs/logcat.txt");
+                var bytes = buConnectionHandler.Connection.ReadFile(Constants.LogcatVirtualFileName);
                 var logcatString = Encoding.UTF8.GetString(bytes);
                 return logcatString;
             }
@@ -1026,7 +1026,7 @@ namespace X2View.Domain.InstrumentCommunication
             try
             {
                 // The caller owns the returned stream.
-                var bytes = buConnectionHandler.Connection.ReadFile("/logs/logs.zip");
+                var bytes = buConnectionHandler.Connection.ReadFile(Constants.CrashLogsVirtualFileName);
                 var memStream = new MemoryStream(bytes);
                 return memStream;
             }

@@ -147,7 +147,7 @@ namespace X2View.Domain.Session
       comment = string.Empty;
       // A "Notes" node becomes comment text and is dropped from the tree; if the root is Notes,
       // null is returned.
-      if (metadata.Key == "Notes")
+      if (metadata.Key == X2MetaDataParser.X2NotesKey)
       {
         comment = metadata.Text;
         return null;
