@@ -131,7 +131,7 @@ namespace X2View.Domain
             {
                 System.IO.Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
             }
-            ((ISessionExporter)FileIO).ExportSession(crashRecoveryFilename, true);
+            FileIO.ExportSession(crashRecoveryFilename, true);
         }
     }
 }

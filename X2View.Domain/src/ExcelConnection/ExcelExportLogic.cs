@@ -175,7 +175,7 @@ namespace X2View.Domain.ExcelConnection
 			// title goes in the next column, and the data starts after one more step.
 			chartDatacol++;
 			var titleCell = new ExcelCell(1, chartDatacol);
-			((ICellDataFormat)new CellDataFormat(titleCell, 0, 0, title)).WriteData(sheet.Worksheet, 1000);
+			new CellDataFormat(titleCell, 0, 0, title).WriteData(sheet.Worksheet, 1000);
             sheet.Worksheet.Range[titleCell.Name].EntireColumn.AutoFit();
 			chartDatacol++;
 		}
@@ -315,7 +315,7 @@ namespace X2View.Domain.ExcelConnection
 		}
 
         public static IEnumerable<IMeasurement> Sort(IEnumerable<IMeasurement> measurements) {
-            return measurements.Cast<IMeasurement>().OrderBy(m => m.DateTime).ThenBy(m => m.Number);
+            return measurements.OrderBy(m => m.DateTime).ThenBy(m => m.Number);
         }
 
 
@@ -430,7 +430,7 @@ namespace X2View.Domain.ExcelConnection
                 return ((CellNumberFormat)data).Data;
 
             CheckDateTime(cellDataFormat);
-            return ((CellDataFormat) data).Data.Trim();
+            return cellDataFormat.Data.Trim();
 	    }
 
         private static void CheckDateTime(CellDataFormat cellDataFormat) 

@@ -377,7 +377,7 @@ namespace X2View.Domain.InstrumentCommunication
 
             if (probe == null)
             {
-                probe = new Domain.InstrumentCommunication.ProbeStatus();
+                probe = new ProbeStatus();
                 probe.UpdateStatus(sensor);
                 probe.UpdateSettings(ParseBuSensorSettings(sensor.Settings));
 
@@ -785,7 +785,7 @@ namespace X2View.Domain.InstrumentCommunication
                 if (setting is RangeSetting)
                 {
                     // The UI's decimal value is converted back to the double the SDK stores.
-                    ranges.First(x => x.Key == setting.Key).Value = (double)(decimal)(setting as RangeSetting).Value;
+                    ranges.First(x => x.Key == setting.Key).Value = (double)(setting as RangeSetting).Value;
                     continue;
                 }
             }

@@ -49,14 +49,12 @@ namespace X2View.Domain.Session
         if (measurementItem.ScaledValue.Value.HasValue)
         {
           scaledValue = measurementItem.ScaledValue.Value;
-          scaledDigits = measurementItem.ScaledValue.Digits == null ? null : (int?) measurementItem.ScaledValue.Digits;
+          scaledDigits = measurementItem.ScaledValue.Digits;
         }
         if (measurementItem.UnscaledValue.Value.HasValue)
         {
           unscaledValue = measurementItem.UnscaledValue.Value;
-          unscaledDigits = measurementItem.UnscaledValue.Digits == null
-                             ? null
-                             : (int?) measurementItem.UnscaledValue.Digits;
+          unscaledDigits = measurementItem.UnscaledValue.Digits;
         }
 
         scaledValues.Add(new MeasurementValue(measurementItem.Name,
@@ -100,7 +98,7 @@ namespace X2View.Domain.Session
 
       // Without base unit context, every measurement gets a new random session id, index 0, and
       // the current local time.
-      var sessionIndex = measurement.HasBaseUnitContext ? (int)measurement.BaseUnitContext.SessionIndex : 0;
+      var sessionIndex = measurement.HasBaseUnitContext ? measurement.BaseUnitContext.SessionIndex : 0;
       var sessionId = measurement.HasBaseUnitContext
                      ? measurement.BaseUnitContext.SessionId
                      : Guid.NewGuid().ToString();
@@ -131,7 +129,7 @@ namespace X2View.Domain.Session
     {
       return new PanelLayout
                  {
-                   ColumnsPerRow = (int) panelLayout.ColumnsPerRow,
+                   ColumnsPerRow = panelLayout.ColumnsPerRow,
                    DetectorKey = panelLayout.SensorKey,
                    FontScale = panelLayout.FontScale,
                    Keys = new List<string>(panelLayout.Keys),
@@ -200,7 +198,7 @@ namespace X2View.Domain.Session
       }
       // Falls back to 4 digits when the scaled value or its digit count is missing.
       var digits = measurementItem.ScaledValue.Value.HasValue
-                     ? (int) (measurementItem.ScaledValue.Digits ?? 4)
+                     ? measurementItem.ScaledValue.Digits ?? 4
                      : 4;
       return new Waveform(measurementItem.Waveform.Unit,
                           measurementItem.Key,

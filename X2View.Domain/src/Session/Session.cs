@@ -159,7 +159,7 @@ namespace X2View.Domain.Session
         {
             // Ordered by time, with Number breaking ties; ToList materialises before Measurements
             // is cleared, in case the input is Measurements itself.
-            return measurements.Cast<IMeasurement>().OrderBy(m => m.DateTime).ThenBy(m => m.Number).ToList();
+            return measurements.OrderBy(m => m.DateTime).ThenBy(m => m.Number).ToList();
         }
 
         public bool HasPanelLayout(string detectorKey)

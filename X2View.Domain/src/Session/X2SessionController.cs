@@ -353,7 +353,7 @@ namespace X2View.Domain.Session
         }
         private static List<IMeasurement> SortMeasurments(IEnumerable<IMeasurement> measurements)
         {
-            return measurements.Cast<IMeasurement>()
+            return measurements
                                .OrderBy(m => m.DateTime)
                                .ThenBy(m => m.Number)
                                .ToList();
@@ -397,7 +397,7 @@ namespace X2View.Domain.Session
             }
             // Keeps only measurements whose type is not Scan. If none remain, the session and the
             // dirty flag are left untouched.
-            var scanMeasurements = (from x in measurements where ((MeasurementType)x.Type) != MeasurementType.Scan select x).ToList<IMeasurement>();
+            var scanMeasurements = (from x in measurements where x.Type != MeasurementType.Scan select x).ToList<IMeasurement>();
             if (!scanMeasurements.Any())
             {
                 return;
