@@ -1012,8 +1012,7 @@ namespace X2View.Domain.InstrumentCommunication
             try
             {
                 var bytes = buConnectionHandler.Connection.ReadFile(Constants.LogcatVirtualFileName);
-                var logcatString = Encoding.UTF8.GetString(bytes);
-                return logcatString;
+                return Encoding.UTF8.GetString(bytes);
             }
             catch (Exception e)
             {
@@ -1027,8 +1026,7 @@ namespace X2View.Domain.InstrumentCommunication
             {
                 // The caller owns the returned stream.
                 var bytes = buConnectionHandler.Connection.ReadFile(Constants.CrashLogsVirtualFileName);
-                var memStream = new MemoryStream(bytes);
-                return memStream;
+                return new MemoryStream(bytes);
             }
             catch (Exception e)
             {

@@ -41,7 +41,7 @@ namespace X2View.Domain.Utilities
                     var settings = GetXmlValidationSettings(schemas);
                     // Deserializes through a validating reader, so a document that breaks a schema
                     // throws during deserialization.
-                    return serializer.Deserialize(XmlReader.Create(originalReader, settings)); ;
+                    return serializer.Deserialize(XmlReader.Create(originalReader, settings));
                 }
             }
         }
