@@ -486,9 +486,9 @@ namespace X2View.Domain.ExcelConnection
         }
 
 		private static void SetCellFormatAsTimeFor(IEnumerable<ICellDataFormat> cells) {
-            foreach (var dateCell in cells)
+            foreach (var timeCell in cells)
             {
-                var cell = new ExcelCell(dateCell.Row, dateCell.Column);
+                var cell = new ExcelCell(timeCell.Row, timeCell.Column);
                 var excelRange = SpreadsheetModel.SelectedWorksheetWrapper.GetRange(cell);
                 if (excelRange != null) excelRange.NumberFormat = "HH:mm:ss";
             }

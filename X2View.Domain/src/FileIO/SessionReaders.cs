@@ -89,20 +89,20 @@ namespace X2View.Domain.FileIO
 							{
 								if (measurement.Name.Equals("Items"))
 								{
-									foreach (XmlNode measurementItems in measurement.ChildNodes)
+									foreach (XmlNode measurementItem in measurement.ChildNodes)
 									{
-										foreach (XmlNode item in measurementItems.ChildNodes)
+										foreach (XmlNode item in measurementItem.ChildNodes)
 										{
 											if (item.Name.Equals("ScaledValue"))
 											{
 												// The parent Item node is passed as well, because
 												// key, name, error and metadata are stored on the
 												// Item and not on the value element.
-												scaledValues.Add(ParseValue(measurementItems, item, version));
+												scaledValues.Add(ParseValue(measurementItem, item, version));
 											}
 											else if (item.Name.Equals("UnscaledValue"))
 											{
-												unscaledValues.Add(ParseValue(measurementItems, item, version));
+												unscaledValues.Add(ParseValue(measurementItem, item, version));
 											}
 											else if (item.Name.Equals("Waveform"))
 											{
@@ -113,8 +113,8 @@ namespace X2View.Domain.FileIO
                                                 if (version >= 2)
                                                     timeOrigin = XmlConvert.ToSingle(item.Attributes["timeOrigin"].InnerText);
 												string unit = item.Attributes["unit"].InnerText;
-												string key = measurementItems.Attributes["key"].InnerText;
-												string name = measurementItems.Attributes["name"].InnerText;
+												string key = measurementItem.Attributes["key"].InnerText;
+												string name = measurementItem.Attributes["name"].InnerText;
 												// Samples are packed as 4 bytes per float in the
 												// machine's byte order, the same layout
 												// BitConverter.GetBytes produces in the writer.
@@ -148,8 +148,8 @@ namespace X2View.Domain.FileIO
 												// The waveform's display digits come from the
 												// sibling scaled value and stay 0 when that value or
 												// its digits are absent.
-												if (measurementItems["ScaledValue"]["Value"] != null && measurementItems["ScaledValue"]["Value"].Attributes["digits"] != null)
-													digits = Int32.Parse(measurementItems["ScaledValue"]["Value"].Attributes["digits"].InnerText);
+												if (measurementItem["ScaledValue"]["Value"] != null && measurementItem["ScaledValue"]["Value"].Attributes["digits"] != null)
+													digits = Int32.Parse(measurementItem["ScaledValue"]["Value"].Attributes["digits"].InnerText);
 
 												waveforms.Add(new Waveform(unit, key, name, sampleRate, xValues, yValues, digits, timeOrigin, containsInvalidSample));
 											}
@@ -227,14 +227,14 @@ namespace X2View.Domain.FileIO
 					{
 						foreach (XmlNode p in childNode.ChildNodes)
 						{
-							Detector layout = new Detector
+							Detector detector = new Detector
 							{
 								Key = p.Attributes["probeKey"].InnerText,
 								Icon = Convert.FromBase64String(p.FirstChild.Value)
 							};
 
 							// Dictionary.Add throws when two icons share a probe key.
-							session.DetectorIcons.Add(layout.Key, layout);
+							session.DetectorIcons.Add(detector.Key, detector);
 						}
 					}
 				}

@@ -25,7 +25,7 @@ namespace X2View.Domain.Session
       // The same out variable is reused, so the comment from debug metadata is overwritten and
       // only notes from Metadata remain.
       var debugMetadata = ConstructMetadataAndExtractComment(measurement.DebugMetadata, out comment);
-      var context = ConstructMetadataAndExtractComment(measurement.Metadata, out comment);
+      var metadata = ConstructMetadataAndExtractComment(measurement.Metadata, out comment);
       var settings = ConvertNamedString(measurement.Settings);
 
       var scaledValues = new List<MeasurementValue>();
@@ -117,7 +117,7 @@ namespace X2View.Domain.Session
                                scaledValues,
                                unscaledValues,
                                waveforms,
-                               context,
+                               metadata,
                                settings,
                                debugMetadata,
                                error,

@@ -98,13 +98,13 @@ namespace X2View.Domain.Session
         /// </summary>
         private static int NumberOfCellsForKey(string key)
         {
-            var indexOfSemiColon = key.LastIndexOf(':');
-            if (indexOfSemiColon <= 0)
+            var indexOfColon = key.LastIndexOf(':');
+            if (indexOfColon <= 0)
             {
                 return 1;
             }
             int numberOfCells;
-            return int.TryParse(key.Substring(indexOfSemiColon + 1), out numberOfCells) ? numberOfCells : 1;
+            return int.TryParse(key.Substring(indexOfColon + 1), out numberOfCells) ? numberOfCells : 1;
         }
 
         /// <summary>

@@ -232,15 +232,15 @@ namespace X2View.Domain.Session
             return this.Id.GetHashCode() ^ this.Number.GetHashCode();
         }
 
-        public MeasurementValue this[string index]
+        public MeasurementValue this[string key]
         {
             get
             {
                 foreach (MeasurementValue scaledValue in this.ScaledValues)
                 {
                     // Keys are matched with ordinal Equals against the first match in list order.
-                    // A null index throws here, and an unknown key returns null.
-                    if (index.Equals(scaledValue.Key))
+                    // A null key throws here, and an unknown key returns null.
+                    if (key.Equals(scaledValue.Key))
                     {
                         if (this.ErrorName != null)
                         {

@@ -329,12 +329,12 @@ namespace X2View.Domain.Session
         public void AddSessionMeasurementsOneByOneWithProgress(Session session, BackgroundWorker backgroundWorker)
         {
             var measurements = SortMeasurments(session.ReadMeasurements);
-            var metaNumber = measurements.Count;
-            for (var i = 0; i < metaNumber; i++)
+            var measurementCount = measurements.Count;
+            for (var i = 0; i < measurementCount; i++)
             {
                 // Reports from 0 up to just under 100 inside the loop. For example, 4 items report
                 // 0, 25, 50 and 75, and the final 100 is reported after the loop.
-                var percentage = i / (double)metaNumber * 100;
+                var percentage = i / (double)measurementCount * 100;
                 if (backgroundWorker != null)
                 {
                     backgroundWorker.ReportProgress((int)Math.Round(percentage));
@@ -397,15 +397,15 @@ namespace X2View.Domain.Session
             }
             // Keeps only measurements whose type is not Scan. If none remain, the session and the
             // dirty flag are left untouched.
-            var scanMeasurements = (from x in measurements where x.Type != MeasurementType.Scan select x).ToList<IMeasurement>();
-            if (!scanMeasurements.Any())
+            var nonScanMeasurements = (from x in measurements where x.Type != MeasurementType.Scan select x).ToList<IMeasurement>();
+            if (!nonScanMeasurements.Any())
             {
                 return;
             }
             // Merges the incoming measurements with the existing ones so that the session is
             // rebuilt from one sorted list.
-            scanMeasurements.AddRange(Session.Measurements);
-            Session.SortAndSetMeasurements(scanMeasurements);
+            nonScanMeasurements.AddRange(Session.Measurements);
+            Session.SortAndSetMeasurements(nonScanMeasurements);
             SessionDirty = true;
             if (!Session.Measurements.Any())
             {
@@ -413,7 +413,7 @@ namespace X2View.Domain.Session
             }
             // If the last item after sorting is one of the incoming measurements, it is selected.
             // Otherwise the last element of the merged list handed to the sort is selected.
-            SelectedMeasurement = measurements.Select(x => x.Id).Contains(Session.Measurements.Last().Id) ? Session.Measurements.Last() : scanMeasurements.Last();
+            SelectedMeasurement = measurements.Select(x => x.Id).Contains(Session.Measurements.Last().Id) ? Session.Measurements.Last() : nonScanMeasurements.Last();
         }
         /// <summary>
         /// Only removals mark the session dirty, and only when a Completed measurement is among the

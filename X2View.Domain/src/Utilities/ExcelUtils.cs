@@ -45,9 +45,9 @@ namespace X2View.Domain.Utilities
             }
         }
 
-        private static RegistryKey ExcelRegKey(RegistryKey user)
+        private static RegistryKey ExcelRegKey(RegistryKey hive)
         {
-            return user.OpenSubKey(registeryAppPath + "excel.exe", false);
+            return hive.OpenSubKey(registeryAppPath + "excel.exe", false);
         }
 
         public static string GetExcelVersion()

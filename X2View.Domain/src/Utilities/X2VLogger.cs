@@ -191,14 +191,14 @@ namespace X2View.Domain.Utilities
                     return false;
                 // Reads the whole file as text, so its length is measured in characters rather
                 // than bytes.
-                var firstLinesToRemove = File.ReadAllText(logFilename);
+                var logText = File.ReadAllText(logFilename);
                 //Remove the excess plus a quarter of the maximum size, cut at the next line break
-                var lastknownNewLine = firstLinesToRemove.IndexOf('\n', (int) (maxLogFileSize/4 + (firstLinesToRemove.Length - maxLogFileSize)));
+                var lastknownNewLine = logText.IndexOf('\n', (int) (maxLogFileSize/4 + (logText.Length - maxLogFileSize)));
                 // CreateText overwrites the file, so the kept text must already be in memory
                 // before this line.
                 var sw = File.CreateText(logFilename);
                 sw.Write("==== Lines above truncated at " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " =====" + Environment.NewLine);
-                sw.Write(firstLinesToRemove.Substring(lastknownNewLine + 1));
+                sw.Write(logText.Substring(lastknownNewLine + 1));
                 sw.Close();
             }
             catch (Exception)
