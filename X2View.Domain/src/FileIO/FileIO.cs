@@ -46,9 +46,9 @@ namespace X2View.Domain.FileIO
 			// For async exports this is normally null; a later failure arrives through
 			// OnErrorOccurred instead.
 			LastException = null;
-			var b = exporter.ExportSession(filename, async);
+			var exported = exporter.ExportSession(filename, async);
 			LastException = exporter.LastException;
-			return b;
+			return exported;
 		}
 
 		public Exception LastException { get; private set; }

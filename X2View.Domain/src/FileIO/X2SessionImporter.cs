@@ -33,10 +33,10 @@ namespace X2View.Domain.FileIO
 					// imported.
 					using (var fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 					{
-						var session1 = SessionReader.ReadSession(fileStream, fileVersion);
-						sessionController.StartNewSession(session1, filename);
-						sessionController.AddSessionMeasurementsOneByOneWithProgress(session1, BackgroundWorker);
-						sessionController.SelectLastMeasurement(session1);
+						var session = SessionReader.ReadSession(fileStream, fileVersion);
+						sessionController.StartNewSession(session, filename);
+						sessionController.AddSessionMeasurementsOneByOneWithProgress(session, BackgroundWorker);
+						sessionController.SelectLastMeasurement(session);
 					}
 				}
 				catch (InvalidOperationException)

@@ -88,8 +88,8 @@ namespace X2View.Domain.Session
                 // Null counts as an empty string for the change check, so clearing an already
                 // empty comment raises nothing. Nothing is stored while no measurement is
                 // selected.
-                string helper = (value != null) ? (value) : (string.Empty);
-                if (string.Equals(selectedMeasurementComment, helper)) return;
+                string newComment = (value != null) ? (value) : (string.Empty);
+                if (string.Equals(selectedMeasurementComment, newComment)) return;
 
                 selectedMeasurement.Comment = value;
                 selectedMeasurementComment = value;
