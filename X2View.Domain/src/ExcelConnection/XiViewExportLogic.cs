@@ -408,15 +408,15 @@ namespace X2View.Domain.ExcelConnection
                 return;
             }
 
-            var text = metadata.Text.Split(' ');
-            if (text.Length < 2)
+            var parts = metadata.Text.Split(' ');
+            if (parts.Length < 2)
             {
                 return;
             }
 
-            decimal tmp;
-            var decimalValue = decimal.TryParse(text[0].Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out tmp) ? tmp : (decimal?)null;
-            var unit = text[1];
+            decimal parsedValue;
+            var decimalValue = decimal.TryParse(parts[0].Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out parsedValue) ? parsedValue : (decimal?)null;
+            var unit = parts[1];
             values.Add(new MeasurementValue(metadata.Name, fieldKey, unit, decimalValue));
         }
 

@@ -131,14 +131,14 @@ namespace X2View.Domain.FileIO
 
 												for (int i = 0; i < bytes.Length; i += 4)
 												{
-													int xInt = i / 4;
-													xValues[xInt] = factor * i;
-													yValues[xInt] = BitConverter.ToSingle(bytes, i);
+													int sampleIndex = i / 4;
+													xValues[sampleIndex] = factor * i;
+													yValues[sampleIndex] = BitConverter.ToSingle(bytes, i);
 
 													// Infinite and NaN samples are kept as they are. The
 													// flag goes to the Waveform so callers can tell such
 													// samples are present.
-													if (float.IsInfinity(yValues[xInt]) || float.IsNaN(yValues[xInt]))
+													if (float.IsInfinity(yValues[sampleIndex]) || float.IsNaN(yValues[sampleIndex]))
 													{
 														containsInvalidSample = true;
 													}

@@ -163,16 +163,16 @@ namespace X2View.Domain.FileIO
                                 xmlWriter.WriteStartElement("Samples");
                                 // Each float becomes 4 bytes in machine order; the reader expects
                                 // exactly this.
-                                byte[] arr = new byte[waveform.SampleCount * 4];
+                                byte[] sampleBytes = new byte[waveform.SampleCount * 4];
                                 for (int count = 0; count < waveform.SampleCount; count++)
                                 {
-                                    byte[] tmp = BitConverter.GetBytes(waveform.YSamples[count]);
+                                    byte[] floatBytes = BitConverter.GetBytes(waveform.YSamples[count]);
                                     for (int j = 0; j < 4; j++)
                                     {
-                                        arr[count * 4 + j] = tmp[j];
+                                        sampleBytes[count * 4 + j] = floatBytes[j];
                                     }
                                 }
-                                xmlWriter.WriteValue(Convert.ToBase64String(arr));
+                                xmlWriter.WriteValue(Convert.ToBase64String(sampleBytes));
                                 xmlWriter.WriteEndElement();
                                 xmlWriter.WriteEndElement();
                             }
