@@ -288,7 +288,7 @@ namespace X2View.Domain.Session
             SelectedMeasurements.Clear();
             SelectedMeasurementData = new List<Metadata>();
             // The field, not the property: the property writes the comment into the measurement
-            // that is still selected, which marked the new session dirty.
+            // that is still selected, which would mark the new session dirty.
             selectedMeasurementComment = string.Empty;
             // Raised explicitly because the data setter can return without notifying, and the
             // comment is set without one.
