@@ -293,7 +293,7 @@ namespace X2View.Domain.ExcelConnection
 			// Columns are counted from the start cell's column. maxCount below therefore becomes
 			// the highest column index any row uses, and starts at 1 so an empty row set still
 			// gives a valid stop column.
-			var lastExportColumn = actCell.Column;
+			var startColumn = actCell.Column;
 			// One row per distinct measurement. With no measurements, stopRow is one above
 			// startRow.
 			var stopRow = startRow + measCount - 1;
@@ -311,7 +311,7 @@ namespace X2View.Domain.ExcelConnection
 				actCell.Move(0, 1);
 			}
 			var stopCell = new ExcelCell(stopRow, maxCount);
-			ExportArea = new ExcelArea(new ExcelCell(startRow, lastExportColumn), stopCell);
+			ExportArea = new ExcelArea(new ExcelCell(startRow, startColumn), stopCell);
 		}
 
         public static IEnumerable<IMeasurement> Sort(IEnumerable<IMeasurement> measurements) {
