@@ -146,8 +146,8 @@ namespace X2View.Domain.ExcelConnection
             var sensors = X2MetaDataParser.Sensors(measurement.Metadata);
             // Calibration dates of all sensors are joined with "; ". With no sensor list, the cell
             // is empty.
-            return sensors == null ? string.Empty : string.Format("{0}", 
-                string.Join("; ", sensors.Select(it => it.CalibrationDate)));
+            return sensors == null ? string.Empty :
+                string.Join("; ", sensors.Select(it => it.CalibrationDate));
         }
     }
 }

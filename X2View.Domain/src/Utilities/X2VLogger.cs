@@ -129,7 +129,7 @@ namespace X2View.Domain.Utilities
                 Height = 400,
                 MinimumSize = new Size(600, 400),
                 ShowIcon = false,
-                Text = string.Format("{0}", "X2 View log file"),
+                Text = "X2 View log file",
                 Name = "Error Log"
             };
 
