@@ -175,7 +175,7 @@ namespace X2View.Domain.ExcelConnection
 			// title goes in the next column, and the data starts after one more step.
 			chartDatacol++;
 			var titleCell = new ExcelCell(1, chartDatacol);
-			((ICellDataFormat)new CellDataFormat(titleCell, 0, 0, title)).WriteData(sheet.Worksheet, 1000);
+			new CellDataFormat(titleCell, 0, 0, title).WriteData(sheet.Worksheet, 1000);
             sheet.Worksheet.Range[titleCell.Name].EntireColumn.AutoFit();
 			chartDatacol++;
 		}
@@ -293,7 +293,7 @@ namespace X2View.Domain.ExcelConnection
 			// Columns are counted from the start cell's column. maxCount below therefore becomes
 			// the highest column index any row uses, and starts at 1 so an empty row set still
 			// gives a valid stop column.
-			var lastExportColumn = actCell.Column;
+			var startColumn = actCell.Column;
 			// One row per distinct measurement. With no measurements, stopRow is one above
 			// startRow.
 			var stopRow = startRow + measCount - 1;
@@ -311,11 +311,11 @@ namespace X2View.Domain.ExcelConnection
 				actCell.Move(0, 1);
 			}
 			var stopCell = new ExcelCell(stopRow, maxCount);
-			ExportArea = new ExcelArea(new ExcelCell(startRow, lastExportColumn), stopCell);
+			ExportArea = new ExcelArea(new ExcelCell(startRow, startColumn), stopCell);
 		}
 
         public static IEnumerable<IMeasurement> Sort(IEnumerable<IMeasurement> measurements) {
-            return measurements.Cast<IMeasurement>().OrderBy(m => m.DateTime).ThenBy(m => m.Number);
+            return measurements.OrderBy(m => m.DateTime).ThenBy(m => m.Number);
         }
 
 
@@ -430,7 +430,7 @@ namespace X2View.Domain.ExcelConnection
                 return ((CellNumberFormat)data).Data;
 
             CheckDateTime(cellDataFormat);
-            return ((CellDataFormat) data).Data.Trim();
+            return cellDataFormat.Data.Trim();
 	    }
 
         private static void CheckDateTime(CellDataFormat cellDataFormat) 
@@ -486,9 +486,9 @@ namespace X2View.Domain.ExcelConnection
         }
 
 		private static void SetCellFormatAsTimeFor(IEnumerable<ICellDataFormat> cells) {
-            foreach (var dateCell in cells)
+            foreach (var timeCell in cells)
             {
-                var cell = new ExcelCell(dateCell.Row, dateCell.Column);
+                var cell = new ExcelCell(timeCell.Row, timeCell.Column);
                 var excelRange = SpreadsheetModel.SelectedWorksheetWrapper.GetRange(cell);
                 if (excelRange != null) excelRange.NumberFormat = "HH:mm:ss";
             }
