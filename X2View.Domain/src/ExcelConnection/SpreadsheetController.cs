@@ -559,7 +559,7 @@ namespace X2View.Domain.ExcelConnection {
 		public bool InitiateExcelExport(bool shouldUnmerge) {
 			// Any exception from Unmerge counts as a failure. UnmergeErrorOccurred is raised and
 			// nothing is cleared or written.
-			if (shouldUnmerge && !IsExportAreaUnmerged()) {
+			if (shouldUnmerge && !TryUnmergeExportArea()) {
 				ShowContinueUnmergedExportDialog();
 				return false;
 			}
@@ -574,7 +574,7 @@ namespace X2View.Domain.ExcelConnection {
 			}
 		}
 
-		private bool IsExportAreaUnmerged() {
+		private bool TryUnmergeExportArea() {
 			try {
 				exportLogic.Unmerge();
 			} catch (Exception) {

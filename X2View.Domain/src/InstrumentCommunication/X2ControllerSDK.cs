@@ -915,11 +915,11 @@ namespace X2View.Domain.InstrumentCommunication
                                       // added. A partial transfer therefore keeps its good
                                       // measurements and still ends with an error that gives the
                                       // number of failed reads.
-                                      ShowCorruptedMeasurementsError();
+                                      ThrowIfMeasurementsWereCorrupted();
                                   }));
         }
 
-        private static void ShowCorruptedMeasurementsError()
+        private static void ThrowIfMeasurementsWereCorrupted()
         {
             if (corrupted <= 0) return;
             throw new IOException(string.Format(Strings.Error_BU_CorruptedMeasurementsDuringTransfer, corrupted));
