@@ -538,9 +538,9 @@ namespace X2Sdk.Devices
             UnitsKeyValueClear();
             // Each entry maps the item Key, such as MeasurementConstants.KeyDose, to the item
             // Name.
-            foreach (var measurementItem in measurement.Items.Select(it => new KeyValuePair<string, string>(it.Key, it.Name)))
+            foreach (var keyAndName in measurement.Items.Select(it => new KeyValuePair<string, string>(it.Key, it.Name)))
             {
-                UnitsKeyValue.Add(measurementItem.Key, measurementItem.Value);
+                UnitsKeyValue.Add(keyAndName.Key, keyAndName.Value);
             }
 
             log.Debug("Received measurement of id {0} from {1}.", measurement.Id, measurement.SensorName);
