@@ -250,7 +250,7 @@ namespace X2Sdk.Devices
         }
 
         /// <summary>
-        /// Zero adjust the survey.
+        /// Zero reset the survey.
         ///     Write Zero Reset message
         ///     Ok
         ///     Least significant bit it interpreted as a command to the survey since it is the last mas sensor in its watch chain, and should react on it.

@@ -184,7 +184,7 @@ namespace X2Sdk.Devices
             // Zero commands are refused while Measuring.
             if (SurveyMode.State == SurveyState.Measuring) return false;
 
-            // .. Start/End survey measurement
+            // .. Zero adjust or zero reset the survey
             SurveyMode mode = new SurveyMode(
                 reset ? SurveyTrigMode.ZeroReset : SurveyTrigMode.ZeroAdjust,
                 SurveyState.Measuring);
