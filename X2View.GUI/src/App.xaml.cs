@@ -123,14 +123,12 @@ namespace X2View.GUI
         private MenuItem CreateMenuItemForPath(string path)
         {
             var fileName = Path.GetFileName(path);
-            var menuItem = new MenuItem
+            return new MenuItem
             {
                 Header = fileName,
                 Command = recentFileListCommand,
                 CommandParameter = path
             };
-
-            return menuItem;
         }
 
         /// <summary>

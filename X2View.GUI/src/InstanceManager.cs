@@ -113,7 +113,7 @@ namespace X2View.GUI
                     // just logged.
                     if (mainWindow.VmMainWindow != null)
                     {
-                        var domain = ((MainWindow)app.MainWindow).VmMainWindow.Domain;
+                        var domain = mainWindow.VmMainWindow.Domain;
                         X2VLogger.Log("An unhandled exception has occured in the main thread with the ability to save the state for the crash recovery.");
                         X2VLogger.Log(e.Exception.Message, e.Exception);
                         // State is saved before Dispose so the crash recovery data is written
