@@ -141,7 +141,7 @@ namespace X2View.GUI.ViewModels {
                 Height = 400,
                 MinimumSize = new System.Drawing.Size(600, 400),
                 ShowIcon = false,
-                Text = String.Format("{0}", "Debug information"),
+                Text = "Debug information",
                 Name = "Debug Information Log",
                 ShowInTaskbar = false
             };
