@@ -28,13 +28,13 @@ namespace X2View.GUI.Utilities
                 box.Owner = owner;
 
             var yes = buttons == MessageBoxButtons.YesNo || buttons == MessageBoxButtons.YesNoCancel;
-            Show(box.buttonOk, buttons == MessageBoxButtons.OK || buttons == MessageBoxButtons.OKCancel);
-            Show(box.buttonYes, yes && !greyYes);
-            Show(box.buttonGreyYes, yes && greyYes);
-            Show(box.buttonNo, yes);
-            Show(box.buttonAbort, buttons == MessageBoxButtons.AbortRetryIgnore);
-            Show(box.buttonTryAgain, buttons == MessageBoxButtons.AbortRetryIgnore || buttons == MessageBoxButtons.RetryCancel);
-            Show(box.buttonCancel, buttons == MessageBoxButtons.OKCancel || buttons == MessageBoxButtons.YesNoCancel || buttons == MessageBoxButtons.RetryCancel);
+            SetVisible(box.buttonOk, buttons == MessageBoxButtons.OK || buttons == MessageBoxButtons.OKCancel);
+            SetVisible(box.buttonYes, yes && !greyYes);
+            SetVisible(box.buttonGreyYes, yes && greyYes);
+            SetVisible(box.buttonNo, yes);
+            SetVisible(box.buttonAbort, buttons == MessageBoxButtons.AbortRetryIgnore);
+            SetVisible(box.buttonTryAgain, buttons == MessageBoxButtons.AbortRetryIgnore || buttons == MessageBoxButtons.RetryCancel);
+            SetVisible(box.buttonCancel, buttons == MessageBoxButtons.OKCancel || buttons == MessageBoxButtons.YesNoCancel || buttons == MessageBoxButtons.RetryCancel);
 
             box.ShowDialog();
             return box.Result;
@@ -48,7 +48,7 @@ namespace X2View.GUI.Utilities
             System.Windows.Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => ShowCustomMessageBox(message, Strings.Error_Title)));
         }
 
-        private static void Show(UIElement button, bool visible)
+        private static void SetVisible(UIElement button, bool visible)
         {
             button.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
         }

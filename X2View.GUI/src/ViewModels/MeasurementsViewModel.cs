@@ -203,7 +203,7 @@ namespace X2View.GUI.ViewModels {
             // With more than one measurement selected, the flags are rebuilt from the whole
             // selection. Otherwise they come from the single selected measurement, so exactly one
             // flag is true.
-            if (IsBatchMeasurementTagUpdate()) return;
+            if (TryBatchMeasurementTagUpdate()) return;
             if (SessionController.SelectedMeasurement == null)
                 return;
 
@@ -212,7 +212,7 @@ namespace X2View.GUI.ViewModels {
             SessionController.HasUnmarked = !shouldbeMarked;
         }
 
-        private bool IsBatchMeasurementTagUpdate() {
+        private bool TryBatchMeasurementTagUpdate() {
             var selectedMeasurements = SessionController.SelectedMeasurements;
             // Zero or one selected measurement falls through to the single-measurement path.
             if (selectedMeasurements.Count <= 1)

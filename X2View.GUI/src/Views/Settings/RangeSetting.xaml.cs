@@ -48,14 +48,14 @@ namespace X2View.GUI.Views.Settings
 		{
 			rangeSetting.Value += rangeSetting.Step;
 			textBlock.Text = FormatSettingsValue(rangeSetting);
-			PropertyChanged();
+			NotifyProbeSettingsChanged();
 		}
 
 		private void DecreaseExecuted(object sender, ExecutedRoutedEventArgs e)
 		{
 			rangeSetting.Value -= rangeSetting.Step;
 			textBlock.Text = FormatSettingsValue(rangeSetting);
-			PropertyChanged();
+			NotifyProbeSettingsChanged();
 		}
 
 		private void IncreaseCanExecute(object sender, CanExecuteRoutedEventArgs canExecuteRoutedEventArgs)
@@ -70,7 +70,7 @@ namespace X2View.GUI.Views.Settings
 			canExecuteRoutedEventArgs.CanExecute = decimal.Parse(textBlock.Text.Split(' ')[0]) - rangeSetting.Step >= rangeSetting.Min;
 		}
 
-		private void PropertyChanged()
+		private void NotifyProbeSettingsChanged()
 		{
 			(DataContext as SettingsViewModel).OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs("ProbeSettings"));
 		}
