@@ -153,8 +153,8 @@ namespace X2View.GUI.ViewModels {
                 return;
             }
 
-            foreach (var simpleSession in availableMeasurementSeries) {
-                var date = simpleSession.Value;
+            foreach (var sessionIdAndStart in availableMeasurementSeries) {
+                var date = sessionIdAndStart.Value;
                 // Collects dates across all sessions, not only the selected day. Only equal values
                 // are merged, so two start times on one day give two entries.
                 if (!ActiveDates.Contains(date))
@@ -166,7 +166,7 @@ namespace X2View.GUI.ViewModels {
                 try {
                     // Each session in the day is fetched from the meter. An IOException stops the
                     // loop but keeps the sessions already added.
-                    var session = InstrumentController.GetSession(simpleSession.Key);
+                    var session = InstrumentController.GetSession(sessionIdAndStart.Key);
                     if (session == null)
                         continue;
 

@@ -120,12 +120,12 @@ namespace X2View.GUI.Views.Chart
         /// Digits come from the view model keyed by the full signal name; unknown names fall back
         /// to one digit.
         /// </summary>
-        private int GetSignificantDigits(string perTimeUnit)
+        private int GetSignificantDigits(string signalName)
         {
             int result;
             var significantDigitsFromLabel = ((ChartViewModel)chart.DataContext).SignificantDigits;
             return
-                significantDigitsFromLabel.TryGetValue(perTimeUnit, out result) ? result : 1;
+                significantDigitsFromLabel.TryGetValue(signalName, out result) ? result : 1;
         }
 
         private static string GetDosePeaks(SelectionResult result, int significantDigits)

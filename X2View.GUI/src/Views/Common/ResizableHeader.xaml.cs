@@ -65,10 +65,10 @@ namespace X2View.GUI.Views.Common
             }
         }
 
-        private static void TitleChangedCallBack(DependencyObject property,
+        private static void TitleChangedCallBack(DependencyObject d,
             DependencyPropertyChangedEventArgs args)
         {
-            var uc = property as ResizableHeader;
+            var uc = d as ResizableHeader;
             if (uc != null)
                 uc.title.Text = (string)args.NewValue;
         }
