@@ -346,7 +346,7 @@ namespace X2View.Domain.ExcelConnection
 
                 // Export data
                 ExportRow(ExportContent[measurement], actCell);
-                AddToCache(measurement, actCell);
+                AddToExportHistory(measurement, actCell);
                 // Skipped measurements take no row, so exported rows are packed together.
                 // ExportArea, which was sized for every measurement, can then reach below the last
                 // written row.
@@ -358,8 +358,8 @@ namespace X2View.Domain.ExcelConnection
             if (exportedCount == 0)
                 return 0;
 
-            // Date and time cells are collected by CheckDateTime while rows are written. They can
-            // only be formatted after every row has been exported.
+            // Date and time cells are collected by CollectDateOrTimeCell while rows are written.
+            // They can only be formatted after every row has been exported.
             SetCellFormatAsDateFor(dateCells);
             SetCellFormatAsTimeFor(timeCells);
 
@@ -429,11 +429,11 @@ namespace X2View.Domain.ExcelConnection
             if (cellDataFormat == null) 
                 return ((CellNumberFormat)data).Data;
 
-            CheckDateTime(cellDataFormat);
+            CollectDateOrTimeCell(cellDataFormat);
             return cellDataFormat.Data.Trim();
 	    }
 
-        private static void CheckDateTime(CellDataFormat cellDataFormat) 
+        private static void CollectDateOrTimeCell(CellDataFormat cellDataFormat) 
         {
 	        DateTime date;
 	        // Only exact invariant "yyyy-MM-dd" or "HH:mm:ss" text is recognised. A string cannot
@@ -454,7 +454,7 @@ namespace X2View.Domain.ExcelConnection
             }
         }
 
-	    void AddToCache(IMeasurement measurement, ExcelCell cell) {
+	    void AddToExportHistory(IMeasurement measurement, ExcelCell cell) {
 			// A row number maps to the measurement most recently exported there. Re-exporting over
 			// the same rows overwrites earlier entries instead of throwing.
 			if (!exportHistory.ContainsKey(cell.Row))

@@ -560,7 +560,7 @@ namespace X2View.Domain.ExcelConnection {
 			// Any exception from Unmerge counts as a failure. UnmergeErrorOccurred is raised and
 			// nothing is cleared or written.
 			if (shouldUnmerge && !TryUnmergeExportArea()) {
-				ShowContinueUnmergedExportDialog();
+				ShowUnmergeError();
 				return false;
 			}
 
@@ -583,7 +583,7 @@ namespace X2View.Domain.ExcelConnection {
 			return true;
 		}
 
-		private void ShowContinueUnmergedExportDialog() {
+		private void ShowUnmergeError() {
 			string errorMessage = Strings.SpreadsheetController_MeasurementExport_AutoUnmergeFailed;
 			if (UnmergeErrorOccurred != null) {
 				UnmergeErrorOccurred.Invoke(errorMessage);
