@@ -93,13 +93,13 @@ namespace X2View.Domain.ExcelConnection
             columnOffset = 0;
         }
 
-        private IEnumerable<ICellDataFormat> GetIndexSensorDateCells(string sensorKey)
+        private IEnumerable<ICellDataFormat> GetIndexSensorDateCells(string usedSensors)
         {
             var list = new List<ICellDataFormat>();
             var date = measurement.DateTime.Date.ToShortDateString();
             var time = measurement.DateTime.TimeOfDay.ToString();
             list.Add(new CellNumberFormat(cell, columnOffset++, 0, measurement.Number));
-            list.Add(new CellDataFormat(cell, columnOffset++, 0, sensorKey));
+            list.Add(new CellDataFormat(cell, columnOffset++, 0, usedSensors));
             list.Add(new CellDataFormat(cell, columnOffset++, 0, date));
             list.Add(new CellDataFormat(cell, columnOffset++, 0, time));
             return list;

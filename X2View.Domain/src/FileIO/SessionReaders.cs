@@ -85,11 +85,11 @@ namespace X2View.Domain.FileIO
 							Metadata metadata = new Metadata();
 							var debugMetadata = new Metadata();
 
-							foreach (XmlNode measurement in measurementNode.ChildNodes)
+							foreach (XmlNode measurementChild in measurementNode.ChildNodes)
 							{
-								if (measurement.Name.Equals("Items"))
+								if (measurementChild.Name.Equals("Items"))
 								{
-									foreach (XmlNode measurementItem in measurement.ChildNodes)
+									foreach (XmlNode measurementItem in measurementChild.ChildNodes)
 									{
 										foreach (XmlNode item in measurementItem.ChildNodes)
 										{
@@ -156,28 +156,28 @@ namespace X2View.Domain.FileIO
 										}
 									}
 								}
-								else if (measurement.Name.Equals("Settings"))
+								else if (measurementChild.Name.Equals("Settings"))
 								{
-									foreach (XmlNode setting in measurement.ChildNodes)
+									foreach (XmlNode setting in measurementChild.ChildNodes)
 									{
 										// FirstChild is the text node, so a Setting element with
 										// no text has no FirstChild here.
 										settings.Add(new KeyValuePair<string, string>(setting.Attributes["name"].InnerText, setting.FirstChild.Value));
 									}
 								}
-								else if (measurement.Name.Equals("BaseUnitContext"))
+								else if (measurementChild.Name.Equals("BaseUnitContext"))
 								{
-									baseUnitSessionIndex = measurement["SessionIndex"].InnerText;
-									baseUnitSessionId = measurement["SessionId"].InnerText;
-									baseUnitSessionStartDate = XmlConvert.ToDateTime(measurement["SessionStartDate"].InnerText, XmlDateTimeSerializationMode.Local);
+									baseUnitSessionIndex = measurementChild["SessionIndex"].InnerText;
+									baseUnitSessionId = measurementChild["SessionId"].InnerText;
+									baseUnitSessionStartDate = XmlConvert.ToDateTime(measurementChild["SessionStartDate"].InnerText, XmlDateTimeSerializationMode.Local);
 								}
-								else if (measurement.Name.Equals("Metadata"))
+								else if (measurementChild.Name.Equals("Metadata"))
 								{
-									metadata = ReadMetadata(measurement, version);
+									metadata = ReadMetadata(measurementChild, version);
 								}
-								else if (measurement.Name.Equals("DebugMetadata"))
+								else if (measurementChild.Name.Equals("DebugMetadata"))
 								{
-									debugMetadata = ReadMetadata(measurement, version);
+									debugMetadata = ReadMetadata(measurementChild, version);
 								}
 							}
 
@@ -205,17 +205,17 @@ namespace X2View.Domain.FileIO
 
 					if (childNode.Name.Equals("PanelLayouts"))
 					{
-						foreach (XmlNode p in childNode.ChildNodes)
+						foreach (XmlNode layoutNode in childNode.ChildNodes)
 						{
 							PanelLayout layout = new PanelLayout
 							{
-								ColumnsPerRow = XmlConvert.ToInt32(p.Attributes["columnsPerRow"].InnerText),
-								DetectorKey = p.Attributes["probeKey"].InnerText,
-								FontScale = XmlConvert.ToSingle(p.Attributes["fontScale"].InnerText),
-								Name = p.Attributes["name"].InnerText
+								ColumnsPerRow = XmlConvert.ToInt32(layoutNode.Attributes["columnsPerRow"].InnerText),
+								DetectorKey = layoutNode.Attributes["probeKey"].InnerText,
+								FontScale = XmlConvert.ToSingle(layoutNode.Attributes["fontScale"].InnerText),
+								Name = layoutNode.Attributes["name"].InnerText
 							};
 
-							foreach (XmlNode key in p.ChildNodes)
+							foreach (XmlNode key in layoutNode.ChildNodes)
 							{
 								layout.Keys.Add(key.InnerText);
 							}
@@ -225,12 +225,12 @@ namespace X2View.Domain.FileIO
 
 					if (childNode.Name.Equals("DetectorIcons"))
 					{
-						foreach (XmlNode p in childNode.ChildNodes)
+						foreach (XmlNode iconNode in childNode.ChildNodes)
 						{
 							Detector detector = new Detector
 							{
-								Key = p.Attributes["probeKey"].InnerText,
-								Icon = Convert.FromBase64String(p.FirstChild.Value)
+								Key = iconNode.Attributes["probeKey"].InnerText,
+								Icon = Convert.FromBase64String(iconNode.FirstChild.Value)
 							};
 
 							// Dictionary.Add throws when two icons share a probe key.

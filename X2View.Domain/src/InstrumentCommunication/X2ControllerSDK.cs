@@ -945,15 +945,15 @@ namespace X2View.Domain.InstrumentCommunication
                                // than asked for, so it loops until the length is used up, and
                                // stops early if Read returns zero.
                                var buffer = new byte[fileStream.Length];
-                               var streamLength = (int)fileStream.Length;
+                               var bytesToRead = (int)fileStream.Length;
                                var totalBytesRead = 0;
-                               while (streamLength > 0)
+                               while (bytesToRead > 0)
                                {
-                                   var bytesRead = fileStream.Read(buffer, totalBytesRead, streamLength);
+                                   var bytesRead = fileStream.Read(buffer, totalBytesRead, bytesToRead);
                                    if (bytesRead == 0) break;
 
                                    totalBytesRead += bytesRead;
-                                   streamLength -= bytesRead;
+                                   bytesToRead -= bytesRead;
                                }
 
                                // Fix for bug on Samsung S5/6, might be better to fix in SDK..
