@@ -978,7 +978,7 @@ namespace X2View.Domain.InstrumentCommunication
         private void UpdateProgressCallback(string fileName, int currentProgress, int maxProgress)
         {
             // Float division avoids integer truncation. For example, 512 of 2048 reports 25.
-            var progress = (int)(100 * ((float)currentProgress / (float)maxProgress));
+            var progress = (int)(100 * ((float)currentProgress / maxProgress));
             // The connection reports through the dispatcher, so its last report can come after the
             // worker has completed, when ReportProgress throws; that report is dropped.
             try
