@@ -871,7 +871,6 @@ namespace X2View.Domain.InstrumentCommunication
                                           }
 
                                           // Start index 1, since this is also the current number of measurements
-                                          //  - this way we quickly avoid an ArithmeticalException
                                           var listOfMeasurements = new List<Measurement>();
                                           // Example with 4 selected measurements: reports 25, 50,
                                           // 75 and 100 before each read, then 100 again after
