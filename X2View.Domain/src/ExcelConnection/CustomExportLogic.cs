@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using OfficeApplication.MSExcel;
+using X2Sdk.Constants;
 using X2View.Domain.Session;
 
 namespace X2View.Domain.ExcelConnection
@@ -112,10 +113,10 @@ namespace X2View.Domain.ExcelConnection
                         // rescaled: a value of 2500 becomes 2.5 with unit "Gycm". Other keys pass
                         // through unchanged.
                         rowValues.Add(new CellNumberFormat(cell, myColumnOffset++, 0,
-                            measurement.DetectorKey.StartsWith("Ct") ? (decimal?)PrefixForDoseLengthProduct.ChangePrefixForDoseLengthProduct(measurementValue)[0] : measurementValue.Value));
+                            measurement.DetectorKey.StartsWith(DeviceConstants.KeyCt) ? (decimal?)PrefixForDoseLengthProduct.ChangePrefixForDoseLengthProduct(measurementValue)[0] : measurementValue.Value));
                         if (myUnitsExcelExport == UnitsExcelExport.UnitsInColumns)
                         {
-                            rowValues.Add(new CellDataFormat(cell, myColumnOffset++, 0, measurement.DetectorKey.StartsWith("Ct") ? (string)PrefixForDoseLengthProduct.ChangePrefixForDoseLengthProduct(measurementValue)[1] : measurementValue.Unit));
+                            rowValues.Add(new CellDataFormat(cell, myColumnOffset++, 0, measurement.DetectorKey.StartsWith(DeviceConstants.KeyCt) ? (string)PrefixForDoseLengthProduct.ChangePrefixForDoseLengthProduct(measurementValue)[1] : measurementValue.Unit));
                         }
                     }
                     

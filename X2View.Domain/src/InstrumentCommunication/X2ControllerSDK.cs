@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Windows.Threading;
+using X2Sdk.Constants;
 using X2Sdk.Devices;
 using X2Sdk.Models;
 using X2Sdk.Translators;
@@ -87,7 +88,7 @@ namespace X2View.Domain.InstrumentCommunication
             instrumentStatus = new InstrumentStatus
                                   {
                                       InstrumentState = InstrumentStates.Disconnected,
-                                      Key = "BaseUnit",
+                                      Key = DeviceConstants.KeyBaseUnit,
                                       ConnectionType = ConnectionType.None,
                                       Name = string.Empty
                                   };
@@ -278,8 +279,8 @@ namespace X2View.Domain.InstrumentCommunication
                 }
 
                 var bytes = buConnectionHandler.Connection.ReadFile(string.Format(Constants.IconPngVirtualFileName,
-                                                                                 "BaseUnit"));
-                AddIcon(bytes, "BaseUnit");
+                                                                                 DeviceConstants.KeyBaseUnit));
+                AddIcon(bytes, DeviceConstants.KeyBaseUnit);
 
 
                 // InstrumentInfo is filled before the state becomes Connected and before
@@ -1065,7 +1066,7 @@ namespace X2View.Domain.InstrumentCommunication
                 if (ProbeStatus.Count < 1)
                     return false;
 
-                return (ProbeStatus[0].Key == "Survey");
+                return (ProbeStatus[0].Key == DeviceConstants.KeySurvey);
             }
         }
 
@@ -1103,7 +1104,7 @@ namespace X2View.Domain.InstrumentCommunication
             {
                 // This reads the live sensor state, not latestSurveyMode.
                 var surveySensor =
-                    buConnectionHandler.ConnectedBu.Sensors.FirstOrDefault(x => x.Key == "Survey") as SurveySensor;
+                    buConnectionHandler.ConnectedBu.Sensors.FirstOrDefault(x => x.Key == DeviceConstants.KeySurvey) as SurveySensor;
                 if(surveySensor == null)
                 {
                     return null;
