@@ -290,27 +290,27 @@ namespace X2View.Domain.ExcelConnection
             sortedMeasurements = Sort(measurements.Distinct()).ToList();
 			var measCount = sortedMeasurements.Count();
 			var startRow = actCell.Row;
-			// Columns are counted from the start cell's column. maxCount below therefore becomes
+			// Columns are counted from the start cell's column. maxColumn below therefore becomes
 			// the highest column index any row uses, and starts at 1 so an empty row set still
 			// gives a valid stop column.
 			var startColumn = actCell.Column;
 			// One row per distinct measurement. With no measurements, stopRow is one above
 			// startRow.
 			var stopRow = startRow + measCount - 1;
-			var maxCount = 1;
+			var maxColumn = 1;
 
 			foreach (var measurement in sortedMeasurements) {
 				var rowValues = GetRowValues(measurement, actCell);
 
 				ExportContent.Add(measurement, rowValues);
 				var columnIndices = GetMinMaxColumnIndices(rowValues);
-                maxCount = Math.Max(maxCount, columnIndices[1]);
+                maxColumn = Math.Max(maxColumn, columnIndices[1]);
 				// The cell is cloned before Move, because each row's cell data may keep the cell
 				// it was built from. Moving the shared instance would shift earlier rows too.
 				actCell = actCell.Clone();
 				actCell.Move(0, 1);
 			}
-			var stopCell = new ExcelCell(stopRow, maxCount);
+			var stopCell = new ExcelCell(stopRow, maxColumn);
 			ExportArea = new ExcelArea(new ExcelCell(startRow, startColumn), stopCell);
 		}
 

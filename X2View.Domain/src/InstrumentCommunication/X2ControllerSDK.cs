@@ -37,7 +37,7 @@ namespace X2View.Domain.InstrumentCommunication
         private InstrumentStatus instrumentStatus;
         private BuFirmware lastFirmware;
         private Identity lastIdentity;
-        private const string propertySensorState = "ProbeStatus";
+        private const string propertyProbeStatus = "ProbeStatus";
         private Dispatcher dispatcher;
         private SurveyMode latestSurveyMode = new SurveyMode(SurveyTrigMode.Manual, SurveyState.Idle);
         public event Action<string> LocalErrorOccurred;
@@ -196,7 +196,7 @@ namespace X2View.Domain.InstrumentCommunication
             // half-received measurement.
             instrumentStatus.InstrumentState = InstrumentStates.Disconnected;
             ProbeStatus.Clear();
-            NotifyPropertyChanged(propertySensorState);
+            NotifyPropertyChanged(propertyProbeStatus);
 
             RemoveLastIncompleteMeasurement();
         }
@@ -345,7 +345,7 @@ namespace X2View.Domain.InstrumentCommunication
 
             ProbeStatus.Remove(probe);
             
-            NotifyPropertyChanged(propertySensorState);
+            NotifyPropertyChanged(propertyProbeStatus);
 
             RemoveLastIncompleteMeasurement();
         }
@@ -389,7 +389,7 @@ namespace X2View.Domain.InstrumentCommunication
                 probe.UpdateStatus(sensor);
             }
 
-            NotifyPropertyChanged(propertySensorState);
+            NotifyPropertyChanged(propertyProbeStatus);
 
             // When the session has no icon yet, it is fetched, and AddIcon sets probe.ProbeIcon
             // through SetSensorIcons, so nothing more is done here. If the fetch fails, the probe
@@ -491,7 +491,7 @@ namespace X2View.Domain.InstrumentCommunication
                     // A status change for a sensor without a probe entry is ignored.
                     if (probe == null) return;
                     probe.UpdateStatus(sensor);
-                    NotifyPropertyChanged(propertySensorState);
+                    NotifyPropertyChanged(propertyProbeStatus);
                     break;
             }
         }
