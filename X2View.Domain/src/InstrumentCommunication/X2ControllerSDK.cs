@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Windows.Threading;
+using X2Sdk.Constants;
 using X2Sdk.Devices;
 using X2Sdk.Models;
 using X2Sdk.Translators;
@@ -36,7 +37,7 @@ namespace X2View.Domain.InstrumentCommunication
         private InstrumentStatus instrumentStatus;
         private BuFirmware lastFirmware;
         private Identity lastIdentity;
-        private const string propertySensorState = "ProbeStatus";
+        private const string propertyProbeStatus = "ProbeStatus";
         private Dispatcher dispatcher;
         private SurveyMode latestSurveyMode = new SurveyMode(SurveyTrigMode.Manual, SurveyState.Idle);
         public event Action<string> LocalErrorOccurred;
@@ -87,7 +88,7 @@ namespace X2View.Domain.InstrumentCommunication
             instrumentStatus = new InstrumentStatus
                                   {
                                       InstrumentState = InstrumentStates.Disconnected,
-                                      Key = "BaseUnit",
+                                      Key = DeviceConstants.KeyBaseUnit,
                                       ConnectionType = ConnectionType.None,
                                       Name = string.Empty
                                   };
@@ -195,7 +196,7 @@ namespace X2View.Domain.InstrumentCommunication
             // half-received measurement.
             instrumentStatus.InstrumentState = InstrumentStates.Disconnected;
             ProbeStatus.Clear();
-            NotifyPropertyChanged(propertySensorState);
+            NotifyPropertyChanged(propertyProbeStatus);
 
             RemoveLastIncompleteMeasurement();
         }
@@ -278,8 +279,8 @@ namespace X2View.Domain.InstrumentCommunication
                 }
 
                 var bytes = buConnectionHandler.Connection.ReadFile(string.Format(Constants.IconPngVirtualFileName,
-                                                                                 "BaseUnit"));
-                AddIcon(bytes, "BaseUnit");
+                                                                                 DeviceConstants.KeyBaseUnit));
+                AddIcon(bytes, DeviceConstants.KeyBaseUnit);
 
 
                 // InstrumentInfo is filled before the state becomes Connected and before
@@ -344,7 +345,7 @@ namespace X2View.Domain.InstrumentCommunication
 
             ProbeStatus.Remove(probe);
             
-            NotifyPropertyChanged(propertySensorState);
+            NotifyPropertyChanged(propertyProbeStatus);
 
             RemoveLastIncompleteMeasurement();
         }
@@ -388,7 +389,7 @@ namespace X2View.Domain.InstrumentCommunication
                 probe.UpdateStatus(sensor);
             }
 
-            NotifyPropertyChanged(propertySensorState);
+            NotifyPropertyChanged(propertyProbeStatus);
 
             // When the session has no icon yet, it is fetched, and AddIcon sets probe.ProbeIcon
             // through SetSensorIcons, so nothing more is done here. If the fetch fails, the probe
@@ -490,7 +491,7 @@ namespace X2View.Domain.InstrumentCommunication
                     // A status change for a sensor without a probe entry is ignored.
                     if (probe == null) return;
                     probe.UpdateStatus(sensor);
-                    NotifyPropertyChanged(propertySensorState);
+                    NotifyPropertyChanged(propertyProbeStatus);
                     break;
             }
         }
@@ -871,7 +872,6 @@ namespace X2View.Domain.InstrumentCommunication
                                           }
 
                                           // Start index 1, since this is also the current number of measurements
-                                          //  - this way we quickly avoid an ArithmeticalException
                                           var listOfMeasurements = new List<Measurement>();
                                           // Example with 4 selected measurements: reports 25, 50,
                                           // 75 and 100 before each read, then 100 again after
@@ -945,15 +945,15 @@ namespace X2View.Domain.InstrumentCommunication
                                // than asked for, so it loops until the length is used up, and
                                // stops early if Read returns zero.
                                var buffer = new byte[fileStream.Length];
-                               var streamLength = (int)fileStream.Length;
+                               var bytesToRead = (int)fileStream.Length;
                                var totalBytesRead = 0;
-                               while (streamLength > 0)
+                               while (bytesToRead > 0)
                                {
-                                   var bytesRead = fileStream.Read(buffer, totalBytesRead, streamLength);
+                                   var bytesRead = fileStream.Read(buffer, totalBytesRead, bytesToRead);
                                    if (bytesRead == 0) break;
 
                                    totalBytesRead += bytesRead;
-                                   streamLength -= bytesRead;
+                                   bytesToRead -= bytesRead;
                                }
 
                                // Fix for bug on Samsung S5/6, might be better to fix in SDK..
@@ -978,7 +978,7 @@ namespace X2View.Domain.InstrumentCommunication
         private void UpdateProgressCallback(string fileName, int currentProgress, int maxProgress)
         {
             // Float division avoids integer truncation. For example, 512 of 2048 reports 25.
-            var progress = (int)(100 * ((float)currentProgress / (float)maxProgress));
+            var progress = (int)(100 * ((float)currentProgress / maxProgress));
             // The connection reports through the dispatcher, so its last report can come after the
             // worker has completed, when ReportProgress throws; that report is dropped.
             try
@@ -1066,7 +1066,7 @@ namespace X2View.Domain.InstrumentCommunication
                 if (ProbeStatus.Count < 1)
                     return false;
 
-                return (ProbeStatus[0].Key == "Survey");
+                return (ProbeStatus[0].Key == DeviceConstants.KeySurvey);
             }
         }
 
@@ -1104,7 +1104,7 @@ namespace X2View.Domain.InstrumentCommunication
             {
                 // This reads the live sensor state, not latestSurveyMode.
                 var surveySensor =
-                    buConnectionHandler.ConnectedBu.Sensors.FirstOrDefault(x => x.Key == "Survey") as SurveySensor;
+                    buConnectionHandler.ConnectedBu.Sensors.FirstOrDefault(x => x.Key == DeviceConstants.KeySurvey) as SurveySensor;
                 if(surveySensor == null)
                 {
                     return null;
